@@ -1,7 +1,7 @@
 using BrilaNo.CommonResources;
 using Calrira.SensorLibrary;
-using Calrira.SensorLibrary.Reading;
-using Calrira.SensorLibrary.ReadingResult;
+using static Calrira.SensorLibrary.Reading;
+using static Calrira.SensorLibrary.ReadingResult;
 using Calrira.Utilities;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using BrilaNo.CommonResources;
 using Calrira.SensorLibrary;
 using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Sensors;
-using Calrira.Sessions.Exceptions;
 using Calrira.Sessions.Xml;
 using Calrira.Utilities;
 using Nito.AsyncEx;
@@ -21,9 +20,17 @@ namespace BrilaNo.UIModel
 	public sealed class DummySensor : SensorBase
     {
         public override IReadOnlyList<IDeviceFunction> GlobalDeviceFunctions { get; } = new IDeviceFunction[0];
+        /// <summary>
+        /// No device is behind these: no offset or smoothing, and no plug-and-play configs.
+        /// </summary>
+        public override double OffsetSettingValue { get; }
+        public override int SmoothingSettingValue { get; }
+        public override bool DataReady { get; set; }
+        public override IReadOnlyList<IEditableConfig> GlobalConfigsPnP { get; } = new IEditableConfig[0];
 
         public DummySensor(SessionModelBase session)
         {
+            SessionModel = session;
             // A serial session's own model name wins; otherwise, or when that name is null, the
             // model family name is used.
             Model = (session is SessionModelSerial ? ((SessionModelSerial) session).Model : null) ?? session.ModelFamily.Name;
@@ -52,6 +59,10 @@ namespace BrilaNo.UIModel
             currentMode = modes[sessionXml.SelectedMode];
         }
 
+        /// <summary>
+        /// The session this sensor was built from, which its sensor model edits.
+        /// </summary>
+        public SessionModelBase SessionModel { get; }
         public override String Model { get; }
         public override String Serial { get; }
         /// <summary>

@@ -1,5 +1,4 @@
 using Calrira.Utilities;
-using Calrira.Utilities.Units;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

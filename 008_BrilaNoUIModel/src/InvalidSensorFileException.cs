@@ -2,16 +2,12 @@ using System;
 using Calrira.SensorLibrary.Sensors;
 using static Calrira.SensorLibrary.Reading;
 using static Calrira.SensorLibrary.ReadingResult;
-using Calrira.Utilities.Json;
 using Calrira.SensorLibrary;
 using Calrira.Utilities;
-using Calrira.SensorLibrary.Units;
-using Calrira.Utilities.Extensions;
 using BrilaNo.UIModel.Properties;
 
 #pragma warning disable 1591
 
-using static Calrira.SensorLibrary.SensorKind;
 
 namespace BrilaNo.UIModel
 {

@@ -1,4 +1,4 @@
-using Calrira.SensorLibrary.Reading;
+using static Calrira.SensorLibrary.Reading;
 using Calrira.Utilities;
 using System.Collections.Generic;
 using System.ComponentModel;
