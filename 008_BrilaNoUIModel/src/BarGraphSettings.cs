@@ -75,17 +75,17 @@ namespace BrilaNo.UIModel
         public string Name { get; private set; }
 
         /// <summary>
-        /// Each Update method changes its field under the UI property-change lock and posts its
-        /// status message after the lock is released.
+        /// Each Update method changes its field under the session's modification lock and saves the
+        /// session after the lock is released.
         /// </summary>
         public async Task UpdateName(string name)
         {
-            using (await this.sessionData.UIRoot.PropertyChangeLock.LockAsync())
+            using (await this.sessionData.ModificationLock())
             {
                 this.Name = name;
             }
 
-            await this.sessionData.SetStatus(BrilaNo.CommonResources.BarGraphSettings.NAME_UPDATED);
+            await this.sessionData.UpdateSessionData();
         }
 
 
@@ -103,25 +103,25 @@ namespace BrilaNo.UIModel
         /// </summary>
         public async Task UpdateReadings(IEnumerable<ReadingID> readings)
         {
-            using (await this.sessionData.UIRoot.PropertyChangeLock.LockAsync())
+            using (await this.sessionData.ModificationLock())
             {
                 this.readings.Clear();
                 this.readings.AddRange(readings);
             }
 
-            await this.sessionData.SetStatus(CommonResources.BarGraphSettings.READINGS_UPDATED);
+            await this.sessionData.UpdateSessionData();
         }
 
         public Scaling Scale { get; private set; }
 
         public async Task UpdateScale(Scaling scale)
         {
-            using (await this.sessionData.UIRoot.PropertyChangeLock.LockAsync())
+            using (await this.sessionData.ModificationLock())
             {
                 this.Scale = scale;
             }
 
-            await this.sessionData.SetStatus(CommonResources.BarGraphSettings.SCALE_UPDATED);
+            await this.sessionData.UpdateSessionData();
         }
 
 
@@ -129,12 +129,12 @@ namespace BrilaNo.UIModel
 
         public async Task UpdateUnitSelection(ReadingUnitSelection unitSelection)
         {
-            using (await this.sessionData.UIRoot.PropertyChangeLock.LockAsync())
+            using (await this.sessionData.ModificationLock())
             {
                 this.UnitSelection = unitSelection;
             }
 
-            await this.sessionData.SetStatus(CommonResources.BarGraphSettings.UNIT_SELECTION_UPDATED);
+            await this.sessionData.UpdateSessionData();
         }
 
         public TResult Visit<TResult>(IGraphSettingVisitor<TResult> visitor)

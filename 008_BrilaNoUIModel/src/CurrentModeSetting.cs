@@ -26,7 +26,7 @@ namespace BrilaNo.UIModel
 
         /// <summary>
         /// The updater runs inside the modification lock, so the new ID and the saved value change
-        /// together with no other edit between them.
+        /// together with no other edit between them; the session is then saved.
         /// </summary>
         public async Task UpdateCurrentMode(Func<Task<ModeID>> updaterFunc)
         {
@@ -34,7 +34,8 @@ namespace BrilaNo.UIModel
             {
                 var currentModeID = await updaterFunc();
                 this.currentMode = currentModeID;
-                this.sessionData.SessionSetting().CurrentMode = ToSession(sessionData.GetSensor());
+                this.sessionData.SessionSetting().SelectedMode = ToSession(sessionData.GetSensor());
+                await this.sessionData.UpdateSessionData();
             }
         }
 

@@ -255,25 +255,25 @@ namespace BrilaNo.UIModel
             public ReadingResultCreator() { }
 
             /// <summary>
-            /// NaN marks "no value" while keeping the reading's status OK so the UI still draws it.
+            /// NaN marks "no value" while keeping the reading's status Normal so the UI still draws it.
             /// For example, the array result below holds 100 NaN points.
             /// </summary>
             public ReadingResult VisitDoubleReading(Reading.DoubleReading reading) =>
-                new ReadingResult.DoubleResult(reading, Double.NaN, 1000, DateTime.Now, ReadingStatus.OK);
+                new ReadingResult.DoubleResult(reading, Double.NaN, 1000, DateTime.Now, ReadingStatus.Normal);
 
             public ReadingResult VisitDoubleArrayReading(Reading.DoubleArrayReading reading) =>
                 new ReadingResult.DoubleArrayResult(reading, Enumerable.Repeat(Double.NaN, 100).ToArray(), 1000, 0, 1,
-                    DateTime.Now, ReadingStatus.OK);
+                    DateTime.Now, ReadingStatus.Normal);
 
             public ReadingResult VisitStringReading(Reading.StringReading reading) =>
-                new ReadingResult.StringResult(reading, "-", DateTime.Now, ReadingStatus.OK);
+                new ReadingResult.StringResult(reading, "-", DateTime.Now, ReadingStatus.Normal);
         }
 
         /// <summary>
         /// Maps the saved type to a reading. Any other type throws, which aborts building the whole
         /// sensor.
         /// </summary>
-        private Reading CreateReading(ReadingSetting readingSetting)
+        private Reading CreateReading(Calrira.Sessions.Xml.ReadingSetting readingSetting)
         {
             switch (readingSetting.Type)
             {

@@ -44,29 +44,29 @@ namespace BrilaNo.UIModel
 
 
         /// <summary>
-        /// The list changes under the UI property-change lock. The status is set only after the
+        /// The list changes under the session's modification lock. The session is saved only after the
         /// lock is released.
         /// </summary>
         public async Task AddGraph(IGraphSettings graph)
         {
-            using (await this.sessionData.UIRoot.PropertyChangeLock.LockAsync())
+            using (await this.sessionData.ModificationLock())
             {
                 this.graphs.Add(graph);
             }
 
-            await this.sessionData.SetStatus(CommonResources.GraphSettingManager.GRAPH_ADDED);
+            await this.sessionData.UpdateSessionData();
         }
 
         internal async Task RemoveGraphs(IEnumerable<GraphModelBase> models)
         {
-            using (await this.sessionData.UIRoot.PropertyChangeLock.LockAsync())
+            using (await this.sessionData.ModificationLock())
             {
                 // Graphs are matched by reference against each model's GraphSettings. Models that
                 // match nothing are ignored.
                 this.graphs.RemoveAll(graph => models.Any(model => graph == model.GraphSettings));
             }
 
-            await this.sessionData.SetStatus(CommonResources.GraphSettingManager.GRAPH_REMOVED);
+            await this.sessionData.UpdateSessionData();
         }
 
         public List<Sessions.Xml.GraphSettings> ToSession()

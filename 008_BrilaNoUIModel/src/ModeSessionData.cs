@@ -80,7 +80,7 @@ namespace BrilaNo.UIModel
             using (await sessionData.ModificationLock())
             {
                 this.loggingOptions = loggingOptions;
-                await loggingOptions.ToXml(sessionData);
+                await sessionData.UpdateSessionData();
             }
         }
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using BrilaNo.CommonResources;
 using Calrira.SensorLibrary;
 using Calrira.Sessions.Xml;
+using Calrira.Utilities;
 using Nito.AsyncEx;
 
 namespace BrilaNo.UIModel
@@ -52,9 +53,9 @@ namespace BrilaNo.UIModel
         /// <returns>A task that will complete when the unit setting is updated.</returns>
         public async Task UpdateReadingUnitSetting(Reading reading, ReadingUnitSetting unitSetting)
         {
-            // The manager's async lock is held while the maps change, so one update cannot
-            // interleave with another that takes the same lock.
-            using (await sessionData.SessionModel.Manager.AsyncLock.LockAsync())
+            // The session's modification lock is held while the maps change, so one update cannot
+            // interleave with another that takes the same lock. The session is then saved.
+            using (await sessionData.ModificationLock())
             {
                 var readingIDUnitKindPair = new ReadingIDUnitKindPair(reading.ID, reading.Unit.UnitKind);
                 // The inferred-unit history is dropped along with the setting, so automatic
@@ -68,6 +69,7 @@ namespace BrilaNo.UIModel
                     previousUnitCache.Remove(new ReadingIDUnitKindPair(reading.ID, reading.Unit.UnitKind));
                     readingUnitSettings[new ReadingIDUnitKindPair(reading.ID, reading.Unit.UnitKind)] = unitSetting.Selection;
                 }
+                await sessionData.UpdateSessionData();
             }
         }
 
@@ -80,7 +82,7 @@ namespace BrilaNo.UIModel
         /// <returns>A task that will complete when the unit setting is updated.</returns>
         public async Task UpdateReadingUnitSettingForAll(UnitKind unitKind, IEnumerable<Reading> readings, ReadingUnitSetting unitSetting)
         {
-            using (await sessionData.SessionModel.Manager.AsyncLock.LockAsync())
+            using (await sessionData.ModificationLock())
             {
                 // Clear all matching unit settings
                 readingUnitSettings.RemoveMatching(matchingReadingUnitSetting => Equals(matchingReadingUnitSetting.Key.UnitKind, unitKind));
@@ -104,6 +106,7 @@ namespace BrilaNo.UIModel
                         readingUnitSettings[new ReadingIDUnitKindPair(reading.ID, unitKind)] = unitSetting.Selection;
                     }
                 }
+                await sessionData.UpdateSessionData();
             }
         }
 

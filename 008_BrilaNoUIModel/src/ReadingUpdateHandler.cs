@@ -8,7 +8,7 @@ namespace BrilaNo.UIModel
 {
     /// <summary>
     /// Producer/consumer: a background task reads the sensor and queues each batch, while
-    /// UpdateHandler logs them in order under one AsyncMonitor.
+    /// UpdateHandler logs and shows them in order under one AsyncMonitor.
     /// </summary>
     abstract class ReadingUpdateHandler
     {
@@ -54,7 +54,7 @@ namespace BrilaNo.UIModel
             if (this.sensor.IsDisposed) { return; }
 
             var listReadings =
-                await this.sensor.ReadSingleAsync();
+                await this.sensor.ReadValues();
 
             using (await this.monitor.EnterAsync())
             {
@@ -95,7 +95,8 @@ namespace BrilaNo.UIModel
 
             try
             {
-                while (true)
+                // Ends once the sensor is disposed: the reading loop pulses the monitor a last time.
+                while (!this.sensor.IsDisposed)
                 {
                     results = null;
 
@@ -115,6 +116,7 @@ namespace BrilaNo.UIModel
                         else
                         {
                             await this.LogResults(results);
+                            await this.ReadingsAvailable(results);
                         }
 
                         // Waits only when nothing is left queued; WaitAsync releases the monitor
@@ -132,16 +134,12 @@ namespace BrilaNo.UIModel
             }
             finally
             {
-                // Runs when the loop exits by exception, stopping the sensor unless it is already
-                // disposed.
-                if (!this.sensor.IsDisposed)
-                {
-                    await this.sensor.StopReadingIfReadingAsync();
-                }
+                // Nothing to stop here: the sensor has no running read to cancel, and the reading
+                // loop in Launch ends by itself once the sensor is disposed.
             }
         }
 
-        protected abstract Task ReadingsAvailable();
+        protected abstract Task ReadingsAvailable(IReadOnlyList<ReadingResult> readingResults);
 
         protected abstract Task ReadingsStopped();
 

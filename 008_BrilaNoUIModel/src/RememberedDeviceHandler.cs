@@ -29,7 +29,17 @@ namespace BrilaNo.UIModel
 
         public async Task<List<IConnectionInfo>> LoadRememberedDevices()
         {
-            using (Stream rememberedDevicesFile = await systemData.GetUserDataFile(SettingsConstants.RememberedDevicesFileName))
+            // Until the first save there is no file, which means no remembered devices.
+            Stream rememberedDevicesFile;
+            try
+            {
+                rememberedDevicesFile = await systemData.ReadRememberedDevices();
+            }
+            catch (FileNotFoundException)
+            {
+                return new List<IConnectionInfo>();
+            }
+            using (rememberedDevicesFile)
             using (StreamReader reader = new StreamReader(rememberedDevicesFile))
             {
                 string jsonStr = await reader.ReadToEndAsync();
@@ -44,7 +54,7 @@ namespace BrilaNo.UIModel
             // Serialization runs before the file is opened for writing, so an exception there
             // leaves the stored file untouched.
             string devicesStr = await Task.Run(() => SerializeDevices(rememberedDevices));
-            using (Stream rememberedDevicesStream = await systemData.SetUserDataFile(SettingsConstants.RememberedDevicesFileName))
+            using (Stream rememberedDevicesStream = await systemData.WriteRememberedDevices())
             using (StreamWriter writer = new StreamWriter(rememberedDevicesStream))
             {
                 await writer.WriteAsync(devicesStr);

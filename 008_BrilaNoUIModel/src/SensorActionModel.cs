@@ -90,11 +90,11 @@ namespace BrilaNo.UIModel
 
             public async Task Run(ISensorView view)
             {
-                var questionStr = UIText.ZeroCalibrationWarningNotify;
-                var actionStr = UIText.Continue;
+                var questionStr = Properties.Resources.ZeroCalibrationConfirm;
+                var actionStr = Properties.Resources.PerformZeroCalibration;
                 // The calibration runs only when the view returns true; otherwise the task
                 // completes without running anything.
-                if (await view.FohViewOnly(questionStr, actionStr))
+                if (await view.ShowConfirmationDialog(actionStr, questionStr))
                 {
                     await deviceFunction.Run();
                 }

@@ -79,19 +79,23 @@ namespace BrilaNo.UIModel
 
             private ObservableCollection<IReadingDataModel> ReadingsData { get { return parent.ReadingsData; } }
 
-            protected override async Task ReadingsAvailable()
+            protected override async Task ReadingsAvailable(IReadOnlyList<ReadingResult> readingResults)
             {
                 // Each result is paired with its ReadingModel by reading equality, and results
                 // with no model are dropped. Pairs are sorted by their position in
                 // readingsDataModel, so the display keeps the user's reading order.
                 bool updatedReadings = HandleResults(readingResults.Select(result => new ResultReadingModelPair(result, readingsModel.FirstOrDefault(reading => reading.Reading.Equals(result.Reading)))).Where(pair => pair.ReadingModel != null).OrderBy(pair => FindReadingOrder(pair.ReadingModel)).ToReadOnlyList());
 
+                // A changed list of rows is passed on before the values, so graphs and the table
+                // know every reading a batch can hold.
                 if (updatedReadings)
                 {
-                    foreach (var graph in parent.graphsModel)
-                    {
-                        await graph.InvalidateGraphData();
-                    }
+                    await parent.ReadingsListUpdated();
+                }
+
+                foreach (var graph in parent.graphsModel)
+                {
+                    graph.ReadingDataUpdated(readingResults);
                 }
             }
 
@@ -133,7 +137,7 @@ namespace BrilaNo.UIModel
             private bool HandleResults(IReadOnlyList<ResultReadingModelPair> results)
             {
                 bool updatedReadings = false;
-                ReadingStatus worstStatus = ReadingStatus.Valid;
+                ReadingStatus worstStatus = ReadingStatus.Normal;
 
                 ModeSessionData modeData = parent.SessionData.ModeData(parent.sensor.CurrentMode);
 
@@ -164,8 +168,8 @@ namespace BrilaNo.UIModel
                     data.ReadingStatus = ConvertStatus(status);
                     data.DataRange = result.Visit(rangeVisitor);
 
-                    // worstStatus starts at Valid and only gets worse, so an empty result set
-                    // reports Valid.
+                    // worstStatus starts at Normal and only gets worse, so an empty result set
+                    // reports Normal.
                     worstStatus = ReadingStatusHelpers.WorseStatus(worstStatus, status);
                 }
 
@@ -228,7 +232,6 @@ namespace BrilaNo.UIModel
                 using (await logStreamLock.LockAsync())
                 {
                     this.loggingOptions = loggingOptions;
-                    await parent.sensor.StartLogging();
 
                     // Clearing lastTimestamp lets the first batch after a start pass the interval
                     // check.
@@ -236,10 +239,13 @@ namespace BrilaNo.UIModel
                     startTime = DateTime.Now;
 
                     parent.IsLogging = true;
+                    parent.contextModel.AddLoggedSensor(parent);
 
                     // The stream is opened last. Until then LogResults skips writing because
                     // logStream is null, even though IsLogging is already true.
-                    logStream = await parent.SessionData.SessionModel.Manager.SystemData.LogHandler.StartLog(parent.sensor);
+                    // The log starts with a header line describing the sensor and its mode.
+                    logStream = await parent.SessionData.SessionModel.Manager.SystemData.OpenSensorLog(parent.sensor, startTime);
+                    await logStream.WriteLineAsync(LogFormat.CreateLogHeader(parent.sensor, startTime));
                 }
             }
 
@@ -262,6 +268,8 @@ namespace BrilaNo.UIModel
                     logStream.Dispose();
                     logStream = null;
                 }
+                parent.IsLogging = false;
+                parent.contextModel.RemoveLoggedSensor(parent);
             }
 
             LoggingOptions loggingOptions;
@@ -290,7 +298,7 @@ namespace BrilaNo.UIModel
                             // starting, so this batch is dropped.
                             if (logStream != null)
                             {
-                                await parent.SessionData.SessionModel.Manager.SystemData.LogHandler.LogResults(logStream, timestamp, results);
+                                await logStream.WriteLineAsync(LogFormat.CreateLogEntry(results, timestamp));
                             }
                         }
 
@@ -501,21 +509,21 @@ namespace BrilaNo.UIModel
 
             /// <summary>
             /// Maps sensor statuses to the UI enum. Values that are not recognised are treated as
-            /// OverRange.
+            /// Critical.
             /// </summary>
             private static StatusModel ConvertStatus(ReadingStatus status)
             {
                 switch (status)
                 {
-                    case ReadingStatus.Valid:
-                        return StatusModel.Valid;
-                    case ReadingStatus.UnderRange:
-                        return StatusModel.UnderRange;
-                    case ReadingStatus.OverRange:
-                        return StatusModel.OverRange;
+                    case ReadingStatus.Normal:
+                        return StatusModel.Normal;
+                    case ReadingStatus.Questionable:
+                        return StatusModel.Warning;
+                    case ReadingStatus.Alarm:
+                        return StatusModel.Critical;
                     default:
                         // shouldn't get here.
-                        return StatusModel.OverRange;
+                        return StatusModel.Critical;
                 }
             }
 
@@ -1212,15 +1220,15 @@ namespace BrilaNo.UIModel
 
                 var mode = parent.SessionData.ModeData(parent.sensor.CurrentMode);
 
-                var model = new LoggingOptionsEditorModel(parent.sensor, mode.GetLoggingOptions());
+                var model = new LoggingOptionsEditorModel(parent.sensor, mode.LoggingOptions);
 
-                if (await view.ShowModalDialog(model, Properties.Resources.OK, Properties.Resources.Cancel))
+                if (await view.ShowModalDialog(model, CommonResources.Properties.Resources.Ok, CommonResources.Properties.Resources.Cancel))
                 {
                     var opts = model.LoggingOptions;
 
                     using (await parent.loggingLock.LockAsync())
                     {
-                        await mode.SetLoggingOptions(opts);
+                        await mode.UpdateLoggingOptions(opts);
 
                         // Stopping first closes any open stream before a new one is opened.
                         await parent.updateHandler.StopLogging();
@@ -1546,75 +1554,76 @@ namespace BrilaNo.UIModel
             }
         }
 
+        /// <summary>
+        /// Rebuilds the readings, configurations and actions from the sensor's global ones and
+        /// those of its current mode, and the mode list from its modes. Existing slots are kept
+        /// where they still hold the same object; surplus slots are dropped.
+        /// </summary>
         private async Task InvalidateDeviceUnsafe(bool isExternalModification)
         {
-            var previousMode = sensor.CurrentMode;
-
             using (await deviceInvalidateLock.LockAsync())
             {
                 // prevent config setting being changed
-                await sensor.EvaluateCurrentMode(mode =>
-                    {
-                        // The reload happens only when the device is still in the mode seen at the
-                        // start. A mode change in the meantime skips refreshing the lists.
-                        if (mode == previousMode)
-                        {
-                            ReloadReadingsList();
+                var mode = sensor.CurrentMode;
 
-                            InvalidateConfigData();
+                ReloadReadingsList();
+                await ReadingsListUpdated();
 
-                            foreach (var config in Configurations)
-                            {
-                                config.UpdateFromDevice(isExternalModification);
-                            }                            
-                        }
-
-                        return Task.FromResult(0);
-                    });
-
-                foreach (var function in sensor.Functions.OfType<IntegratedDeviceFunction>())
+                int i = 0;
+                foreach (var config in sensor.GlobalConfigs)
                 {
-                    var result = await function.GetValue();
-
-                    // This is used to determine whether a value returned an error.
-                    // This only happens if there is a problem with the GetValue command, so should not be considered a normal condition.
-                    if (!result.HasError)
-                    {
-                        // Assumes SensorActions is index-aligned with sensor.Functions.
-                        int deviceFunctionIndex = sensor.Functions.IndexOf(function);
-
-                        var deviceFunction = SensorActions[deviceFunctionIndex];
-
-                        deviceFunction.Value = result.Value;
-                    }
+                    UpdateConfigurationAt(config, null, i++);
+                }
+                foreach (var config in mode.Configs)
+                {
+                    UpdateConfigurationAt(config, mode, i++);
+                }
+                while (Configurations.Count > i)
+                {
+                    configsModel.RemoveAt(i);
+                    Configurations.RemoveAt(i);
                 }
 
-                if (sensor.CurrentMode == previousMode)
+                InvalidateConfigData();
+
+                i = 0;
+                foreach (var function in sensor.GlobalDeviceFunctions.Concat(mode.DeviceFunctions))
                 {
-                    try
-                    {
-                        int i = 0;
-                        // Assumes Modes and sensor.ModeInfo are index-aligned with sensor.Modes.
-                        foreach (var mode in sensor.Modes)
-                        {
-                            var data = contextModel.UISettings.DeviceLock.TransformDeviceLockInfo(sensor.ModeInfo[i].DeviceLockInfo);
+                    UpdateDeviceFunctionAt(function, i++);
+                }
+                while (SensorActions.Count > i)
+                {
+                    sensorActionsModel.RemoveAt(i);
+                    SensorActions.RemoveAt(i);
+                }
 
-                            var modeModel = Modes[i];
-                            modeModel.DeviceLockInfo = data;
-                            modeModel.SetModeCommand = await sensor.ModeInfo[i].GetSetModeCommand();
-
-                            ++i;
-                        }
-                    }
-                    catch
+                // A sensor's modes do not change, so the list is built once; afterwards only the
+                // selection is refreshed.
+                if (Modes.Count == 0)
+                {
+                    foreach (var sensorMode in sensor.Modes)
                     {
-                        foreach (var modeModel in Modes.OfType<NotLockedSensorModeModelImpl>())
-                        {
-                            modeModel.SetModeCommand = null;
-                        }
+                        Modes.Add(new SensorModeModel(this, sensorMode));
                     }
+                }
+                foreach (var modeModel in Modes.OfType<SensorModeModel>())
+                {
+                    modeModel.UpdateIsSelected();
                 }
             }
+        }
+
+        /// <summary>
+        /// Tells the graphs and the reading table that the list of readings or its order changed.
+        /// </summary>
+        private async Task ReadingsListUpdated()
+        {
+            foreach (var graph in graphsModel)
+            {
+                await graph.ReadingsListUpdated(readingsModel, readingsDataModel);
+            }
+
+            await readingTable.ReadingsListUpdated(readingsModel, readingsDataModel);
         }
 
         internal void InvalidateConfigData()
@@ -1627,16 +1636,19 @@ namespace BrilaNo.UIModel
 
         /// <summary>
         /// Brings the device back to the session's mode, then reloads every global and per-mode
-        /// config under deviceInvalidateLock, and finally applies the logging UI settings.
+        /// config under deviceInvalidateLock. The session data is first reloaded from its session
+        /// model, which may have been changed from outside.
         /// </summary>
         private async Task ReloadSession(bool isExternalModification)
         {
+            SessionData.Reload();
+
             // Silently change device to original mode, if necessary
             {
                 var mode = SessionData.CurrentMode.CurrentModeID;
 
                 // Check we're not on a COM-FTU (they've just closed their dialog, but don't turn off the device)
-                if (sensor.AvailableModeIDs.Contains(mode) && sensor.CurrentMode.ID != mode)
+                if (sensor.Modes.Any(sensorMode => sensorMode.ID == mode) && sensor.CurrentMode.ID != mode)
                 {
                     // This may fail if the device has somehow gone weird, so ignore this error.
                     try
@@ -1652,10 +1664,8 @@ namespace BrilaNo.UIModel
 
             using (await deviceInvalidateLock.LockAsync())
             {
-                // load new logging information
-
                 #region Load Configuration Data
-                foreach (var config in sensor.Configs)
+                foreach (var config in sensor.GlobalConfigs)
                 {
                     await LoadConfigData(contextModel, config, SessionData.GlobalConfigData(config), isExternalModification);
                 }
@@ -1670,10 +1680,6 @@ namespace BrilaNo.UIModel
                     }
                 }
                 #endregion Load Configuration Data
-
-
-
-                contextModel.UISettings.Logging.LoadInto(this);
             }
         }
 
@@ -1707,7 +1713,8 @@ namespace BrilaNo.UIModel
         /// </summary>
         public static async Task<SensorModelData> Create<TSensorModel>(ContextModelBase<TSensorModel> context, SensorBase sensor) where TSensorModel : ISensorModel
         {
-            SessionModelBase sessionModel = (await context.SessionManagerTask).FindSession(sensor);
+            // A DummySensor edits the session it was built from.
+            SessionModelBase sessionModel = (sensor as DummySensor)?.SessionModel ?? (await context.SessionManagerTask).FindSession(sensor);
             var sessionData = new SessionData(sensor, sessionModel);
             var swit = new SensorModelData(sensor, sessionData, context);
 
@@ -1718,6 +1725,8 @@ namespace BrilaNo.UIModel
             {
                 await sessionData.UpdateSessionData();
             }
+
+            await swit.InvalidateDevice();
 
             swit.updateHandler.Launch();
 

@@ -37,10 +37,10 @@ namespace BrilaNo.UIModel
         /// </summary>
         private async Task Init()
         {
-            var sessionIDs = await this.systemData.GetSessionIDs();
+            var sessionIDs = await this.systemData.FindSessions();
             foreach (var id in sessionIDs)
             {
-                var stream = await this.systemData.OpenSessionFile(id);
+                var stream = await this.systemData.ReadSession(id);
                 if (stream == null)
                 {
                     continue;
@@ -437,29 +437,38 @@ namespace BrilaNo.UIModel
             }
         }
 
-        internal async Task<SessionID?> SaveSession(SessionModelBase sessionModel)
+        internal async Task<SessionID?> WriteSession(SessionModelBase sessionModel, Session session)
         {
             // The new file is written before the model's ID changes and before the old file is
             // removed. If writing fails, the previous file and ID stay as they were.
-            var result = await this.systemData.CreateSessionFile();
+            var result = await this.systemData.WriteNewSession();
             SessionID newID = result.Item2;
 
-            await this.WriteSessionToStream(sessionModel, result.Item1);
+            using (var stream = result.Item1)
+            {
+                await Task.Run(() =>
+                {
+                    session.Version = Session.CurrentVersion;
+                    this.serializer.Serialize(stream, session);
+                });
+            }
 
             // The session should rarely already have an id, as it is deleted on open, but this is just in case, because two
             // models of the same id is definitely very bad!
             SessionID? oldID = sessionModel.ID;
-            sessionModel.ID = newID;
 
             if (!oldID.HasValue)
             {
-                return null;
+                // A model's first write registers it, so lookups find it and the lists show it.
+                this.sessions[sessionModel.CreateLookup()] = sessionModel;
+                this.SessionAdded?.Invoke(this, new SessionAddedEventArgs(sessionModel));
+                return newID;
             }
 
-            // Only after the model points at the new file is the old one deleted, so one ID never
-            // backs two models.
+            // The old file is deleted once the new one is written; the model takes the new ID from
+            // the result, so one ID never backs two models.
             await this.systemData.RemoveSession(oldID.Value);
-            return null;
+            return newID;
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace BrilaNo.UIModel
             return (session.ModeSettings.Any() &&
                     session.ModeSettings.All(mode =>
                         mode.Name != null &&
-                        mode.ReadingSettings.All(readingSetting => readingSetting.ReadingName != null && readingSetting.Type != ReadingSettingType.NotSelected) &&
+                        mode.ReadingSettings.All(readingSetting => readingSetting.ReadingName != null && readingSetting.Type != ReadingSettingType.None) &&
                         mode.ConfigValues.All(cfg => cfg.Name != null && cfg.Type != null)) &&
                     session.GlobalConfigValues.All(cfg => cfg.Name != null && cfg.Type != null));
         }
@@ -78,20 +78,18 @@ namespace BrilaNo.UIModel
                 // caller put in them.
                 UpdateSessionSensorData(sessionCopy);
 
-                var id = await manager.WriteSession(sessionCopy);
+                var id = await manager.WriteSession(this, sessionCopy);
 
                 // A changed ID (first write of a new session, or a moved file) raises
-                // SessionUpdated. The stored session is then reloaded from the requestor that the
-                // handlers received.
+                // SessionUpdated. The stored session is replaced first, so handlers that reload
+                // see what was written; the requestor is null for updates made by the manager.
+                this.session = sessionCopy;
                 if (id != ID)
                 {
                     var eventArgs = new SessionUpdateEventArgs(updateRequestor);
                     if (SessionUpdated != null)
                         SessionUpdated(this, eventArgs);
-                    this.session = eventArgs.UpdatedRequestor.SessionHandler.GetSession();
                 }
-                else
-                    this.session = sessionCopy;
 
                 // Set after the event, so handlers still see the previous ID, and it stays null
                 // while the session is new.
@@ -103,7 +101,7 @@ namespace BrilaNo.UIModel
         {
             using (await updateLock.LockAsync())
             {
-                await manager.DeleteSession(this);
+                await manager.RemoveSession(this);
             }
         }
 
