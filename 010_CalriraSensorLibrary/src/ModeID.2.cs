@@ -18,6 +18,10 @@ namespace Calrira.SensorLibrary {
             DeviceFunctions = deviceFunctions;
         }
 
+        public SensorMode(ModeID id, string name, IReadOnlyList<Reading> readings)
+            : this(id, name, readings, new Config.IEditableConfig[0], new IDeviceFunction[0]) {
+        }
+
         public ModeID ID { get; }
         public string Name { get; }
         public IReadOnlyList<Reading> Readings { get; }

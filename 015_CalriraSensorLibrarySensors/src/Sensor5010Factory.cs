@@ -17,12 +17,11 @@ using static Calrira.Utilities.ListExtensions;
 using System.Text;
 using static Calrira.SensorLibrary.ReadingIDs;
 using static Calrira.SensorLibrary.UnitKind;
-using static Calrira.SensorLibrary.UnitKind.Power;
 using static Calrira.SensorLibrary.Config.ConfigIDs;
 using static Calrira.SensorLibrary.Config.ConfigNames;
-using static Calrira.SensorLibrary.Sensors.SensorStream;
+using static Calrira.SensorLibrary.SensorStream;
 using Calrira.SensorLibrary.PulseAnalysis;
-using static Calrira.SensorLibrary.CommonOperations;
+using static Calrira.SensorLibrary.Sensors.CommonOperations;
 
 namespace Calrira.SensorLibrary.Sensors
 {
@@ -235,43 +234,43 @@ namespace Calrira.SensorLibrary.Sensors
 
             protected ReadingResult.DoubleResult GetSensorTemp(StreamData sd, Reading.DoubleReading reading)
             {
-                return (new ReadingResult.DoubleResult(reading, (double)sd.sensorTempInDegC, 50, sd.Timestamp, ReadingStatus.Good));
+                return (new ReadingResult.DoubleResult(reading, (double)sd.sensorTempInDegC, 50, sd.Timestamp, ReadingStatus.Normal));
             }
 
             protected ReadingResult.DoubleResult GetForwardPower(StreamData sd, Reading.DoubleReading reading)
             {
-                return (new ReadingResult.DoubleResult(reading, (double)sd.forwardPower, MaxPower(sd), sd.Timestamp, ReadingStatus.Good));
+                return (new ReadingResult.DoubleResult(reading, (double)sd.forwardPower, MaxPower(sd), sd.Timestamp, ReadingStatus.Normal));
             }
 
             protected ReadingResult.DoubleResult GetReflectedPower(StreamData sd, Reading.DoubleReading reading)
             {
                 // The reflected-power range is a tenth of the forward range, for example 50 W when
                 // the forward range is 500 W.
-                return (new ReadingResult.DoubleResult(reading, (double)sd.reflectedPower, MaxPower(sd) / 10, sd.Timestamp, ReadingStatus.Good));
+                return (new ReadingResult.DoubleResult(reading, (double)sd.reflectedPower, MaxPower(sd) / 10, sd.Timestamp, ReadingStatus.Normal));
             }
 
             protected ReadingResult.DoubleResult GetMatch(StreamData sd, Reading.DoubleReading reading)
             {
-                return (new ReadingResult.DoubleResult(reading, CalculateMatchReflectionCoeff(sd.forwardPower, sd.reflectedPower), 1, sd.Timestamp, ReadingStatus.Good));
+                return (new ReadingResult.DoubleResult(reading, CalculateMatchReflectionCoeff(sd.forwardPower, sd.reflectedPower), 1, sd.Timestamp, ReadingStatus.Normal));
             }
 
             protected ReadingResult.DoubleResult GetPlusPeakPower(StreamData sd, Reading.DoubleReading reading)
             {
                 // Peak readings allow 1.5 times the forward range, for example 750 W when the
                 // forward range is 500 W.
-                return (new ReadingResult.DoubleResult(reading, (double)sd.posPeakPower, MaxPower(sd) * 1.5, sd.Timestamp, ReadingStatus.Good));
+                return (new ReadingResult.DoubleResult(reading, (double)sd.posPeakPower, MaxPower(sd) * 1.5, sd.Timestamp, ReadingStatus.Normal));
             }
 
             protected ReadingResult.DoubleResult GetMinusPeakPower(StreamData sd, Reading.DoubleReading reading)
             {
-                return (new ReadingResult.DoubleResult(reading, (double)sd.negPeakPower, MaxPower(sd) * 1.5, sd.Timestamp, ReadingStatus.Good));
+                return (new ReadingResult.DoubleResult(reading, (double)sd.negPeakPower, MaxPower(sd) * 1.5, sd.Timestamp, ReadingStatus.Normal));
             }
 
             protected IReadOnlyList<ReadingAccessor> CreateStandardAccessors()
             {
                 return new ReadingAccessor[] {
-                    new ReadingAccessor(new Reading.DoubleReading(ReadingIDs.ForwardAveragePower, ReadingNames.ForwardAveragePower, Watts), GetForwardPower),
-                    new ReadingAccessor(new Reading.DoubleReading(ReadingIDs.ReflectedAveragePower, ReadingNames.ReflectedAveragePower, Watts), GetReflectedPower),
+                    new ReadingAccessor(new Reading.DoubleReading(ReadingIDs.ForwardAveragePower, ReadingNames.ForwardAveragePower, UnitKind.Power.Watts), GetForwardPower),
+                    new ReadingAccessor(new Reading.DoubleReading(ReadingIDs.ReflectedAveragePower, ReadingNames.ReflectedAveragePower, UnitKind.Power.Watts), GetReflectedPower),
                     new ReadingAccessor(new Reading.DoubleReading(ReadingIDs.Match, ReadingNames.Match, UnitKind.Match.ReflectionCoefficient), GetMatch),
                     new ReadingAccessor(new Reading.DoubleReading(ReadingIDs.Temperature, ReadingNames.Temperature, UnitKind.Temperature.Celsius), GetSensorTemp)}.AsReadOnly();
             }
@@ -557,13 +556,13 @@ namespace Calrira.SensorLibrary.Sensors
                                         new Reading.DoubleReading(
                                             PeakEnvelopePower,
                                             ReadingNames.PlusPeakPower,
-                                            Watts),
+                                            UnitKind.Power.Watts),
                                         GetPlusPeakPower),
                                     new ReadingAccessor(
                                         new Reading.DoubleReading(
                                             MinusPeakPower,
                                             ReadingNames.MinusPeakPower,
-                                            Watts),
+                                            UnitKind.Power.Watts),
                                         GetMinusPeakPower)
                                 }.AsReadOnly(),
                                 MeasurementId._43Peak),
@@ -574,7 +573,7 @@ namespace Calrira.SensorLibrary.Sensors
                                         new Reading.DoubleReading(
                                             PlusPeakAveragePower,
                                             ReadingNames.PlusPeakAveragePower,
-                                            Watts),
+                                            UnitKind.Power.Watts),
                                         GetPlusPeakPower)
                                 }.AsReadOnly(),
                                 MeasurementId._43PeakAvg)}.AsReadOnly();
@@ -673,7 +672,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                 var modeAccessors = new[] {
                 new ReadingAccessor(
-                    new Reading.DoubleReading(ReadingIDs.ForwardAveragePower, ReadingNames.ForwardAveragePower, Watts),
+                    new Reading.DoubleReading(ReadingIDs.ForwardAveragePower, ReadingNames.ForwardAveragePower, UnitKind.Power.Watts),
                     GetForwardPower),
                 new ReadingAccessor(
                     new Reading.DoubleReading(ReadingIDs.Temperature, ReadingNames.Temperature, UnitKind.Temperature.Celsius),
@@ -915,7 +914,7 @@ namespace Calrira.SensorLibrary.Sensors
             message[1] = (byte)cmd;
             message[4] = (byte)data.Length;
             Array.Copy(data, 0, message, 5, data.Length);
-            await stream.Write(message);
+            await stream.Write(message, 0);
         }
 
         private static async Task<ResponseData> ReceiveResponseImpl(HIDSensorStream stream)

@@ -378,6 +378,8 @@ namespace Calrira.SensorLibrary.Sensors
 			public override IReadOnlyList<IEditableConfig> GlobalConfigs { get; }
 			public override IReadOnlyList<IEditableConfig> GlobalConfigsPnP { get; } = new IEditableConfig[0];
 
+			private static IReadOnlyList<IEditableConfig> MakeConfigList(params IEditableConfig[] configs) => configs.AsReadOnly();
+
 			private readonly OffsetConfig offsetConfig;
 			private readonly SmoothingConfig smoothingConfig;
 			private readonly FilterValueConfig filterValueConfig;

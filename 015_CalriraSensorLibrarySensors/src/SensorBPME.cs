@@ -329,22 +329,22 @@ namespace Calrira.SensorLibrary.Sensors
                         if (res[11] == (byte)' ')
                         {
                             alarmStatus = Resources.AlarmMessage_OK;
-                            alarmStatusReadingStatus = ReadingStatus.Ok;
+                            alarmStatusReadingStatus = ReadingStatus.Normal;
                         }
                         else
                         {
                             // we don't currently distinguish between the types of alarms and the status of each one
                             alarmStatus = Resources.AlarmMessage_Alarmed;
-                            alarmStatusReadingStatus = ReadingStatus.Critical;
+                            alarmStatusReadingStatus = ReadingStatus.Alarm;
                         }
 
                         return new ReadingResult[]
                         {
-                            new ReadingResult.DoubleResult(forwardPowerReading, forwardPower, fullScalePower, timestamp, ReadingStatus.Ok),
-                            new ReadingResult.DoubleResult(reflectedPowerReading, reflectedPower, fullScalePowerReflected, timestamp, ReadingStatus.Ok),
-                            new ReadingResult.DoubleResult(matchReading, match, 1.0, timestamp, ReadingStatus.Ok),
+                            new ReadingResult.DoubleResult(forwardPowerReading, forwardPower, fullScalePower, timestamp, ReadingStatus.Normal),
+                            new ReadingResult.DoubleResult(reflectedPowerReading, reflectedPower, fullScalePowerReflected, timestamp, ReadingStatus.Normal),
+                            new ReadingResult.DoubleResult(matchReading, match, 1.0, timestamp, ReadingStatus.Normal),
                             new ReadingResult.StringResult(alarmStatusReading, alarmStatus, timestamp, alarmStatusReadingStatus),
-                            new ReadingResult.DoubleResult(temperatureReading, ConvertTempReadingToDegC(tempReadingADC), 50.0, timestamp, ReadingStatus.Ok),
+                            new ReadingResult.DoubleResult(temperatureReading, ConvertTempReadingToDegC(tempReadingADC), 50.0, timestamp, ReadingStatus.Normal),
                         };
                     }
                 }

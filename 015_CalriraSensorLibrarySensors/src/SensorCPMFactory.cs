@@ -24,7 +24,7 @@ namespace Calrira.SensorLibrary.Sensors
 
             // Only plain HTTP streams are accepted. Other protocols and non-HTTP streams are left
             // to other factories.
-            if (httpStream.Protocol != SensorStream.HTTPSensorStream.HTTPProtocol.HTTP)
+            if (httpStream.Protocol != SensorStream.HTTPSensorStream.HTTPProtocol.CPM)
                 return Option.None<Sensor>();
 
             // The 10-second timeout is set before the first GET, so both detection and later reads
@@ -267,14 +267,14 @@ namespace Calrira.SensorLibrary.Sensors
                     var value = valueString == null ? (double?)null : valueString.TryParseDouble();
                     var readingValue = value ?? double.NaN;
 
-                    var readingStatus = ReadingStatus.OK;
+                    var readingStatus = ReadingStatus.Normal;
                     // With a null AlarmTagName, Elements finds nothing, so the status stays OK;
                     // the reflected reading relies on this. An empty alarm element makes the int?
                     // cast throw FormatException, which ReadValues wraps as
                     // InvalidSensorDataException.
                     int? alarmIndicator = (int?)inputData.Elements(AlarmTagName).Skip(index).FirstOrDefault();
                     if (alarmIndicator != null && alarmIndicator != 0)
-                        readingStatus = ReadingStatus.Alarmed;
+                        readingStatus = ReadingStatus.Alarm;
 
                     return new ReadingResult.DoubleResult(reading, readingValue, MaxValue, timestamp, readingStatus);
                 }
@@ -336,7 +336,7 @@ namespace Calrira.SensorLibrary.Sensors
                 /// The full-scale VSWR is the VSWR converted from a reflection coefficient of 1,
                 /// the total-reflection limit.
                 /// </summary>
-                protected override double MaxValue { get; } = UnitKind.Match.ReflectionCoefficient.ConvertTo(1, UnitKind.Match.VSWR);
+                protected override double MaxValue { get; } = UnitKind.Match.ReflectionCoefficient.ConvertTo(1d, UnitKind.Match.VSWR);
 
                 protected override bool CheckIsEnabled() => parent.cpmSettings.ChannelsEnabled[index];
                 protected override Reading.DoubleReading CreateReading() => new Reading.DoubleReading(
@@ -405,12 +405,12 @@ namespace Calrira.SensorLibrary.Sensors
                     if (((int?)inputData.Elements("User_Input").Skip(index).FirstOrDefault()).GetValueOrDefault() != 0)
                     {
                         status = Properties.Resources.AlarmMessage_Alarmed;
-                        readingStatus = ReadingStatus.Alarmed;
+                        readingStatus = ReadingStatus.Alarm;
                     }
                     else
                     {
                         status = Properties.Resources.AlarmMessage_OK;
-                        readingStatus = ReadingStatus.OK;
+                        readingStatus = ReadingStatus.Normal;
                     }
 
                     return new ReadingResult.StringResult(reading, status + " (" + resourcePath + ")", timestamp, readingStatus);

@@ -198,7 +198,7 @@ namespace Calrira.SensorLibrary.Sensors
           if (value == null)
             throw new Errors.InvalidSensorDataException();
           // Starts at Good. Status wrappers can only lower it from here.
-          return ReadingResultForTokenValue(value, timestamp, ReadingStatus.Good);
+          return ReadingResultForTokenValue(value, timestamp, ReadingStatus.Normal);
         }
 
         public abstract ReadingResult ReadingResultForTokenValue(JToken value, DateTime timestamp, ReadingStatus status);
@@ -310,14 +310,14 @@ namespace Calrira.SensorLibrary.Sensors
           switch (errorLevel)
           {
             case "Normal":
-              return ReadingStatus.Good;
+              return ReadingStatus.Normal;
             case "Warning":
             case "WarningHigh":
             case "WarningLow":
             case "NotSet":
-              return ReadingStatus.Suspect;
+              return ReadingStatus.Questionable;
             default:
-              return ReadingStatus.Bad;
+              return ReadingStatus.Alarm;
           }
         }
       }
@@ -404,7 +404,7 @@ namespace Calrira.SensorLibrary.Sensors
           // The alarm token's content is ignored. The message comes only from the status, so a
           // Good status (ErrorLevel "Normal") yields the OK message and anything else the alarmed
           // message.
-          var message = status == ReadingStatus.Good ? Properties.Resources.AlarmMessage_OK : Properties.Resources.AlarmMessage_Alarmed;
+          var message = status == ReadingStatus.Normal ? Properties.Resources.AlarmMessage_OK : Properties.Resources.AlarmMessage_Alarmed;
           return new ReadingResult.StringResult(reading, message, timestamp, status);
         }
       }

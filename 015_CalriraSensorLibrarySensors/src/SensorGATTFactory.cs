@@ -7,8 +7,8 @@ using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Sensors.Properties;
 using Calrira.Utilities;
 using Nito.AsyncEx;
-using static Calrira.SensorLibrary.Sensors.SensorStream;
-using static Calrira.SensorLibrary.Sensors.SensorStream.GATTSensorStream;
+using static Calrira.SensorLibrary.SensorStream;
+using static Calrira.SensorLibrary.SensorStream.GATTSensorStream;
 
 namespace Calrira.SensorLibrary.Sensors
 {

@@ -1393,7 +1393,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                     scaledValue = VerifyRange(scaledValue, max );
 
-                    return new ReadingResult.DoubleResult(DoubleReading, scaledValue, max, timestamp, ReadingStatus.Ok);
+                    return new ReadingResult.DoubleResult(DoubleReading, scaledValue, max, timestamp, ReadingStatus.Normal);
                 }
             }
 
@@ -1416,7 +1416,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                     scaledValue = VerifyRange(scaledValue, max);
 
-                    return new ReadingResult.DoubleResult(DoubleReading, scaledValue, max, timestamp, ReadingStatus.Ok);
+                    return new ReadingResult.DoubleResult(DoubleReading, scaledValue, max, timestamp, ReadingStatus.Normal);
                 }
             }
 
@@ -1437,7 +1437,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                     scaledValue = VerifyRange(scaledValue, max);
 
-                    return new ReadingResult.DoubleResult(DoubleReading, scaledValue, max, timestamp, ReadingStatus.Ok);
+                    return new ReadingResult.DoubleResult(DoubleReading, scaledValue, max, timestamp, ReadingStatus.Normal);
                 }
             }
 
@@ -1513,7 +1513,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                     var intervalValue = (double) await dataset.ReadFieldValue(sensor, intervalField, sequenceId);
                     
-                    return new ReadingResult.DoubleArrayResult(DoubleArrayReading, scaledValues, max, startValue, intervalValue, timestamp, ReadingStatus.Ok);
+                    return new ReadingResult.DoubleArrayResult(DoubleArrayReading, scaledValues, max, startValue, intervalValue, timestamp, ReadingStatus.Normal);
                 }
             }
 
@@ -1542,7 +1542,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                     var intervalValue = await dataset.ReadFieldValue(sensor, intervalField, sequenceId);
 
-                    return new ReadingResult.DoubleArrayResult(DoubleArrayReading, scaledValues, max, startValue, intervalValue, timestamp, ReadingStatus.Ok);
+                    return new ReadingResult.DoubleArrayResult(DoubleArrayReading, scaledValues, max, startValue, intervalValue, timestamp, ReadingStatus.Normal);
                 }
             }
 
@@ -1572,7 +1572,7 @@ namespace Calrira.SensorLibrary.Sensors
                     var refWatts = refResult.DoubleReading.Unit.ConvertTo(refResult.Value, UnitKind.Power.Watts);
 
                     // A reflection coefficient has a full scale of 1.
-                    return new ReadingResult.DoubleResult(DoubleReading, CommonOperations.CalculateMatchReflectionCoeff(fwdWatts, refWatts), 1d, timestamp, ReadingStatus.Ok);
+                    return new ReadingResult.DoubleResult(DoubleReading, CommonOperations.CalculateMatchReflectionCoeff(fwdWatts, refWatts), 1d, timestamp, ReadingStatus.Normal);
                 }
             }
 
@@ -1661,7 +1661,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                         // The duty cycle is a fraction scaled to percent, with a full scale of
                         // 100.
-                        return new ReadingResult.DoubleResult(DoubleReading, (acquisition.Item1?.DutyCycle*100d) ?? double.NaN, 100d, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, (acquisition.Item1?.DutyCycle*100d) ?? double.NaN, 100d, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1679,7 +1679,7 @@ namespace Calrira.SensorLibrary.Sensors
                         var acquisition = await pulseAnalysis.ReadPulse(sensor, timestamp, sequenceId);
 
                         // Overshoot is likewise a fraction converted to percent.
-                        return new ReadingResult.DoubleResult(DoubleReading, acquisition.Item1?.PostTransitionOvershoot*100d ?? double.NaN, 100d, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, acquisition.Item1?.PostTransitionOvershoot*100d ?? double.NaN, 100d, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1700,7 +1700,7 @@ namespace Calrira.SensorLibrary.Sensors
                         // Sample-index results are converted to x-axis units using the interval
                         // and start. The full scale is the x value at the end of the record.
                         var scaledResult = result * acquisition.Item2.XAxisInterval + acquisition.Item2.XAxisStart;
-                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1719,7 +1719,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                         var result = acquisition.Item1?.RiseTime;
                         var scaledResult = result * acquisition.Item2.XAxisInterval + acquisition.Item2.XAxisStart;
-                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1738,7 +1738,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                         var result = acquisition.Item1?.FallTime;
                         var scaledResult = result * acquisition.Item2.XAxisInterval + acquisition.Item2.XAxisStart;
-                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1757,7 +1757,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                         var result = acquisition.Item1?.OffTime;
                         var scaledResult = result * acquisition.Item2.XAxisInterval + acquisition.Item2.XAxisStart;
-                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1776,7 +1776,7 @@ namespace Calrira.SensorLibrary.Sensors
 
                         var result = acquisition.Item1?.Period;
                         var scaledResult = result * acquisition.Item2.XAxisInterval + acquisition.Item2.XAxisStart;
-                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, scaledResult ?? double.NaN, acquisition.Item2.XAxisInterval * acquisition.Item2.Value.Length + acquisition.Item2.XAxisStart, timestamp, ReadingStatus.Normal);
                     }
                 }
 
@@ -1799,7 +1799,7 @@ namespace Calrira.SensorLibrary.Sensors
                         
                         var result = acquisition.Item1?.RepRate/periodInSeconds;
                         var sequenceLength = 1d / (acquisition.Item2.XAxisInterval * 3 + acquisition.Item2.XAxisStart);
-                        return new ReadingResult.DoubleResult(DoubleReading, result ?? double.NaN, sequenceLength, timestamp, ReadingStatus.Ok);
+                        return new ReadingResult.DoubleResult(DoubleReading, result ?? double.NaN, sequenceLength, timestamp, ReadingStatus.Normal);
                     }
                 }
             }

@@ -22,7 +22,7 @@ namespace Calrira.SensorLibrary.Network
         {
             return await factory.StreamFactory.ConnectSensorStream(this,
                 new System.Uri(url.EndsWith("/") ? url : url + "/"),
-                SensorStream.HTTPSensorStream.HTTPProtocol.BND);
+                SensorStream.HTTPSensorStream.HTTPProtocol.CalriraNetworkDevice);
         }
 
         public IConnectionInfoFactory Factory

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Calrira.SensorLibrary.Network.Sockets;
-using Calrira.SensorLibrary.SensorStream;
+using static Calrira.SensorLibrary.SensorStream;
 using Calrira.Utilities;
 using System.Net.Http;
 

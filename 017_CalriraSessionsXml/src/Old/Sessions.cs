@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using Calrira.Units;
 
 namespace Calrira.Sessions.Xml.Old {
     /// <summary>
