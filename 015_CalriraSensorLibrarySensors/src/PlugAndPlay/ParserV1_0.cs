@@ -45,8 +45,8 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 pnpXmlRevision: pnpXmlRevision,
                 calibrationStatus: calibrationStatus,
                 timestamp: timestamp,
-                configParameters: configParameters,
-                functions: deviceFunctions,
+                configurationParameters: configParameters,
+                deviceFunctions: deviceFunctions,
                 modes: modes,
                 binaryDatasets: binaryDatasets,
                 textDatasets: new TextDataset[0]
@@ -77,7 +77,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             // exactly.
             decimal resolutionSeconds = elem.Attribute("Resolution").ParseFloatLikeDecimal();
             bool isRelative = (bool)elem.Attribute("IsRelative");
-            return new Timestamp(resolutionSeconds: resolutionSeconds, isRelative: isRelative);
+            return new Timestamp(resolution: resolutionSeconds, isRelative: isRelative);
         }
 
         /// <summary>
@@ -131,13 +131,13 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             return new ScalarConfiguration(
                 name: name,
                 label: ConvertNameToLabel(name),
-                executionTimeMs: executionTimeMs,
+                executionTime: executionTimeMs,
                 query: query,
                 command: command,
                 unit: unit,
                 value: value,
-                valueMin: valueMin,
-                valueMax: valueMax,
+                minimum: valueMin,
+                maximum: valueMax,
                 scalingFactor: scalingFactor
             );
         }
@@ -156,7 +156,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             return new BooleanConfiguration(
                 name: name,
                 label: ConvertNameToLabel(name),
-                executionTimeMs: executionTimeMs,
+                executionTime: executionTimeMs,
                 query: query,
                 command: command,
                 enabled: enabled
@@ -180,11 +180,11 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             return new DiscreteConfiguration(
                 name: name,
                 label: ConvertNameToLabel(name),
-                executionTimeMs: executionTimeMs,
+                executionTime: executionTimeMs,
                 query: query,
                 command: command,
-                selected: selected,
-                allowable: allowable
+                selectedParameterName: selected,
+                allowableParameters: allowable
             );
         }
 
@@ -236,7 +236,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             return new DeviceFunction(
                 name: name,
                 label: label,
-                executionTimeMs: executionTimeMs,
+                executionTime: executionTimeMs,
                 command: command
             );
         }
@@ -253,7 +253,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
         static Tuple<Mode, IEnumerable<BinaryDataset>> ParseMode(XElement elem)
         {
             string name = (string)elem.Attribute("Name") ?? throw new Exception("Invalid Mode");
-            // A missing EnableCommand gives an empty option. The disable command is always empty
+            // A missing EnableCommand gives an empty option. The init command is always empty
             // in this format.
             var enableCommand = Option.Create((string)elem.Element("EnableCommand"));
             var deviceFunctions = ParseDeviceFunctions(elem.Element("Functions"));
@@ -267,9 +267,9 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 name: name,
                 label: ConvertNameToLabel(name),
                 enableCommand: enableCommand,
-                disableCommand: Option.None<string>(),
+                initCommand: Option.None<string>(),
                 functions: deviceFunctions,
-                configParameters: configParameters,
+                configurationParameters: configParameters,
                 measurements: measurements
                 );
             return Tuple.Create(mode, binaryDatasets);
@@ -317,10 +317,10 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 name: name,
                 label: ConvertNameToLabel(name),
                 unit: unit,
-                valueMin: valueMin,
-                valueMax: valueMax,
-                executionTimeMs: executionTimeMs,
-                originDataset: new BinaryDatasetSource(datasetName, fieldName),
+                minimum: valueMin,
+                maximum: valueMax,
+                executionTime: executionTimeMs,
+                measurementSource: new BinaryDatasetSource(datasetName, fieldName),
                 scalingFactor: scalingFactor
             );
         }
@@ -346,15 +346,15 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 name: name,
                 label: ConvertNameToLabel(name),
                 unit: unit,
-                valueMin: valueMin,
-                valueMax: valueMax,
-                executionTimeMs: executionTimeMs,
-                originDataset: new BinaryDatasetSource(datasetName, fieldName),
+                minimum: valueMin,
+                maximum: valueMax,
+                executionTime: executionTimeMs,
+                measurementSource: new BinaryDatasetSource(datasetName, fieldName),
                 scalingFactor: scalingFactor,
                 unitX: unitX,
-                xMinimumFieldName: xMinimumFieldName,
-                xMaximumFieldName: xMaximumFieldName,
-                xIntervalFieldName: xIntervalFieldName
+                xMinimumField: xMinimumFieldName,
+                xMaximumField: xMaximumFieldName,
+                xIntervalField: xIntervalFieldName
             );
         }
 
@@ -382,7 +382,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 query: query,
                 length: length,
                 measurementAvailableMask: measurementAvailableMask,
-                timestampFieldName: timestampFieldName,
+                timestampField: timestampFieldName,
                 fields: fields
             );
         }

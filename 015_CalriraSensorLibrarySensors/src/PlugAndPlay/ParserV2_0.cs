@@ -52,11 +52,11 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             // Datasets are read only here, after the common part, so the v2 model adds binary and
             // text datasets to what every schema revision shares.
             return new BInstrument(
-                pnPXMLRevision: pnPXMLRevision,
+                pnpXmlRevision: pnPXMLRevision,
                 calibrationStatus: calibrationStatus,
                 timestamp: timestamp,
                 configurationParameters: configurationParameters,
-                functions: functions,
+                deviceFunctions: functions,
                 modes: modes,
                 binaryDatasets: binaryDatasets,
                 textDatasets: textDatasets);
@@ -275,8 +275,8 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 executionTime: executionTime,
                 query: query,
                 command: command,
-                selected: selected,
-                allowable: allowable);
+                selectedParameterName: selected,
+                allowableParameters: allowable);
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             // ElementCount defaults to 1 when absent, so a plain field holds a single element.
             return new BinaryDatasetField(
                 name: name,
-                elementType: type,
+                type: type,
                 elementCount: elementCount,
                 valueOffset: valueOffset,
                 statusOffset: statusOffset);
@@ -600,7 +600,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             // ElementCount defaults to 1 when absent.
             return new TextDatasetField(
                 name: name,
-                elementType: type,
+                type: type,
                 elementCount: elementCount,
                 valueIndex: valueIndex,
                 statusIndex: statusIndex);
@@ -815,7 +815,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             return new SingleValueSource(
                 measurementAvailableMask: measurementAvailableMask,
                 query: query,
-                 elementType: type,
+                 type: type,
                 elementCount: elementCount,
                statusMask: statusMask);
         }
