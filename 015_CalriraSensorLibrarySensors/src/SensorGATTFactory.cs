@@ -374,6 +374,7 @@ namespace Calrira.SensorLibrary.Sensors
                 Serial = serialNumber;
                 FirmwareVersion = firmwareVersion;
                 offsetConfig = new OffsetConfig(this);
+                smoothingConfig = new SmoothingConfig(this);
 
                 // Device functions are bound to this sensor here, so that each one shares the
                 // sensor's lock.
