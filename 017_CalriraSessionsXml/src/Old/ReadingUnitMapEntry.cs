@@ -68,6 +68,7 @@ namespace Calrira.Sessions.Xml.Old
 
     public sealed class ReadingUnitSelectionUnit : ReadingUnitSelection
     {
+        [XmlText]
         public string UnitID { get; set; }
 
         public override UnitSelection Upgrade() => new UnitSelectionUnit
