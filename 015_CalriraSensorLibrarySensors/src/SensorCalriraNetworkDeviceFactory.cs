@@ -197,7 +197,7 @@ namespace Calrira.SensorLibrary.Sensors
           // the typed loader.
           if (value == null)
             throw new Errors.InvalidSensorDataException();
-          // Starts at Good. Status wrappers can only lower it from here.
+          // Starts at Normal. Status wrappers can only lower it from here.
           return ReadingResultForTokenValue(value, timestamp, ReadingStatus.Normal);
         }
 
@@ -305,8 +305,8 @@ namespace Calrira.SensorLibrary.Sensors
 
         private ReadingStatus ParseErrorLevel(string errorLevel)
         {
-          // Any level not listed, including null, maps to Bad, so an unknown level never reads as
-          // Good.
+          // Any level not listed, including null, maps to Alarm, so an unknown level never reads as
+          // Normal.
           switch (errorLevel)
           {
             case "Normal":
@@ -402,7 +402,7 @@ namespace Calrira.SensorLibrary.Sensors
         public override ReadingResult ReadingResultForTokenValue(JToken value, DateTime timestamp, ReadingStatus status)
         {
           // The alarm token's content is ignored. The message comes only from the status, so a
-          // Good status (ErrorLevel "Normal") yields the OK message and anything else the alarmed
+          // Normal status (ErrorLevel "Normal") yields the OK message and anything else the alarmed
           // message.
           var message = status == ReadingStatus.Normal ? Properties.Resources.AlarmMessage_OK : Properties.Resources.AlarmMessage_Alarmed;
           return new ReadingResult.StringResult(reading, message, timestamp, status);
