@@ -1,0 +1,145 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using BrilaNo.UIModel;
+using Calrira.Sessions;
+using Nito.AsyncEx;
+using Xunit;
+
+namespace BrilaNo.Tests.UIModel
+{
+    /// <summary>The session store behind the sensor screens and the session list.</summary>
+    public class SessionStoreTests
+    {
+        [Fact]
+        public void SensorGetsItsOwnSessionWhichIsFoundAgainAfterARestart()
+        {
+            using (var storage = new TempSystemData())
+                AsyncContext.Run(async () =>
+                {
+                    var sensor = new TestSensor("A1");
+                    var context = new TestContext(storage);
+                    var model = await context.CreateSensorModel(sensor);
+                    var session = model.Data.SessionData.SessionModel;
+
+                    // A first sensor gets a new serial session, written at once and listed.
+                    Assert.False(session.IsNewSession);
+                    Assert.Single(Directory.GetFiles(storage.SessionFolder));
+                    Assert.Contains("A1", context.SessionEntries().Single().Name);
+                    await sensor.Close(session);
+
+                    var sameSensor = new TestSensor("A1");
+                    var again = (await new TestContext(storage).CreateSensorModel(sameSensor)).Data.SessionData.SessionModel;
+                    await sameSensor.Close(again);
+                    Assert.IsType<SessionManager.SessionLookupSerial>(again.CreateLookup());
+                    Assert.Single(Directory.GetFiles(storage.SessionFolder));
+                    Assert.Empty(storage.Logged);
+                });
+        }
+
+        [Fact]
+        public void PresetsAreListedFirstAndTheDefaultPresetServesNewSensorsOfTheFamily()
+        {
+            using (var storage = new TempSystemData())
+                AsyncContext.Run(async () =>
+                {
+                    var context = new TestContext(storage);
+                    var sensor = new TestSensor("A1");
+                    var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
+                    var view = new TestView();
+
+                    view.SavePreset = preset => { preset.IsDefaultPreset = false; preset.PresetName = "Bench"; return true; };
+                    await context.SessionEntries().Single().Action("SaveAsPresetAction").Run(view);
+                    view.SavePreset = preset => true;
+                    await context.SessionEntries().Single(entry => entry.Name.Contains("A1")).Action("SaveAsPresetAction").Run(view);
+
+                    var names = context.SessionEntries().Select(entry => entry.Name).ToList();
+                    Assert.Equal(3, names.Count);
+                    Assert.Equal(BrilaNo.CommonResources.Properties.Resources.DefaultPreset, names[0]);
+                    Assert.Contains("Bench", names[1]);
+                    Assert.Contains("A1", names[2]);
+
+                    // A sensor with no session of its own opens on the family's default preset.
+                    var other = new TestSensor("B2");
+                    var otherModel = await context.CreateSensorModel(other);
+                    Assert.IsType<SessionManager.SessionLookupDefaultPreset>(otherModel.Data.SessionData.SessionModel.CreateLookup());
+                    await sensor.Close(session);
+                    await other.Close(otherModel.Data.SessionData.SessionModel);
+                });
+        }
+
+        [Fact]
+        public void ImportAddsASessionAndRefusesFilesWithoutFamilyOrForASessionInUse()
+        {
+            using (var storage = new TempSystemData())
+                AsyncContext.Run(async () =>
+                {
+                    var context = new TestContext(storage);
+                    Stream File(string serial) => new MemoryStream(Encoding.UTF8.GetBytes(
+                        "<session version=\"6\"><model>5015</model>" + (serial == null ? "" : "<model-family>5010</model-family><serial>" + serial + "</serial>") + "</session>"));
+
+                    await context.SessionList.ImportSession(File("B2"));
+                    Assert.Contains("B2", context.SessionEntries().Single().Name);
+
+                    var error = await Assert.ThrowsAnyAsync<System.Exception>(() => context.SessionList.ImportSession(File(null)));
+                    Assert.Equal("InvalidSensorFileException", error.GetType().Name);
+
+                    var sensor = new TestSensor("B2");
+                    var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
+                    await Assert.ThrowsAsync<SessionInUseException>(() => context.SessionList.ImportSession(File("B2")));
+                    await sensor.Close(session);
+                    Assert.Single(context.SessionEntries());
+                });
+        }
+
+        [Fact]
+        public void DeleteIsRefusedWhileTheSessionIsOpenAndWorksOnceItIsClosed()
+        {
+            using (var storage = new TempSystemData())
+                AsyncContext.Run(async () =>
+                {
+                    var context = new TestContext(storage);
+                    var sensor = new TestSensor("A1");
+                    var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
+                    var view = new TestView();
+                    var delete = context.SessionEntries().Single().Action("DeleteSessionAction");
+
+                    await delete.Run(view);
+                    Assert.Single(view.Errors);
+                    Assert.Single(Directory.GetFiles(storage.SessionFolder));
+
+                    await sensor.Close(session);
+                    await delete.Run(view);
+                    Assert.Single(view.Errors);
+                    Assert.Empty(Directory.GetFiles(storage.SessionFolder));
+                    Assert.Empty(context.SessionEntries());
+                });
+        }
+
+        [Fact]
+        public void EditOpensTheSessionWithoutItsSensorAndASecondEditIsRefused()
+        {
+            using (var storage = new TempSystemData())
+                AsyncContext.Run(async () =>
+                {
+                    var context = new TestContext(storage);
+                    var sensor = new TestSensor("A1");
+                    var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
+                    await sensor.Close(session);
+                    var view = new TestView();
+                    var edit = context.SessionEntries().Single().Action("EditSessionAction");
+
+                    await edit.Run(view);
+                    var opened = Assert.Single(view.Opened);
+                    Assert.IsType<DummySensor>(opened.Data.SessionData.GetSensor());
+                    Assert.Equal("Power", opened.Data.Readings.Single().Name);
+
+                    await edit.Run(view);
+                    Assert.Single(view.Errors);
+                    Assert.Single(view.Opened);
+                    await ((DummySensor)opened.Data.SessionData.GetSensor()).Close(session);
+                });
+        }
+    }
+}
