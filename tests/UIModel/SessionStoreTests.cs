@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using BrilaNo.UIModel;
 using Calrira.Sessions;
-using Nito.AsyncEx;
 using Xunit;
 
 namespace BrilaNo.Tests.UIModel
@@ -16,9 +15,9 @@ namespace BrilaNo.Tests.UIModel
         public void SensorGetsItsOwnSessionWhichIsFoundAgainAfterARestart()
         {
             using (var storage = new TempSystemData())
-                AsyncContext.Run(async () =>
+                storage.Run(async () =>
                 {
-                    var sensor = new TestSensor("A1");
+                    var sensor = storage.Sensor("A1");
                     var context = new TestContext(storage);
                     var model = await context.CreateSensorModel(sensor);
                     var session = model.Data.SessionData.SessionModel;
@@ -29,7 +28,7 @@ namespace BrilaNo.Tests.UIModel
                     Assert.Contains("A1", context.SessionEntries().Single().Name);
                     await sensor.Close(session);
 
-                    var sameSensor = new TestSensor("A1");
+                    var sameSensor = storage.Sensor("A1");
                     var again = (await new TestContext(storage).CreateSensorModel(sameSensor)).Data.SessionData.SessionModel;
                     await sameSensor.Close(again);
                     Assert.IsType<SessionManager.SessionLookupSerial>(again.CreateLookup());
@@ -42,10 +41,10 @@ namespace BrilaNo.Tests.UIModel
         public void PresetsAreListedFirstAndTheDefaultPresetServesNewSensorsOfTheFamily()
         {
             using (var storage = new TempSystemData())
-                AsyncContext.Run(async () =>
+                storage.Run(async () =>
                 {
                     var context = new TestContext(storage);
-                    var sensor = new TestSensor("A1");
+                    var sensor = storage.Sensor("A1");
                     var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
                     var view = new TestView();
 
@@ -61,7 +60,7 @@ namespace BrilaNo.Tests.UIModel
                     Assert.Contains("A1", names[2]);
 
                     // A sensor with no session of its own opens on the family's default preset.
-                    var other = new TestSensor("B2");
+                    var other = storage.Sensor("B2");
                     var otherModel = await context.CreateSensorModel(other);
                     Assert.IsType<SessionManager.SessionLookupDefaultPreset>(otherModel.Data.SessionData.SessionModel.CreateLookup());
                     await sensor.Close(session);
@@ -73,7 +72,7 @@ namespace BrilaNo.Tests.UIModel
         public void ImportAddsASessionAndRefusesFilesWithoutFamilyOrForASessionInUse()
         {
             using (var storage = new TempSystemData())
-                AsyncContext.Run(async () =>
+                storage.Run(async () =>
                 {
                     var context = new TestContext(storage);
                     Stream File(string serial) => new MemoryStream(Encoding.UTF8.GetBytes(
@@ -85,7 +84,7 @@ namespace BrilaNo.Tests.UIModel
                     var error = await Assert.ThrowsAnyAsync<System.Exception>(() => context.SessionList.ImportSession(File(null)));
                     Assert.Equal("InvalidSensorFileException", error.GetType().Name);
 
-                    var sensor = new TestSensor("B2");
+                    var sensor = storage.Sensor("B2");
                     var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
                     await Assert.ThrowsAsync<SessionInUseException>(() => context.SessionList.ImportSession(File("B2")));
                     await sensor.Close(session);
@@ -97,10 +96,10 @@ namespace BrilaNo.Tests.UIModel
         public void DeleteIsRefusedWhileTheSessionIsOpenAndWorksOnceItIsClosed()
         {
             using (var storage = new TempSystemData())
-                AsyncContext.Run(async () =>
+                storage.Run(async () =>
                 {
                     var context = new TestContext(storage);
-                    var sensor = new TestSensor("A1");
+                    var sensor = storage.Sensor("A1");
                     var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
                     var view = new TestView();
                     var delete = context.SessionEntries().Single().Action("DeleteSessionAction");
@@ -121,10 +120,10 @@ namespace BrilaNo.Tests.UIModel
         public void EditOpensTheSessionWithoutItsSensorAndASecondEditIsRefused()
         {
             using (var storage = new TempSystemData())
-                AsyncContext.Run(async () =>
+                storage.Run(async () =>
                 {
                     var context = new TestContext(storage);
-                    var sensor = new TestSensor("A1");
+                    var sensor = storage.Sensor("A1");
                     var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
                     await sensor.Close(session);
                     var view = new TestView();
@@ -132,6 +131,7 @@ namespace BrilaNo.Tests.UIModel
 
                     await edit.Run(view);
                     var opened = Assert.Single(view.Opened);
+                    storage.Sensors.Add(opened.Data.SessionData.GetSensor());
                     Assert.IsType<DummySensor>(opened.Data.SessionData.GetSensor());
                     Assert.Equal("Power", opened.Data.Readings.Single().Name);
 

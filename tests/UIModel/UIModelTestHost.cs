@@ -9,6 +9,7 @@ using Calrira.SensorLibrary;
 using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Network;
 using Calrira.Utilities;
+using Nito.AsyncEx;
 
 namespace BrilaNo.Tests.UIModel
 {
@@ -18,7 +19,18 @@ namespace BrilaNo.Tests.UIModel
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "uimodel-tests-" + Guid.NewGuid());
         public readonly List<Exception> Logged = new List<Exception>();
 
+        public readonly List<SensorBase> Sensors = new List<SensorBase>();
+
         public TempSystemData() { Directory.CreateDirectory(SessionFolder); LogHandler = new Log(this); }
+
+        public TestSensor Sensor(string serial) { var sensor = new TestSensor(serial); Sensors.Add(sensor); return sensor; }
+
+        /// <summary>
+        /// Runs a test on one thread, as the UI thread runs the model. The sensors are closed at the
+        /// end, also when the test fails, so that their reading loops end and the run returns.
+        /// </summary>
+        public void Run(Func<Task> test) =>
+            AsyncContext.Run(async () => { try { await test(); } finally { Sensors.ForEach(sensor => sensor.Dispose()); } });
 
         public string SessionFolder => Path.Combine(Folder, "sessions");
         private string SessionPath(SessionID id) => Path.Combine(SessionFolder, id.ID + ".xml");

@@ -1,0 +1,120 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BrilaNo.UIModel;
+using Calrira.SensorLibrary;
+using Calrira.Utilities;
+using Xunit;
+
+namespace BrilaNo.Tests.UIModel
+{
+    /// <summary>What the device list and a sensor screen keep between runs.</summary>
+    public class SensorSettingsTests
+    {
+        [Fact]
+        public void ConnectionAddedByHandIsRememberedAndLoadedAgainUntilForgotten()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var view = new TestView
+                    {
+                        Choose = factories => ((System.Collections.IList)factories).Cast<IConnectionInfoFactory>().ToList().FindIndex(factory => factory.ID == "BNDConnection"),
+                        Properties = model => { model.Properties.Single().Value = "http://127.0.0.1:8080/"; return model.IsValid; },
+                    };
+                    // Starts with no stored list at all, as on a first run.
+                    await new TestContext(storage).DeviceList.AddNewConnectionAction.Run(view);
+
+                    var deviceList = (DeviceListModel<TestSensorModel>)new TestContext(storage).DeviceList;
+                    await deviceList.InitializationTask;
+                    var remembered = Assert.IsType<ConnectionInfoEntryRemembered<TestSensorModel>>(Assert.Single(deviceList.Entries[1].Items));
+                    Assert.Equal("http://127.0.0.1:8080/", remembered.ConnectionInfo.ToFieldValues().Values.Single());
+
+                    await remembered.Action("ForgetAction").Run(view);
+                    var reloaded = (DeviceListModel<TestSensorModel>)new TestContext(storage).DeviceList;
+                    await reloaded.InitializationTask;
+                    Assert.Empty(reloaded.Entries[1].Items);
+                    Assert.Empty(storage.Logged);
+                });
+        }
+
+        [Fact]
+        public void UnitChosenForAReadingOverridesTheKindDefaultAndIsKeptInTheSession()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var sensor = storage.Sensor("A1");
+                    var model = await new TestContext(storage).CreateSensorModel(sensor);
+                    var store = model.Data.SessionData.ReadingUnitStore;
+                    var milliwatts = new ReadingUnitSelectedUnit(UnitKind.Power.Milliwatts);
+
+                    await store.UpdateReadingUnitSettingForAll(UnitKind.Power, new[] { TestSensor.Power }, new ReadingUnitSetting(new ReadingUnitSelectedUnit(UnitKind.Power.Watts), false));
+                    // The editor's "this reading" choice, made through the reading's own action.
+                    var view = new TestView
+                    {
+                        UnitSelection = editor => { editor.IsDefault = false; editor.ReadingSelectionSelectedIndex = UnitKind.Power.Units.IndexOf(UnitKind.Power.Milliwatts) + 1; return UnitSelectionResult.SettingUpdatedForThisReading; },
+                    };
+                    await model.Data.Readings.Single().Actions[0].Run(view);
+                    Assert.Equal(UnitKind.Power.Milliwatts, store.GetReadingUnit(TestSensor.Power, 0.5));
+                    await sensor.Close(model.Data.SessionData.SessionModel);
+
+                    var reopened = storage.Sensor("A1");
+                    var again = (await new TestContext(storage).CreateSensorModel(reopened)).Data.SessionData;
+                    var setting = again.ReadingUnitStore.GetReadingUnitSetting(TestSensor.Power);
+                    Assert.False(setting.IsDefault);
+                    Assert.Equal(milliwatts, setting.Selection);
+
+                    // Back to the default: the reading falls back to the kind's unit, watts.
+                    await again.ReadingUnitStore.UpdateReadingUnitSetting(TestSensor.Power, new ReadingUnitSetting(new ReadingUnitSelectionAutomatic(), true));
+                    Assert.True(again.ReadingUnitStore.GetReadingUnitSetting(TestSensor.Power).IsDefault);
+                    Assert.Equal(UnitKind.Power.Watts, again.ReadingUnitStore.GetReadingUnit(TestSensor.Power, 0.5));
+                    await reopened.Close(again.SessionModel);
+                });
+        }
+
+        [Fact]
+        public void LoggingOptionsStartALogAndAreOfferedAgainAfterARestart()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var sensor = storage.Sensor("A1");
+                    var context = new TestContext(storage);
+                    var model = (await context.CreateSensorModel(sensor)).Data;
+                    var view = new TestView
+                    {
+                        LoggingOptions = editor =>
+                        {
+                            editor.LoggingIntervalSelected = true;
+                            editor.LoggingIntervalValue = "2.5";
+                            editor.LoggingIntervalValueUnitSelectedIndex = 1;
+                            editor.LoggingConditionSelected = true;
+                            editor.LoggingConditionComparisonSelectedIndex = 1;
+                            editor.LoggingConditionValue = "10";
+                            return editor.IsValid;
+                        },
+                    };
+                    await model.StartLoggingAction.Run(view);
+                    Assert.True(model.IsLogging);
+                    Assert.Equal(1, context.NumSensorsLogging);
+
+                    await model.StopLoggingAction.Run(view);
+                    Assert.False(model.IsLogging);
+                    Assert.Equal(0, context.NumSensorsLogging);
+                    Assert.Contains("\"serialNumber\":\"A1\"", File.ReadLines(Path.Combine(storage.Folder, "Log-A1.log")).First());
+                    await sensor.Close(model.SessionData.SessionModel);
+
+                    ILoggingOptionsEditorModel shown = null;
+                    var reopened = storage.Sensor("A1");
+                    var again = (await new TestContext(storage).CreateSensorModel(reopened)).Data;
+                    await again.StartLoggingAction.Run(new TestView { LoggingOptions = editor => { shown = editor; return false; } });
+                    Assert.True(shown.LoggingIntervalSelected && shown.LoggingConditionSelected && shown.IsValid);
+                    Assert.Equal(("2.5", 1), (shown.LoggingIntervalValue, shown.LoggingIntervalValueUnitSelectedIndex));
+                    Assert.Equal(("10", 1, 0), (shown.LoggingConditionValue, shown.LoggingConditionComparisonSelectedIndex, shown.LoggingConditionReadingSelectedIndex));
+                    Assert.False(again.IsLogging);
+                    await reopened.Close(again.SessionData.SessionModel);
+                });
+        }
+    }
+}
