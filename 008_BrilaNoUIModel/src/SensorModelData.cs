@@ -39,6 +39,7 @@ namespace BrilaNo.UIModel
 
         private readonly ObservableCollection<IGraphModel> graphs = new ObservableCollection<IGraphModel>();
         private readonly List<GraphModelBase> graphsModel = new List<GraphModelBase>();
+        private SensorMode graphsMode;
 
         public ObservableCollection<IReadingModel> Readings { get { return readings; } }
         public ObservableCollection<IReadingDataModel> ReadingsData { get { return readingsData; } }
@@ -1567,6 +1568,32 @@ namespace BrilaNo.UIModel
                 var mode = sensor.CurrentMode;
 
                 ReloadReadingsList();
+
+                // The graphs are the ones saved for the mode; they are rebuilt when the mode
+                // changes. One that cannot be built is logged and left out.
+                if (graphsMode != mode)
+                {
+                    graphsMode = mode;
+                    graphsModel.Clear();
+                    while (graphs.Count > 0)
+                    {
+                        graphs.RemoveAt(graphs.Count - 1);
+                    }
+                    foreach (var graphSettings in SessionData.ModeData(mode).GraphSettingManager.Graphs)
+                    {
+                        try
+                        {
+                            var graph = await graphSettings.Visit(new GraphCreator(this, isExternalModification));
+                            graphsModel.Add(graph);
+                            graphs.Add(graph);
+                        }
+                        catch (Exception ex)
+                        {
+                            contextModel.SystemData.LogHandler.LogException(ex);
+                        }
+                    }
+                }
+
                 await ReadingsListUpdated();
 
                 int i = 0;

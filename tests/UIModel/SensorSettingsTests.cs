@@ -116,5 +116,25 @@ namespace BrilaNo.Tests.UIModel
                     await reopened.Close(again.SessionData.SessionModel);
                 });
         }
+
+        [Fact]
+        public void GraphAddedToAModeIsSavedAndShownAgainAfterARestart()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var sensor = storage.Sensor("A1");
+                    var model = (await new TestContext(storage).CreateSensorModel(sensor)).Data;
+                    var settings = new BarGraphSettings(model.SessionData, "Levels", UnitKind.Power, new[] { TestSensor.Power.ID }, new Scaling.FullScale(), new ReadingUnitSelectionAutomatic());
+                    await model.AddNewGraph(await BarGraphModel.Create(model, settings, false));
+                    await sensor.Close(model.SessionData.SessionModel);
+
+                    var reopened = storage.Sensor("A1");
+                    var again = (await new TestContext(storage).CreateSensorModel(reopened)).Data;
+                    var graph = Assert.IsAssignableFrom<IBarGraphModel>(Assert.Single(again.Graphs));
+                    Assert.Equal("Levels", graph.Name);
+                    Assert.Empty(storage.Logged);
+                });
+        }
     }
 }
