@@ -161,7 +161,7 @@ namespace BrilaNo.UIModel
             {
                 get
                 {
-                    return string.Format(Properties.Resources.SessionDescriptionSerial, this.Serial, this.ModelFamily.Name);
+                    return string.Format(Properties.Resources.SessionDescriptionSerial, this.Serial);
                 }
             }
 

@@ -136,5 +136,25 @@ namespace BrilaNo.Tests.UIModel
                     Assert.Empty(storage.Logged);
                 });
         }
+
+        [Fact]
+        public void AboutShowsTheDeviceAndShareAddsTheReadingsShown()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var model = (await new TestContext(storage).CreateSensorModel(storage.Sensor("A1"))).Data;
+                    for (int i = 0; i < 500 && model.ReadingsData.Single().ResultDisplay == string.Empty; i++)
+                        await Task.Delay(10);
+                    var view = new TestView();
+                    await model.ShowSensorInfoAction.Run(view);
+                    await model.ShareReadingSnapshotAction.Run(view);
+
+                    Assert.Contains("A1", view.Shared[0]);
+                    Assert.StartsWith(view.Shared[0], view.Shared[1]);
+                    Assert.Contains("Power", view.Shared[1]);
+                    Assert.Contains("500 mW", view.Shared[1]);
+                });
+        }
     }
 }

@@ -123,6 +123,7 @@ namespace BrilaNo.Tests.UIModel
     {
         public readonly List<string> Errors = new List<string>();
         public readonly List<TestSensorModel> Opened = new List<TestSensorModel>();
+        public readonly List<string> Shared = new List<string>();
         public Func<object, int> Choose = choices => 0;
         public Func<IPropertyEditorModel, bool> Properties;
         public Func<ISavePresetHandlerModel, bool> SavePreset;
@@ -147,9 +148,9 @@ namespace BrilaNo.Tests.UIModel
         public Task<bool> ShowStringValueEditor(IStringValueEditorModel model) => throw new NotSupportedException();
         public Task<bool> ShowScaleEditor(IScaleEditorModel model) => throw new NotSupportedException();
         public Task<bool> ShowGraphCreatorDialog(IGraphCreatorModel model) => throw new NotSupportedException();
-        public Task ShowModalMessage(string title, string message) => throw new NotSupportedException();
+        public Task ShowModalMessage(string title, string message) { Shared.Add(message); return Task.CompletedTask; }
         public Task<bool> ShowConfirmationDialog(string title, string message) => throw new NotSupportedException();
-        public void ShareText(string title, string text) => throw new NotSupportedException();
+        public void ShareText(string title, string text) => Shared.Add(text);
     }
 
     internal static class UIModelTestExtensions
