@@ -84,11 +84,13 @@ namespace BrilaNo.UIModel
 
         /// <summary>
         /// Builds one placeholder result per reading of the current mode; nothing is measured. A
-        /// mode with no readings gives an empty list.
+        /// mode with no readings gives an empty list. With no device to wait for, one batch is
+        /// given per second, so the reading loop does not spin.
         /// </summary>
-        public override Task<IReadOnlyList<ReadingResult>> ReadValues()
+        public override async Task<IReadOnlyList<ReadingResult>> ReadValues()
         {
-            return Task.FromResult((IReadOnlyList<ReadingResult>) currentMode.Readings.Select(CreateReadingResult).ToList());
+            await Task.Delay(1000);
+            return (IReadOnlyList<ReadingResult>) currentMode.Readings.Select(CreateReadingResult).ToList();
         }
 
         /// <summary>

@@ -47,6 +47,9 @@ namespace BrilaNo.UIModel
                 }
 
                 var session = await this.LoadSessionStream(stream);
+                // Closed at once, so the file can be replaced or removed later (Windows refuses to
+                // delete an open file).
+                stream.Dispose();
                 var modelFamily = new ModelFamily(session.ModelFamily);
                 SessionModelBase model;
                 // A serial number takes precedence over a name. A setup with neither becomes the
