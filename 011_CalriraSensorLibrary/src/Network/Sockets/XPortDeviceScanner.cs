@@ -11,6 +11,9 @@ using System.Linq;
 namespace Calrira.SensorLibrary.Network.Sockets {
   // this class handles detecting XPort modules on the local subnet using UDP broadcasting
   public sealed class XPortDeviceScanner : XPortDeviceScannerBase {
+    // where the discovery datagram goes; runs and tests on one machine point it at 127.0.0.1
+    public static IPEndPoint Target { get; set; } = new IPEndPoint(IPAddress.Broadcast, 0x77fe);
+
     public XPortDeviceScanner(ILogHandler logHandler, HTTPSensorStreamFactory httpFactory, BPMESocketStreamFactory bpmeFactory) : base(logHandler, httpFactory, bpmeFactory) {
     }
 
@@ -24,7 +27,7 @@ namespace Calrira.SensorLibrary.Network.Sockets {
       // Port 0 lets the OS pick a free local port, and the replies arrive there.
       udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-      await Task.Run(() => udp.Send(new byte[] { 0x00, 0x00, 0x00, 0xE5}, 4, new IPEndPoint(IPAddress.Broadcast, 0x77fe)));
+      await Task.Run(() => udp.Send(new byte[] { 0x00, 0x00, 0x00, 0xE5}, 4, Target));
       // On timeout Receive throws, and the empty catch then ends the loop normally.
       udp.Client.ReceiveTimeout = 3000;
       try {
