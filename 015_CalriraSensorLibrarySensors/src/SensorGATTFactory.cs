@@ -7,8 +7,8 @@ using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Sensors.Properties;
 using Calrira.Utilities;
 using Nito.AsyncEx;
-using static Calrira.SensorLibrary.Sensors.SensorStream;
-using static Calrira.SensorLibrary.Sensors.SensorStream.GATTSensorStream;
+using static Calrira.SensorLibrary.SensorStream;
+using static Calrira.SensorLibrary.SensorStream.GATTSensorStream;
 
 namespace Calrira.SensorLibrary.Sensors
 {
@@ -374,6 +374,7 @@ namespace Calrira.SensorLibrary.Sensors
                 Serial = serialNumber;
                 FirmwareVersion = firmwareVersion;
                 offsetConfig = new OffsetConfig(this);
+                smoothingConfig = new SmoothingConfig(this);
 
                 // Device functions are bound to this sensor here, so that each one shares the
                 // sensor's lock.
