@@ -234,7 +234,7 @@ namespace BrilaNo.Tests.SensorLibrary
         /// An SCPI instrument that serves its PnP file in blocks and answers queries from a table;
         /// a command "X v" changes what the query "X?" answers, as a setting would.
         /// </summary>
-        private sealed class Instrument : SensorStream.SCPISensorStream
+        internal sealed class Instrument : SensorStream.SCPISensorStream
         {
             private readonly Dictionary<string, string> answers = new Dictionary<string, string>();
             private readonly List<byte[]> fileBlocks;
