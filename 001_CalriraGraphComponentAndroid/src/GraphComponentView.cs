@@ -95,13 +95,13 @@ namespace Calrira.GraphComponent.Android
                 case MotionEventActions.Down:
                 case MotionEventActions.PointerDown:
                     {
-                        graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.TouchDown, new MotionEventPositionData(e)));
+                        graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.Down, new MotionEventPositionData(e)));
                     }
                     return true;
                 case MotionEventActions.Up:
                 case MotionEventActions.PointerUp:
                     {
-                        graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.TouchUp, new MotionEventPositionDataTouchUp(e)));
+                        graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.Up, new MotionEventPositionDataTouchUp(e)));
                         return true;
                     }
                 case MotionEventActions.Move:
@@ -109,7 +109,7 @@ namespace Calrira.GraphComponent.Android
                     // position is not sent as a move.
                     for (var i = 0; i < e.HistorySize; i++)
                     {
-                        graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.TouchMove, new HistoricalPositionData(e, i)));
+                        graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.Move, new HistoricalPositionData(e, i)));
                     }
                     return true;
                 default:
