@@ -321,7 +321,7 @@ namespace BrilaNo.UIModel.GraphComponent
                     points.Clear();
                     points.AddRange(trace.Segments[j].DataPoints.Select(point => new XYGraphComponent.DataPoint((float)point.X, (float)point.Y)));
                 }
-                for(; j < series.Segments.Count; j++)
+                while(j < series.Segments.Count)
                 {
                     series.Segments.RemoveAt(series.Segments.Count - 1);
                 }
@@ -337,6 +337,7 @@ namespace BrilaNo.UIModel.GraphComponent
         {
             hasUserZoomedOrPanned = false;
             UpdateZoom();
+            graph.Invalidate();
         }
     }
 }
