@@ -52,8 +52,9 @@ namespace BrilaNo.GraphComponents
             }
 
             // Labels are computed from their index, so steps do not add up rounding errors.
-            for (double i = Math.Ceiling(min / step); i * step <= max; i++)
-                yield return i * step;
+            double first = Math.Ceiling(min / step) * step;
+            for (int i = 0; first + i * step <= max; i++)
+                yield return first + i * step;
         }
     }
 
