@@ -9,7 +9,7 @@ using Android.Graphics.Drawables;
 using System.Collections.ObjectModel;
 using Android.Bluetooth;
 using Android.Content.PM;
-using BrilaNo.CommonResources.Properties;
+using X = BrilaNo.CommonResources.Properties;
 using BrilaNo.UIModel;
 using Calrira.Utilities;
 
@@ -41,9 +41,9 @@ namespace BrilaNo.AndroidApp
 			// follows the action names.
 			menu.FindItem(Resource.Id.networkscan).SetTitle(this.model.NetworkScanAction.Name);
 			menu.FindItem(Resource.Id.addNewConnection).SetTitle(this.model.AddNewConnectionAction.Name);
-			menu.FindItem(Resource.Id.sessionlist).SetTitle(Resources.SessionList);
-			menu.FindItem(Resource.Id.about).SetTitle(Resources.About);
-			menu.FindItem(Resource.Id.help).SetTitle(Resources.Help);
+			menu.FindItem(Resource.Id.sessionlist).SetTitle(X.Resources.SessionList);
+			menu.FindItem(Resource.Id.about).SetTitle(X.Resources.About);
+			menu.FindItem(Resource.Id.help).SetTitle(X.Resources.Help);
 		}
 
 		public override bool OnOptionsItemSelected(IMenuItem item)

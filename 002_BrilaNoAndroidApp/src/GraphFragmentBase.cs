@@ -51,7 +51,7 @@ namespace BrilaNo.AndroidApp
 			base.OnDestroyView();
 
 			//--Otherwise memory is leaking
-			var graphView = this.View.FindViewById<GraphComponentView>(Resource.Id.graphComponentView);
+			var graphView = this.View.FindViewById<GraphComponentView>(Resource.Id.graph_view);
 			// Detaching the component lets the view drop its reference to the retained graph.
 			graphView.GraphComponent = null;
 		}

@@ -10,7 +10,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 
-using BrilaNo.CommonResources.Properties;
+using X = BrilaNo.CommonResources.Properties;
 using BrilaNo.UIModel;
 using Calrira.Utilities;
 
@@ -120,13 +120,13 @@ namespace BrilaNo.AndroidApp
 			inflater.Inflate(Resource.Menu.sensor_actions, menu);
 
 			pauseMenuItem = menu.FindItem(Resource.Id.menu_pause_updates);
-			pauseMenuItem.SetTitle(Resources.Pause);
+			pauseMenuItem.SetTitle(X.Resources.Pause);
 			// With no sensor both Pause and Resume stay hidden, because null falls back to false
 			// here and to true below.
 			pauseMenuItem.SetVisible(sensor?.UpdatesEnabled ?? false);
 
 			resumeMenuItem = menu.FindItem(Resource.Id.menu_resume_updates);
-			resumeMenuItem.SetTitle(Resources.Resume);
+			resumeMenuItem.SetTitle(X.Resources.Resume);
 			resumeMenuItem.SetVisible(!(sensor?.UpdatesEnabled ?? true));
 
 			loadPresetMenuItem = menu.FindItem(Resource.Id.menu_load_preset);
@@ -151,7 +151,7 @@ namespace BrilaNo.AndroidApp
 				// The mode submenu only appears when there is more than one mode to switch
 				// between. Group 1 is made exclusive-checkable below, so the modes act as radio
 				// items.
-				var modeMenu = menu.AddSubMenu(1, 0, 30, Resources.SensorMode);
+				var modeMenu = menu.AddSubMenu(1, 0, 30, X.Resources.SensorMode);
 				// The menu is rebuilt on every InvalidateOptionsMenu, and the keys are item
 				// instances of the new menu, so old entries would never match again.
 				sensorModeItems.Clear();
@@ -166,7 +166,7 @@ namespace BrilaNo.AndroidApp
 
 			if (sensor != null && sensor.SensorActions.Count > 0)
 			{
-				var deviceMenu = menu.AddSubMenu(0, 0, 30, Resources.DeviceActions);
+				var deviceMenu = menu.AddSubMenu(0, 0, 30, X.Resources.DeviceActions);
 				deviceActionItems.Clear();
 				foreach (var action in sensor.SensorActions)
 				{

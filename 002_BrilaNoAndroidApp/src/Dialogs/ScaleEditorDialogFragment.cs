@@ -1,4 +1,5 @@
 using Android.App;
+using Android.Content;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
@@ -7,7 +8,7 @@ using BrilaNo.UIModel;
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using BrilaNo.CommonResources.Properties;
+using X = BrilaNo.CommonResources.Properties;
 
 namespace BrilaNo.AndroidApp.Dialogs
 {
@@ -52,8 +53,8 @@ namespace BrilaNo.AndroidApp.Dialogs
 
             this.scaleUnit = onCreateView.FindViewById<Spinner>(Resource.Id.fragment_messurement_editor_unit_spinner);
 
-            this.scaleMax.Hint = Resources.Max;
-            this.scaleMin.Hint = Resources.Min;
+            this.scaleMax.Hint = X.Resources.Max;
+            this.scaleMin.Hint = X.Resources.Min;
 
             this.scaleMode.Adapter = new ScaleModeAdapter(Activity, this.model);
             this.scaleUnit.Adapter = new ScaleUnitAdapter(Activity, this.model);

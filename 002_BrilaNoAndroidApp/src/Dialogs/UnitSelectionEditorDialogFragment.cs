@@ -7,7 +7,7 @@ using Java.Interop;
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using BrilaNo.CommonResources.Properties;
+using X = BrilaNo.CommonResources.Properties;
 
 namespace BrilaNo.AndroidApp.Dialogs
 {
@@ -38,7 +38,7 @@ namespace BrilaNo.AndroidApp.Dialogs
             builder.SetTitle(this.model.Title);
 
             isDefaultCheckBox = onCreateView.FindViewById<CheckBox>(Resource.Id.fragment_unit_sel_checkbox);
-            isDefaultCheckBox.Text = Resources.DefaultUnit;
+            isDefaultCheckBox.Text = X.Resources.DefaultUnit;
 
             unitSelSpinner = onCreateView.FindViewById<Spinner>(Resource.Id.fragment_unit_sel_spinner);
             unitSelSpinner.Adapter = new UnitSelectionAdapter(Activity, this.model);
@@ -62,7 +62,7 @@ namespace BrilaNo.AndroidApp.Dialogs
 
             builder.SetPositiveButton(global::Android.Resource.String.Ok,
                 (e, o) => CompleteDialog(UnitSelectionResult.SelectCurrent));
-            builder.SetNeutralButton(Resources.UseForAll,
+            builder.SetNeutralButton(X.Resources.UseForAll,
                 (e, o) => CompleteDialog(UnitSelectionResult.SelectForAll));
             builder.SetNegativeButton(global::Android.Resource.String.Cancel,
                 (e, o) => CompleteDialog(UnitSelectionResult.Cancel));
