@@ -10,6 +10,7 @@ using global::Android.Content;
 using global::Android.OS;
 using Calrira.SensorLibrary.Errors;
 
+using static Calrira.SensorLibrary.SensorStream;
 using static SensorStream.GATTSensorStream;
 
 
@@ -283,7 +284,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
             factory = deviceInfo.Factory;
 
             callback = new GattCallback(this) {
-                    ConnectedTask = new Nito.AsyncEx.TaskCompletionSource()
+                    ConnectedTask = new TaskCompletionSource()
                 };
             // The parameter "autoconnect" is set to true to make sure that the connection
             // is reestablished in case it is ever lost.
@@ -302,7 +303,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
             stream.callback.ConnectedTask = null;
 
             // then, wait until we know the services
-            stream.callback.ServicesDiscoveredTask = new Nito.AsyncEx.TaskCompletionSource();
+            stream.callback.ServicesDiscoveredTask = new TaskCompletionSource();
             if (!stream.gatt.DiscoverServices()) {
                 throw new SensorIOException();
             }
@@ -330,7 +331,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             #region onCharacteristicRead
 
-            public Nito.AsyncEx.TaskCompletionSource? ReadCharacteristicTask { get; set; }
+            public TaskCompletionSource? ReadCharacteristicTask { get; set; }
 
             // Called when reading a characteristic has finished.
             public override void OnCharacteristicRead(
@@ -354,7 +355,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             #region onCharacteristicWrite
 
-            public Nito.AsyncEx.TaskCompletionSource? WriteCharacteristicTask { get; set; }
+            public TaskCompletionSource? WriteCharacteristicTask { get; set; }
 
             // Called when writing a characteristic has finished.
             public override void OnCharacteristicWrite(
@@ -374,7 +375,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             #region onDescriptorRead
 
-            public Nito.AsyncEx.TaskCompletionSource? ReadDescriptorTask { get; set; }
+            public TaskCompletionSource? ReadDescriptorTask { get; set; }
 
             // Called when reading a descriptor has finished.
             public override void OnDescriptorRead(
@@ -395,7 +396,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             #region onConnectionStateChange
 
-            public Nito.AsyncEx.TaskCompletionSource? ConnectedTask { get; set; }
+            public TaskCompletionSource? ConnectedTask { get; set; }
 
             // Called when the connection state has changed
             public override void OnConnectionStateChange(
@@ -422,7 +423,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             #region onServicesDiscovered
 
-            public Nito.AsyncEx.TaskCompletionSource? ServicesDiscoveredTask { get; set; }
+            public TaskCompletionSource? ServicesDiscoveredTask { get; set; }
 
             // Called when the (services of the) device has been discovered
             public override void OnServicesDiscovered(
@@ -478,7 +479,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             Task UpdateValue()
             {
-                var promise = new Nito.AsyncEx.TaskCompletionSource();
+                var promise = new TaskCompletionSource();
                 // The promise is registered before the read is issued, so OnCharacteristicRead
                 // always finds it. If the read cannot be queued, the task faults at once instead
                 // of waiting for a callback.
@@ -495,7 +496,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
                 return characteristic.GetValue();
             }
             public Task WriteValue(byte[] value) {
-                var promise = new Nito.AsyncEx.TaskCompletionSource();
+                var promise = new TaskCompletionSource();
                 parent.callback.WriteCharacteristicTask = promise;
                 // SetValue only stores the bytes locally. The write is sent by
                 // WriteCharacteristic, and a false from either call faults the task with no
@@ -524,7 +525,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
             Task UpdateValue()
             {
-                var promise = new Nito.AsyncEx.TaskCompletionSource();
+                var promise = new TaskCompletionSource();
                 // This follows the same order as the characteristic read: the promise is set
                 // first, then the request is issued, and the task faults at once if the request is
                 // rejected.
