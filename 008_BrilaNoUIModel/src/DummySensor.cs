@@ -7,7 +7,6 @@ using BrilaNo.CommonResources;
 using Calrira.SensorLibrary;
 using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Sensors;
-using Calrira.Sessions.Exceptions;
 using Calrira.Sessions.Xml;
 using Calrira.Utilities;
 using Nito.AsyncEx;
@@ -21,9 +20,17 @@ namespace BrilaNo.UIModel
 	public sealed class DummySensor : SensorBase
     {
         public override IReadOnlyList<IDeviceFunction> GlobalDeviceFunctions { get; } = new IDeviceFunction[0];
+        /// <summary>
+        /// No device is behind these: no offset or smoothing, and no plug-and-play configs.
+        /// </summary>
+        public override double OffsetSettingValue { get; }
+        public override int SmoothingSettingValue { get; }
+        public override bool DataReady { get; set; }
+        public override IReadOnlyList<IEditableConfig> GlobalConfigsPnP { get; } = new IEditableConfig[0];
 
         public DummySensor(SessionModelBase session)
         {
+            SessionModel = session;
             // A serial session's own model name wins; otherwise, or when that name is null, the
             // model family name is used.
             Model = (session is SessionModelSerial ? ((SessionModelSerial) session).Model : null) ?? session.ModelFamily.Name;
@@ -52,6 +59,10 @@ namespace BrilaNo.UIModel
             currentMode = modes[sessionXml.SelectedMode];
         }
 
+        /// <summary>
+        /// The session this sensor was built from, which its sensor model edits.
+        /// </summary>
+        public SessionModelBase SessionModel { get; }
         public override String Model { get; }
         public override String Serial { get; }
         /// <summary>
@@ -244,25 +255,25 @@ namespace BrilaNo.UIModel
             public ReadingResultCreator() { }
 
             /// <summary>
-            /// NaN marks "no value" while keeping the reading's status OK so the UI still draws it.
+            /// NaN marks "no value" while keeping the reading's status Normal so the UI still draws it.
             /// For example, the array result below holds 100 NaN points.
             /// </summary>
             public ReadingResult VisitDoubleReading(Reading.DoubleReading reading) =>
-                new ReadingResult.DoubleResult(reading, Double.NaN, 1000, DateTime.Now, ReadingStatus.OK);
+                new ReadingResult.DoubleResult(reading, Double.NaN, 1000, DateTime.Now, ReadingStatus.Normal);
 
             public ReadingResult VisitDoubleArrayReading(Reading.DoubleArrayReading reading) =>
                 new ReadingResult.DoubleArrayResult(reading, Enumerable.Repeat(Double.NaN, 100).ToArray(), 1000, 0, 1,
-                    DateTime.Now, ReadingStatus.OK);
+                    DateTime.Now, ReadingStatus.Normal);
 
             public ReadingResult VisitStringReading(Reading.StringReading reading) =>
-                new ReadingResult.StringResult(reading, "-", DateTime.Now, ReadingStatus.OK);
+                new ReadingResult.StringResult(reading, "-", DateTime.Now, ReadingStatus.Normal);
         }
 
         /// <summary>
         /// Maps the saved type to a reading. Any other type throws, which aborts building the whole
         /// sensor.
         /// </summary>
-        private Reading CreateReading(ReadingSetting readingSetting)
+        private Reading CreateReading(Calrira.Sessions.Xml.ReadingSetting readingSetting)
         {
             switch (readingSetting.Type)
             {
