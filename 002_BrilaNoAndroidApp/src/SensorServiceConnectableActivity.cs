@@ -9,7 +9,6 @@ using Android.Views;
 using Android.Widget;
 using BrilaNo.UIModel;
 using BrilaNo.UIModel.GraphComponent;
-using BrilaNo.UIModel.SensorType;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using Android.Views;
 using Android.Widget;
 using BrilaNo.UIModel;
 using BrilaNo.UIModel.GraphComponent;
-using BrilaNo.UIModel.SensorType;
 using AUI = BrilaNo.AndroidApp.UIModel;
 using System;
 using System.ComponentModel;

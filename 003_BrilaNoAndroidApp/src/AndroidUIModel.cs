@@ -10,7 +10,6 @@ using BrilaNo.CommonResources.Properties;
 using BrilaNo.UIModel;
 using Calrira.SensorLibrary;
 using Calrira.SensorLibrary.Sensors;
-using Calrira.SensorLibrary.Units;
 
 namespace BrilaNo.AndroidApp {
 	/// <summary>

@@ -33,6 +33,25 @@ namespace Android.App
         public string Resource { get; set; }
     }
 
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ServiceAttribute : Attribute
+    {
+        public bool Exported { get; set; }
+    }
+
+    public enum Result
+    {
+        Canceled = 0,
+        Ok = -1,
+    }
+
+    public abstract class Service : Context
+    {
+        public virtual void OnCreate() { }
+        public abstract IBinder OnBind(Intent intent);
+        public virtual void OnDestroy() { }
+    }
+
     public class ActionBar : Java.Lang.Object
     {
         public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp) { }
@@ -44,6 +63,8 @@ namespace Android.App
         public FragmentManager FragmentManager { get; } = new FragmentManager();
         public LayoutInflater LayoutInflater { get; } = new LayoutInflater();
         public ActionBar ActionBar { get; } = new ActionBar();
+        public string Title { get; set; }
+        public Java.Lang.ICharSequence TitleFormatted { get; set; }
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
         protected virtual void OnStop() { }
@@ -55,6 +76,9 @@ namespace Android.App
         public virtual bool OnKeyDown(Keycode keyCode, KeyEvent e) => false;
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
         public virtual void SetContentView(int layoutResID) { }
+        public virtual void SetContentView(View view) { }
+        public void RequestPermissions(string[] permissions, int requestCode) { }
+        public void StartActivity(Intent intent) { }
         public virtual View FindViewById(int id) => null;
         public T FindViewById<T>(int id) where T : View => (T)this.FindViewById(id);
         public virtual void Finish() { }
@@ -78,6 +102,8 @@ namespace Android.App
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public void SetHasOptionsMenu(bool hasMenu) { }
         public void StartActivity(Intent intent) { }
+        public void StartActivityForResult(Intent intent, int requestCode) { }
+        public virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
     }
 
     public class DialogFragment : Fragment

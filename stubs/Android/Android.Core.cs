@@ -15,11 +15,13 @@ namespace Android
             public const int Home = 16908332;
             public const int List = 16908298;
             public const int Text1 = 16908308;
+            public const int Text2 = 16908309;
         }
 
         public sealed class Layout
         {
             public const int SimpleListItem1 = 17367043;
+            public const int SimpleListItem2 = 17367044;
         }
 
         public sealed class String
@@ -35,6 +37,18 @@ namespace Android
         }
     }
 
+}
+
+namespace Android
+{
+    public sealed class Manifest
+    {
+        public sealed class Permission
+        {
+            public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
+            public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
+        }
+    }
 }
 
 namespace Android.Runtime
@@ -77,6 +91,15 @@ namespace Android.OS
     {
     }
 
+    public class Binder : Java.Lang.Object, IBinder
+    {
+    }
+
+    public static class Environment
+    {
+        public static Java.IO.File ExternalStorageDirectory { get; } = new Java.IO.File("/sdcard");
+    }
+
     public sealed class Message : Java.Lang.Object
     {
     }
@@ -117,6 +140,13 @@ namespace Android.Util
             => unit == ComplexUnitType.Dip ? value * metrics.Density : value;
     }
 
+    public static class Log
+    {
+        public static int Debug(string tag, string msg) => 0;
+        public static int Warn(string tag, string msg) => 0;
+        public static int Error(string tag, string msg) => 0;
+    }
+
     public class SparseBooleanArray : Java.Lang.Object
     {
         public bool Get(int key) => false;
@@ -143,6 +173,9 @@ namespace Android.Content
     {
         public const string UsbService = "usb";
         public virtual Java.IO.File FilesDir => null;
+        public virtual ContentResolver ContentResolver { get; } = new ContentResolver();
+        public virtual Android.Content.Res.Resources Resources { get; } = new Android.Content.Res.Resources();
+        public virtual Android.Content.PM.Permission CheckSelfPermission(string permission) => Android.Content.PM.Permission.Denied;
         public virtual object GetSystemService(string name) => null;
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => null;
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) { }
@@ -157,11 +190,27 @@ namespace Android.Content
     public class Intent : Java.Lang.Object
     {
         private readonly Dictionary<string, object> extras = new Dictionary<string, object>();
+        public const string ActionGetContent = "android.intent.action.GET_CONTENT";
+        public const string ActionSend = "android.intent.action.SEND";
+        public const string CategoryOpenable = "android.intent.category.OPENABLE";
+        public const string ExtraSubject = "android.intent.extra.SUBJECT";
+        public const string ExtraText = "android.intent.extra.TEXT";
+        public Intent(string action) { this.Action = action; }
         public Intent(Context packageContext, Type type) { }
         public string Action { get; set; }
+        public Android.Net.Uri Data { get; set; }
+        public static Intent CreateChooser(Intent target, string title) => target;
+        public Intent SetType(string type) => this;
+        public Intent AddCategory(string category) => this;
+        public Intent PutExtra(string name, string value) { this.extras[name] = value; return this; }
         public IParcelable GetParcelableExtra(string name) => this.extras.TryGetValue(name, out var value) ? value as IParcelable : null;
         public int GetIntExtra(string name, int defaultValue) => this.extras.TryGetValue(name, out var value) ? (int)value : defaultValue;
         public Intent PutExtra(string name, int value) { this.extras[name] = value; return this; }
+    }
+
+    public class ContentResolver : Java.Lang.Object
+    {
+        public System.IO.Stream OpenInputStream(Android.Net.Uri uri) => System.IO.Stream.Null;
     }
 
     public class IntentFilter : Java.Lang.Object
@@ -198,6 +247,13 @@ namespace Android.Content
     {
         public int Which { get; }
         public bool IsChecked { get; }
+    }
+}
+
+namespace Android.Net
+{
+    public abstract class Uri : Java.Lang.Object
+    {
     }
 }
 

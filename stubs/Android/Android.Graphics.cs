@@ -16,6 +16,8 @@ namespace Android.Graphics
         public Color(uint argb) { this.argb = argb; }
         public static Color Red => new Color(0xFFFF0000);
         public static Color Yellow => new Color(0xFFFFFF00);
+        public static Color LightGray => new Color(0xFFCCCCCC);
+        public static Color Argb(int alpha, int red, int green, int blue) => new Color((uint)(alpha << 24 | red << 16 | green << 8 | blue));
     }
 
     public class Typeface : Java.Lang.Object
@@ -26,6 +28,7 @@ namespace Android.Graphics
 
     public class Paint : Java.Lang.Object
     {
+        public Color Color { get; set; }
     }
 
     public sealed class Bitmap : Java.Lang.Object
@@ -47,6 +50,7 @@ namespace Android.Graphics
         public int Width { get; }
         public int Height { get; }
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint) { }
+        public void DrawRect(float left, float top, float right, float bottom, Paint paint) { }
     }
 }
 

@@ -27,6 +27,14 @@ namespace Android.Support.V4.Content
 
 namespace Android.Support.V4.Widget
 {
+    public class DrawerLayout : Android.Views.ViewGroup
+    {
+        public DrawerLayout(Android.Content.Context context) : base(context) { }
+        public bool IsDrawerOpen(int gravity) => false;
+        public void OpenDrawer(int gravity) { }
+        public void CloseDrawers() { }
+    }
+
     public static class TextViewCompat
     {
         public static void SetTextAppearance(TextView textView, int resId) { }

@@ -26,6 +26,11 @@ namespace Android.Views
         PointerUp = 6,
     }
 
+    public enum GravityFlags
+    {
+        Start = 8388611,
+    }
+
     public enum KeyEventActions
     {
         Down = 0,

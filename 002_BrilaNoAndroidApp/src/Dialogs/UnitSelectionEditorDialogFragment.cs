@@ -61,11 +61,11 @@ namespace BrilaNo.AndroidApp.Dialogs
             };
 
             builder.SetPositiveButton(global::Android.Resource.String.Ok,
-                (e, o) => CompleteDialog(UnitSelectionResult.SelectCurrent));
+                (e, o) => CompleteDialog(UnitSelectionResult.SettingUpdatedForThisReading));
             builder.SetNeutralButton(X.Resources.UseForAll,
-                (e, o) => CompleteDialog(UnitSelectionResult.SelectForAll));
+                (e, o) => CompleteDialog(UnitSelectionResult.SettingUpdatedForAll));
             builder.SetNegativeButton(global::Android.Resource.String.Cancel,
-                (e, o) => CompleteDialog(UnitSelectionResult.Cancel));
+                (e, o) => CompleteDialog(UnitSelectionResult.Canceled));
             return builder.Create();
         }
 
@@ -137,7 +137,7 @@ namespace BrilaNo.AndroidApp.Dialogs
             }
         }
 
-        protected override UnitSelectionResult CreateCancelationResult() => UnitSelectionResult.Cancel;
+        protected override UnitSelectionResult CreateCancelationResult() => UnitSelectionResult.Canceled;
 
         class UnitSelectionAdapter : SimpleStringAdapter
         {

@@ -1,0 +1,12 @@
+using BrilaNo.UIModel;
+
+namespace BrilaNo.AndroidApp
+{
+    class ReadingActionNameSelector : INameSelector<IReadingActionModel>
+    {
+        public string GetName(IReadingActionModel item)
+        {
+            return item.Name;
+        }
+    }
+}
