@@ -33,7 +33,6 @@ namespace Android
         public sealed class Style
         {
             public const int TextAppearanceLarge = 16973890;
-            public const int TextAppearanceMedium = 16973892;
         }
     }
 
@@ -125,7 +124,6 @@ namespace Android.Util
 
     public enum ComplexUnitType
     {
-        Px = 0,
         Dip = 1,
     }
 
@@ -164,8 +162,6 @@ namespace Android.Content
 
     public enum DialogButtonType
     {
-        Neutral = -3,
-        Negative = -2,
         Positive = -1,
     }
 
@@ -267,10 +263,7 @@ namespace Android.Content.PM
 
     public enum LaunchMode
     {
-        Multiple = 0,
-        SingleTop = 1,
         SingleTask = 2,
-        SingleInstance = 3,
     }
 }
 

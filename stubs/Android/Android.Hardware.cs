@@ -76,7 +76,6 @@ namespace Android.Bluetooth
     public enum GattStatus
     {
         Success = 0,
-        Failure = 257,
     }
 
     public enum ProfileState

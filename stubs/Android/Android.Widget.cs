@@ -132,7 +132,6 @@ namespace Android.Widget
         {
             Normal = 0,
             Spannable = 1,
-            Editable = 2,
         }
     }
 
