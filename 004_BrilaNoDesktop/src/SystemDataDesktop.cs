@@ -49,7 +49,7 @@ namespace BrilaNo.Desktop
 
 		#region ISystemDataObject Members
 
-		public ILogHandler LogHandler { get; } = new AndroidLogHandler();
+		public ILogHandler LogHandler { get; } = new DesktopLogHandler();
 
 		/// <summary>
 		/// The read throws when the file does not exist yet, because it opens with Open rather than
