@@ -18,5 +18,15 @@ namespace BrilaNo.Desktop.Windows
 			var window = new MainWindow(factory.ContextModel);
 			window.Show();
 		}
+
+		/// <summary>
+		/// Releases the sensor stack (stream factories, scanners, sensor manager) when the
+		/// application ends.
+		/// </summary>
+		protected override void OnExit(ExitEventArgs e)
+		{
+			factory?.Dispose();
+			base.OnExit(e);
+		}
 	}
 }

@@ -1,5 +1,6 @@
 using BrilaNo.UIModel;
 using BrilaNo.UIModel.GraphComponent;
+using SkiaSharp.Views.WPF;
 
 namespace BrilaNo.Desktop.Windows
 {

@@ -32,6 +32,18 @@ namespace BrilaNo.Desktop.Windows
 			model = new MainWindowViewModel(context.DeviceList);
 			InitializeComponent();
 			this.DataContext = model;
+			// The entries' context menus pass this window to their actions as the view.
+			Resources["View"] = this;
+		}
+
+		private async void AddNewConnection_Click(object sender, RoutedEventArgs e)
+		{
+			await context.DeviceList.AddNewConnectionAction.Run(this);
+		}
+
+		private async void NetworkScan_Click(object sender, RoutedEventArgs e)
+		{
+			await context.DeviceList.NetworkScanAction.Run(this);
 		}
 
 		private void ItemDoubleClick(object sender, MouseButtonEventArgs e)

@@ -5,6 +5,7 @@ namespace BrilaNo.Desktop.Windows
   using System.Windows;
   using System.Windows.Controls;
   using System.Windows.Media;
+  using SkiaSharp.Views.WPF;
 
   public partial class XYGraphControl : GraphControlBase<IXYDataGraphModel>
   {

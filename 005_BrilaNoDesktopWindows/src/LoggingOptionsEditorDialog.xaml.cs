@@ -1,0 +1,10 @@
+namespace BrilaNo.Desktop.Windows
+{
+	public partial class LoggingOptionsEditorDialog : DialogWindow
+	{
+		public LoggingOptionsEditorDialog()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace BrilaNo.Desktop.Windows
+{
+	public partial class PropertyEditorDialog : DialogWindow
+	{
+		public PropertyEditorDialog()
+		{
+			InitializeComponent();
+		}
+	}
+}

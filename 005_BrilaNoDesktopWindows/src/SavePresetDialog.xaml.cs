@@ -1,0 +1,10 @@
+namespace BrilaNo.Desktop.Windows
+{
+	public partial class SavePresetDialog : DialogWindow
+	{
+		public SavePresetDialog()
+		{
+			InitializeComponent();
+		}
+	}
+}
