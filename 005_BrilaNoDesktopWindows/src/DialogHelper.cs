@@ -164,11 +164,11 @@ namespace BrilaNo.Desktop.Windows
 				// UseForAll is read only after a true result; any other close returns Canceled.
 				if (dialog.UseForAll)
 				{
-					return Task.FromResult(UnitSelectionResult.UseForAll);
+					return Task.FromResult(UnitSelectionResult.SettingUpdatedForAll);
 				}
 				else
 				{
-					return Task.FromResult(UnitSelectionResult.UseThis);
+					return Task.FromResult(UnitSelectionResult.SettingUpdatedForThisReading);
 				}
 			}
 

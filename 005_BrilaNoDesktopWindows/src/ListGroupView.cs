@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Threading;
 using BrilaNo.UIModel;
 
 namespace BrilaNo.Desktop.Windows
@@ -36,7 +37,7 @@ namespace BrilaNo.Desktop.Windows
 
 		private void Groups_Changed(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			var dispatcher = this.View.Dispatcher;
+			var dispatcher = ((DispatcherObject)this.View).Dispatcher;
 			if (dispatcher.CheckAccess())
 				this.Rebuild();
 			else
