@@ -39,10 +39,5 @@ namespace BrilaNo.Tests.Graphs
             public int GetKeyAt(int index) => Keys.ElementAt(index);
             public InputPosition GetValueAt(int index) => Values.ElementAt(index);
         }
-
-        public sealed class Formatter : ILabelFormatter
-        {
-            public string FormatDouble(double value) => value.ToString("0.##");
-        }
     }
 }
