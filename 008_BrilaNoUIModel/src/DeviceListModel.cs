@@ -253,8 +253,19 @@ namespace BrilaNo.UIModel {
 			public async Task Run(IDeviceListView<TSensorModel> view) {
 				// Runs all scanners in parallel and finishes when the last one does; results
 				// arrive through DeviceFound, not through this task. A faulting scanner makes the
-				// returned task fault.
-				await Task.WhenAll(this.parent.scanners.Select(scanner => scanner.Scan()));
+				// returned task fault. A scan asked for while one runs is ignored, and the found
+				// group shows its loading indicator meanwhile.
+				if (this.isScanning) {
+					return;
+				}
+				this.isScanning = true;
+				this.parent.foundDevicesGroup.ShowLoadingIndicator = true;
+				try {
+					await Task.WhenAll(this.parent.scanners.Select(scanner => scanner.Scan()));
+				} finally {
+					this.isScanning = false;
+					this.parent.foundDevicesGroup.ShowLoadingIndicator = false;
+				}
 			}
 			private bool isScanning;
 			private readonly DeviceListModel<TSensorModel> parent;

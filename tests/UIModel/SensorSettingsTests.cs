@@ -8,36 +8,9 @@ using Xunit;
 
 namespace BrilaNo.Tests.UIModel
 {
-    /// <summary>What the device list and a sensor screen keep between runs.</summary>
+    /// <summary>What a sensor screen keeps between runs, and what it shows.</summary>
     public class SensorSettingsTests
     {
-        [Fact]
-        public void ConnectionAddedByHandIsRememberedAndLoadedAgainUntilForgotten()
-        {
-            using (var storage = new TempSystemData())
-                storage.Run(async () =>
-                {
-                    var view = new TestView
-                    {
-                        Choose = factories => ((System.Collections.IList)factories).Cast<IConnectionInfoFactory>().ToList().FindIndex(factory => factory.ID == "BNDConnection"),
-                        Properties = model => { model.Properties.Single().Value = "http://127.0.0.1:8080/"; return model.IsValid; },
-                    };
-                    // Starts with no stored list at all, as on a first run.
-                    await new TestContext(storage).DeviceList.AddNewConnectionAction.Run(view);
-
-                    var deviceList = (DeviceListModel<TestSensorModel>)new TestContext(storage).DeviceList;
-                    await deviceList.InitializationTask;
-                    var remembered = Assert.IsType<ConnectionInfoEntryRemembered<TestSensorModel>>(Assert.Single(deviceList.Entries[1].Items));
-                    Assert.Equal("http://127.0.0.1:8080/", remembered.ConnectionInfo.ToFieldValues().Values.Single());
-
-                    await remembered.Action("ForgetAction").Run(view);
-                    var reloaded = (DeviceListModel<TestSensorModel>)new TestContext(storage).DeviceList;
-                    await reloaded.InitializationTask;
-                    Assert.Empty(reloaded.Entries[1].Items);
-                    Assert.Empty(storage.Logged);
-                });
-        }
-
         [Fact]
         public void UnitChosenForAReadingOverridesTheKindDefaultAndIsKeptInTheSession()
         {

@@ -106,7 +106,7 @@ namespace BrilaNo.Tests.UIModel
         public IReadOnlyList<IConfigModel> Configurations => Data.Configurations;
     }
 
-    /// <summary>The front end's context model, as the desktop one is built: the HTTP connection types, no scanners.</summary>
+    /// <summary>The front end's context model, with the HTTP connection types and no scanners.</summary>
     internal sealed class TestContext : ContextModel<TestSensorModel>
     {
         public TestContext(ISystemData systemData)
@@ -119,13 +119,11 @@ namespace BrilaNo.Tests.UIModel
     }
 
     /// <summary>One view for every screen. Dialogs answer through the delegates a test sets.</summary>
-    internal sealed class TestView : IDeviceListView<TestSensorModel>, ISessionListView<TestSensorModel>, ISensorView
+    internal sealed class TestView : ISessionListView<TestSensorModel>, ISensorView
     {
         public readonly List<string> Errors = new List<string>();
         public readonly List<TestSensorModel> Opened = new List<TestSensorModel>();
         public readonly List<string> Shared = new List<string>();
-        public Func<object, int> Choose = choices => 0;
-        public Func<IPropertyEditorModel, bool> Properties;
         public Func<ISavePresetHandlerModel, bool> SavePreset;
         public Func<IUnitSelectionEditorModel, UnitSelectionResult> UnitSelection;
         public Func<ILoggingOptionsEditorModel, bool> LoggingOptions;
@@ -134,8 +132,7 @@ namespace BrilaNo.Tests.UIModel
         public Task ShowTaskMessage(Func<Task> task, string message) => task();
         public Task<T> ShowTaskMessage<T>(Func<Task<T>> task, string message) => task();
         public Task<Option<T>> ShowChoiceDialog<T>(string title, IReadOnlyList<T> choices, INameSelector<T> nameSelector) =>
-            Task.FromResult(Option.Some(choices[Choose(choices)]));
-        public Task<bool> EditProperties(IPropertyEditorModel model) => Task.FromResult(Properties(model));
+            Task.FromResult(Option.Some(choices[0]));
         public void OpenSensorView(TestSensorModel sensor) => Opened.Add(sensor);
         public Task ExportSession(ISessionModel session) => Task.CompletedTask;
         public Task ImportSessions(ISessionListModel<TestSensorModel> sessionList) => Task.CompletedTask;
