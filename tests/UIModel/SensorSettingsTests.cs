@@ -129,5 +129,26 @@ namespace BrilaNo.Tests.UIModel
                     Assert.Contains("500 mW", view.Shared[1]);
                 });
         }
+
+        [Fact]
+        public void SettingEditedOnTheScreenIsSavedAndGivenBackToTheSensorWhenReopened()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var sensor = storage.Sensor("A1");
+                    var model = (await new TestContext(storage).CreateSensorModel(sensor)).Data;
+                    var view = new TestView { NumericValue = editor => { editor.NumericValue = "2.5"; return editor.IsValid; } };
+                    await model.Configurations.Single().EditConfig(view);
+                    Assert.Equal(2.5m, sensor.OffsetConfig.Value);
+                    Assert.Contains("2.5", model.Configurations.Single().DisplayValue);
+                    await sensor.Close(model.SessionData.SessionModel);
+
+                    var reopened = storage.Sensor("A1");
+                    var again = (await new TestContext(storage).CreateSensorModel(reopened)).Data;
+                    Assert.Equal(2.5m, reopened.OffsetConfig.Value);
+                    Assert.Empty(storage.Logged);
+                });
+        }
     }
 }

@@ -65,7 +65,7 @@ namespace BrilaNo.Tests.UIModel
         }
     }
 
-    /// <summary>A power meter without hardware: one mode with one power reading in watts.</summary>
+    /// <summary>A power meter without hardware: one mode with one power reading in watts, and an offset setting.</summary>
     internal sealed class TestSensor : SensorBase
     {
         public static readonly Reading.DoubleReading Power =
@@ -85,7 +85,8 @@ namespace BrilaNo.Tests.UIModel
         public override int SmoothingSettingValue => 0;
         public override bool DataReady { get; set; }
         public override IReadOnlyList<SensorMode> Modes { get; }
-        public override IReadOnlyList<IEditableConfig> GlobalConfigs { get; } = new IEditableConfig[0];
+        public readonly Offset OffsetConfig = new Offset();
+        public override IReadOnlyList<IEditableConfig> GlobalConfigs => new IEditableConfig[] { OffsetConfig };
         public override IReadOnlyList<IEditableConfig> GlobalConfigsPnP { get; } = new IEditableConfig[0];
         public override IReadOnlyList<IDeviceFunction> GlobalDeviceFunctions { get; } = new IDeviceFunction[0];
         public override SensorMode CurrentMode => Modes[0];
@@ -96,6 +97,23 @@ namespace BrilaNo.Tests.UIModel
             await Task.Delay(10);
             return new ReadingResult[] { new ReadingResult.DoubleResult(Power, 0.5, 2, DateTime.Now) };
         }
+    }
+
+    /// <summary>A setting kept by the sensor itself, from -10 to 10 dB.</summary>
+    internal sealed class Offset : RangedConfig
+    {
+        public override ConfigID ID { get; } = new ConfigID("Configuration.InputOffset");
+        public override string Name => "Offset";
+        public override string Description => "Offset";
+        public override decimal Max => 10;
+        public override decimal Min => -10;
+        public override bool AllowFraction => true;
+        public override NumUnit Unit => UnitKind.DecibelKind.Decibels;
+        public override bool InvalidatesDevice => false;
+        public override bool IsPersistentConfig => false;
+        protected override AsyncLock SensorLock { get; } = new AsyncLock();
+        protected override decimal ValueInternal { get; set; }
+        protected override Task OnUpdated() => Task.CompletedTask;
     }
 
     internal sealed class TestSensorModel : ISensorModel
@@ -127,6 +145,7 @@ namespace BrilaNo.Tests.UIModel
         public Func<ISavePresetHandlerModel, bool> SavePreset;
         public Func<IUnitSelectionEditorModel, UnitSelectionResult> UnitSelection;
         public Func<ILoggingOptionsEditorModel, bool> LoggingOptions;
+        public Func<INumericValueEditorModel, bool> NumericValue;
 
         public Task ShowErrorMessage(string message) { Errors.Add(message); return Task.CompletedTask; }
         public Task ShowTaskMessage(Func<Task> task, string message) => task();
@@ -141,7 +160,7 @@ namespace BrilaNo.Tests.UIModel
         public Task<bool> ShowModalDialog(ILoggingOptionsEditorModel model, string okText, string cancelText) => Task.FromResult(LoggingOptions(model));
         public Task<Option<T>> ShowChoiceSelectionDialog<T>(string title, IReadOnlyList<T> choices, int defaultIndex, INameSelector<T> nameSelector) => throw new NotSupportedException();
         public Task<Option<IReadOnlyList<T>>> ShowMultipleChoiceSelector<T>(string title, IReadOnlyList<Tuple<T, bool>> choices, INameSelector<T> nameSelector) => throw new NotSupportedException();
-        public Task<bool> ShowNumericValueEditor(INumericValueEditorModel model) => throw new NotSupportedException();
+        public Task<bool> ShowNumericValueEditor(INumericValueEditorModel model) => Task.FromResult(NumericValue(model));
         public Task<bool> ShowStringValueEditor(IStringValueEditorModel model) => throw new NotSupportedException();
         public Task<bool> ShowScaleEditor(IScaleEditorModel model) => throw new NotSupportedException();
         public Task<bool> ShowGraphCreatorDialog(IGraphCreatorModel model) => throw new NotSupportedException();
