@@ -82,6 +82,13 @@ namespace BrilaNo.UIModel
 
             protected override async Task ReadingsAvailable(IReadOnlyList<ReadingResult> readingResults)
             {
+                // While updates are paused the shown values, graphs and table stay as they are;
+                // logging goes on.
+                if (!parent.UpdatesEnabled)
+                {
+                    return;
+                }
+
                 // Each result is paired with its ReadingModel by reading equality, and results
                 // with no model are dropped. Pairs are sorted by their position in
                 // readingsDataModel, so the display keeps the user's reading order.
@@ -1429,6 +1436,7 @@ namespace BrilaNo.UIModel
                         await parent.SessionData.SessionModel.UpdateSession(sessionOpt.Value.GetSession(), parent.SessionData);
 
                         await parent.ReloadSession(false);
+                        await parent.InvalidateDevice();
                     }, Properties.Resources.LoadingPreset);
                 }
             }
@@ -1528,6 +1536,7 @@ namespace BrilaNo.UIModel
             if (e.UpdatedRequestor != SessionData)
             {
                 await ReloadSession(true);
+                await InvalidateDevice();
             }
         }
 
@@ -1669,6 +1678,12 @@ namespace BrilaNo.UIModel
         private async Task ReloadSession(bool isExternalModification)
         {
             SessionData.Reload();
+
+            // The config and graph models hold parts of the former session; the next invalidation
+            // builds them again on the reloaded ones.
+            configsModel.Clear();
+            Configurations.Clear();
+            graphsMode = null;
 
             // Silently change device to original mode, if necessary
             {

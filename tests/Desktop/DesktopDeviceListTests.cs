@@ -164,7 +164,7 @@ namespace BrilaNo.Tests.Desktop
             });
         }
 
-        private static async Task AddConnection(IDeviceListModel<IDesktopSensorModel> list, TestView view, string url)
+        internal static async Task AddConnection(IDeviceListModel<IDesktopSensorModel> list, TestView view, string url)
         {
             view.Edit = model => { model.Properties.Single().Value = url; return model.IsValid; };
             await list.AddNewConnectionAction.Run(view);
@@ -174,7 +174,7 @@ namespace BrilaNo.Tests.Desktop
         /// Builds the program's factory on an AsyncContext and runs the test there, as the main
         /// window runs on the UI thread.
         /// </summary>
-        private static void Run(Func<IDeviceListModel<IDesktopSensorModel>, TestView, Task> test)
+        internal static void Run(Func<IDeviceListModel<IDesktopSensorModel>, TestView, Task> test)
         {
             AsyncContext.Run(async () =>
             {
@@ -190,7 +190,7 @@ namespace BrilaNo.Tests.Desktop
             });
         }
 
-        private static async Task Until(Func<bool> condition)
+        internal static async Task Until(Func<bool> condition)
         {
             for (int i = 0; i < 500 && !condition(); i++)
                 await Task.Delay(20);
@@ -201,7 +201,7 @@ namespace BrilaNo.Tests.Desktop
         /// The main window's part: it picks the network device type in the choice dialog, fills
         /// the property editor through Edit and records what the model shows.
         /// </summary>
-        private sealed class TestView : IDeviceListView<IDesktopSensorModel>
+        internal sealed class TestView : IDeviceListView<IDesktopSensorModel>
         {
             public Func<IPropertyEditorModel, bool> Edit { get; set; }
             public List<string> Errors { get; } = new List<string>();

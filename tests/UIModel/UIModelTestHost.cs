@@ -65,16 +65,20 @@ namespace BrilaNo.Tests.UIModel
         }
     }
 
-    /// <summary>A power meter without hardware: one mode with one power reading in watts, and an offset setting.</summary>
+    /// <summary>
+    /// A power meter without hardware: a mode with one power reading in watts, any further modes
+    /// given, an offset setting and the device functions a test sets. Each reading of the current
+    /// mode reads 0.5 of a full scale of 2.
+    /// </summary>
     internal sealed class TestSensor : SensorBase
     {
         public static readonly Reading.DoubleReading Power =
             new Reading.DoubleReading(new ReadingID("Measurement.Power"), "Power", UnitKind.Power.Watts);
 
-        public TestSensor(string serial)
+        public TestSensor(string serial, params SensorMode[] moreModes)
         {
             Serial = serial;
-            Modes = new[] { new SensorMode(new ModeID("Mode.Power"), "Power", new Reading[] { Power }) };
+            Modes = new[] { new SensorMode(new ModeID("Mode.Power"), "Power", new Reading[] { Power }) }.Concat(moreModes).ToList();
         }
 
         public override string Model => "5015";
@@ -88,14 +92,16 @@ namespace BrilaNo.Tests.UIModel
         public readonly Offset OffsetConfig = new Offset();
         public override IReadOnlyList<IEditableConfig> GlobalConfigs => new IEditableConfig[] { OffsetConfig };
         public override IReadOnlyList<IEditableConfig> GlobalConfigsPnP { get; } = new IEditableConfig[0];
-        public override IReadOnlyList<IDeviceFunction> GlobalDeviceFunctions { get; } = new IDeviceFunction[0];
-        public override SensorMode CurrentMode => Modes[0];
-        public override Task SetCurrentMode(SensorMode mode) => Task.CompletedTask;
+        public IReadOnlyList<IDeviceFunction> Functions = new IDeviceFunction[0];
+        public override IReadOnlyList<IDeviceFunction> GlobalDeviceFunctions => Functions;
+        private SensorMode currentMode;
+        public override SensorMode CurrentMode => currentMode ?? Modes[0];
+        public override Task SetCurrentMode(SensorMode mode) { currentMode = mode; return Task.CompletedTask; }
 
         public override async Task<IReadOnlyList<ReadingResult>> ReadValues()
         {
             await Task.Delay(10);
-            return new ReadingResult[] { new ReadingResult.DoubleResult(Power, 0.5, 2, DateTime.Now) };
+            return CurrentMode.Readings.OfType<Reading.DoubleReading>().Select(reading => new ReadingResult.DoubleResult(reading, 0.5, 2, DateTime.Now)).ToList();
         }
     }
 
@@ -146,12 +152,16 @@ namespace BrilaNo.Tests.UIModel
         public Func<IUnitSelectionEditorModel, UnitSelectionResult> UnitSelection;
         public Func<ILoggingOptionsEditorModel, bool> LoggingOptions;
         public Func<INumericValueEditorModel, bool> NumericValue;
+        public Func<IGraphCreatorModel, bool> GraphCreator;
+        public Func<string, bool> Confirm;
+        public Func<string, bool> Choose = name => true;
+        public Func<string, bool> Check;
 
         public Task ShowErrorMessage(string message) { Errors.Add(message); return Task.CompletedTask; }
         public Task ShowTaskMessage(Func<Task> task, string message) => task();
         public Task<T> ShowTaskMessage<T>(Func<Task<T>> task, string message) => task();
         public Task<Option<T>> ShowChoiceDialog<T>(string title, IReadOnlyList<T> choices, INameSelector<T> nameSelector) =>
-            Task.FromResult(Option.Some(choices[0]));
+            Task.FromResult(Option.Some(choices.First(choice => Choose(nameSelector.GetName(choice)))));
         public void OpenSensorView(TestSensorModel sensor) => Opened.Add(sensor);
         public Task ExportSession(ISessionModel session) => Task.CompletedTask;
         public Task ImportSessions(ISessionListModel<TestSensorModel> sessionList) => Task.CompletedTask;
@@ -159,13 +169,14 @@ namespace BrilaNo.Tests.UIModel
         public Task<UnitSelectionResult> ShowUnitSelectionEditor(IUnitSelectionEditorModel model) => Task.FromResult(UnitSelection(model));
         public Task<bool> ShowModalDialog(ILoggingOptionsEditorModel model, string okText, string cancelText) => Task.FromResult(LoggingOptions(model));
         public Task<Option<T>> ShowChoiceSelectionDialog<T>(string title, IReadOnlyList<T> choices, int defaultIndex, INameSelector<T> nameSelector) => throw new NotSupportedException();
-        public Task<Option<IReadOnlyList<T>>> ShowMultipleChoiceSelector<T>(string title, IReadOnlyList<Tuple<T, bool>> choices, INameSelector<T> nameSelector) => throw new NotSupportedException();
+        public Task<Option<IReadOnlyList<T>>> ShowMultipleChoiceSelector<T>(string title, IReadOnlyList<Tuple<T, bool>> choices, INameSelector<T> nameSelector) =>
+            Task.FromResult(Option.Some<IReadOnlyList<T>>(choices.Select(choice => choice.Item1).Where(choice => Check(nameSelector.GetName(choice))).ToList()));
         public Task<bool> ShowNumericValueEditor(INumericValueEditorModel model) => Task.FromResult(NumericValue(model));
         public Task<bool> ShowStringValueEditor(IStringValueEditorModel model) => throw new NotSupportedException();
         public Task<bool> ShowScaleEditor(IScaleEditorModel model) => throw new NotSupportedException();
-        public Task<bool> ShowGraphCreatorDialog(IGraphCreatorModel model) => throw new NotSupportedException();
+        public Task<bool> ShowGraphCreatorDialog(IGraphCreatorModel model) => Task.FromResult(GraphCreator(model));
         public Task ShowModalMessage(string title, string message) { Shared.Add(message); return Task.CompletedTask; }
-        public Task<bool> ShowConfirmationDialog(string title, string message) => throw new NotSupportedException();
+        public Task<bool> ShowConfirmationDialog(string title, string message) => Task.FromResult(Confirm(message));
         public void ShareText(string title, string text) => Shared.Add(text);
     }
 
