@@ -190,11 +190,16 @@ namespace BrilaNo.Tests.Desktop
             });
         }
 
+        /// <summary>
+        /// The condition is asked once per turn and its last answer is the result, so a condition
+        /// that changes with time is not asked again after it was met.
+        /// </summary>
         internal static async Task Until(Func<bool> condition)
         {
-            for (int i = 0; i < 500 && !condition(); i++)
+            bool met = false;
+            for (int i = 0; i < 500 && !(met = condition()); i++)
                 await Task.Delay(20);
-            Assert.True(condition());
+            Assert.True(met);
         }
 
         /// <summary>
