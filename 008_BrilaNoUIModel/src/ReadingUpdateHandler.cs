@@ -31,16 +31,23 @@ namespace BrilaNo.UIModel
         {
             Task.Run(async () =>
             {
-                while (!this.sensor.IsDisposed)
+                try
                 {
-                    await this.TakeReading();
-                    await Task.Yield();
+                    while (!this.sensor.IsDisposed)
+                    {
+                        await this.TakeReading();
+                        await Task.Yield();
+                    }
                 }
-
-                // Final pulse wakes a waiting consumer after the sensor is disposed.
-                using (await this.monitor.EnterAsync())
+                finally
                 {
-                    this.monitor.Pulse();
+                    // Final pulse wakes a waiting consumer once reading ends, after the sensor is
+                    // disposed or when a read fails (as one in flight during disposal does).
+                    using (await this.monitor.EnterAsync())
+                    {
+                        this.readingEnded = true;
+                        this.monitor.Pulse();
+                    }
                 }
             });
             // Fire-and-forget; the consumer loop runs on the caller's context.
@@ -64,6 +71,8 @@ namespace BrilaNo.UIModel
         }
 
         bool invalidateReadings;
+
+        bool readingEnded;
 
         /// <summary>
         /// Drops queued readings and flags invalidation so a batch read before the action is not
@@ -95,8 +104,8 @@ namespace BrilaNo.UIModel
 
             try
             {
-                // Ends once the sensor is disposed: the reading loop pulses the monitor a last time.
-                while (!this.sensor.IsDisposed)
+                // Ends once the reading loop ends: it pulses the monitor a last time.
+                while (!this.sensor.IsDisposed && !this.readingEnded)
                 {
                     results = null;
 
