@@ -131,6 +131,24 @@ namespace BrilaNo.Tests.UIModel
         }
 
         [Fact]
+        public void FailedReadStopsTheReadingsAndTheirLoop()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var sensor = storage.Sensor("A1");
+                    var model = (await new TestContext(storage).CreateSensorModel(sensor)).Data;
+                    for (int i = 0; i < 500 && model.ReadingsData.Single().ResultDisplay == string.Empty; i++)
+                        await Task.Delay(10);
+                    sensor.ReadFailure = new Calrira.SensorLibrary.Errors.SensorIOException("unplugged");
+                    for (int i = 0; i < 500 && model.ReadingsData.Single().ResultDisplay != "-"; i++)
+                        await Task.Delay(10);
+
+                    Assert.Equal("-", model.ReadingsData.Single().ResultDisplay);
+                });
+        }
+
+        [Fact]
         public void SettingEditedOnTheScreenIsSavedAndGivenBackToTheSensorWhenReopened()
         {
             using (var storage = new TempSystemData())
