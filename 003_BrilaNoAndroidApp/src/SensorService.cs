@@ -51,6 +51,7 @@ namespace BrilaNo.AndroidApp {
 				new Sensor5012Factory(),
 				new SensorPnPFactory(),
 				new SensorBPMEFactory(),
+				new Sensor4020Factory(),
 				new SensorCPMFactory(),
 				new SensorCalriraNetworkDeviceFactory(),
 				new SensorGATTFactory(),

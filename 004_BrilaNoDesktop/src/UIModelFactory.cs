@@ -43,6 +43,7 @@ namespace BrilaNo.Desktop
 				new Sensor5012Factory(),
 				new SensorPnPFactory(),
 				new SensorBPMEFactory(),
+				new Sensor4020Factory(),
 				new SensorCPMFactory(),
 				new SensorCalriraNetworkDeviceFactory(),
 				new SensorGATTFactory(),

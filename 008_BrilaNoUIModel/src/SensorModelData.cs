@@ -307,13 +307,11 @@ namespace BrilaNo.UIModel
                             if (logStream != null)
                             {
                                 await logStream.WriteLineAsync(LogFormat.CreateLogEntry(results, timestamp));
+
+                                // The interval is measured from the previous line written.
+                                lastTimestamp = timestamp;
                             }
                         }
-
-                        // lastTimestamp advances on every batch while logging is on, whether or
-                        // not the batch was written. The interval is measured from the previous
-                        // batch received, not from the previous line written.
-                        lastTimestamp = timestamp;
                     }
                 }
             }
@@ -493,9 +491,7 @@ namespace BrilaNo.UIModel
 
                     ReadingDataRange CalculateRange(double maxValue, double minValue, NumUnit unit)
                     {
-                        // The raw result value is used here, while min and max are in the display
-                        // unit.
-                        double value = result.Value;
+                        double value = result.Reading.Unit.ConvertTo(result.Value, unit);
                         var min = ReadingFormatter.Format(" ", unit, minValue, maxValue);
                         var max = ReadingFormatter.Format(" ", unit, maxValue, maxValue);
 

@@ -87,8 +87,8 @@ namespace BrilaNo.Tests.SensorScreen
         }
 
         /// <summary>
-        /// Each batch passing the condition is one line after the header; a condition never met
-        /// leaves the header alone.
+        /// Each batch passing the interval and the condition is one line after the header (every
+        /// 0.1 s for half a second); a condition never met leaves the header alone.
         /// </summary>
         [Fact]
         public void LoggingWritesTheBatchesThatMeetTheCondition()
@@ -104,6 +104,9 @@ namespace BrilaNo.Tests.SensorScreen
                         {
                             LoggingOptions = editor =>
                             {
+                                editor.LoggingIntervalSelected = comparison == 1;
+                                editor.LoggingIntervalValue = "0.1";
+                                editor.LoggingIntervalValueUnitSelectedIndex = 0;
                                 editor.LoggingConditionSelected = true;
                                 editor.LoggingConditionComparisonSelectedIndex = comparison;
                                 editor.LoggingConditionValue = "0";
@@ -118,7 +121,7 @@ namespace BrilaNo.Tests.SensorScreen
                 });
                 var logs = Directory.GetFiles(FileHelper.ExternalLogsDir).Except(before).OrderBy(File.GetCreationTimeUtc).Select(File.ReadAllLines).ToList();
                 Assert.Equal(2, logs.Count);
-                Assert.True(logs[0].Length > 2);
+                Assert.InRange(logs[0].Length, 4, 8);
                 var entry = JObject.Parse(logs[0][1]);
                 Assert.Equal("Measurement.ForwardAveragePower", (string)entry["results"][0]["reading"]);
                 Assert.True((double)entry["results"][0]["value"] > 0);

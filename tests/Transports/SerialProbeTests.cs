@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
+using BrilaNo.Desktop;
 using Calrira.SensorLibrary;
 using Calrira.SensorLibrary.Desktop;
 using Microsoft.Win32.SafeHandles;
+using Nito.AsyncEx;
 using Xunit;
 
 namespace BrilaNo.Tests.Transports
@@ -66,6 +69,61 @@ namespace BrilaNo.Tests.Transports
             Assert.True((await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(10))).MatchesDisconnectedDevice(stream));
             factory.Dispose();
             stream.Dispose();
+        }
+
+        /// <summary>
+        /// A 4020 identification block, as the serial probe reads it, is made a sensor by the
+        /// desktop program's own sensor factory list; the serial comes from EEPROM page 4.
+        /// </summary>
+        [Fact]
+        public void FourOhTwoZeroIdentificationBecomesASensorThroughTheProgramsFactories()
+        {
+            AsyncContext.Run(async () =>
+            {
+                using var program = new UIModelFactory();
+                var factories = (IEnumerable<ISensorFactory>)typeof(UIModelFactory)
+                    .GetField("sensorFactories", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(program);
+                var stream = new MemoryIdentificationStream(Encoding.ASCII.GetBytes("4021    1.00    0123456789abcdef0050plus more").Take(40).ToArray(), "S123");
+                Sensor sensor = null;
+                foreach (var factory in factories)
+                {
+                    var created = await factory.CreateSensor(stream);
+                    if (created.HasValue) { sensor = created.Value; break; }
+                }
+                Assert.Equal(("4021", "4020", "S123"), (sensor.Model, sensor.ModelFamily.Name, sensor.Serial));
+                Assert.Equal(new byte[] { (byte)'Z', 4, 48 }, stream.Commands[0]);
+            });
+        }
+
+        private sealed class MemoryIdentificationStream : SensorStream.IdentificationSensorStream
+        {
+            private readonly string eeprom;
+            public readonly List<byte[]> Commands = new List<byte[]>();
+
+            public MemoryIdentificationStream(byte[] identification, string serial)
+            {
+                Identification = identification;
+                eeprom = serial;
+            }
+
+            public override byte[] Identification { get; }
+            public override string ConnectionDescription => "memory";
+            public override int Timeout { get; set; }
+            public override void Dispose() { }
+            public override bool IsSameDevice(SensorStream other) => other == this;
+
+            public override Task Write(byte[] data)
+            {
+                Commands.Add(data);
+                return Task.CompletedTask;
+            }
+
+            /// <summary>EEPROM replies: the serial's byte at the last address asked for, then 0xFF.</summary>
+            public override Task<byte[]> Read(int bytesToRead)
+            {
+                int index = Commands[Commands.Count - 1][2] - 48;
+                return Task.FromResult(new[] { index < eeprom.Length ? (byte)eeprom[index] : (byte)0xFF, (byte)0 });
+            }
         }
     }
 }

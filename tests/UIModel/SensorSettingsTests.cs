@@ -30,6 +30,11 @@ namespace BrilaNo.Tests.UIModel
                     };
                     await model.Data.Readings.Single().Actions[0].Run(view);
                     Assert.Equal(UnitKind.Power.Milliwatts, store.GetReadingUnit(TestSensor.Power, 0.5));
+                    // The range bar: 500 mW of 0..2000 mW.
+                    var reading = model.Data.ReadingsData.Single();
+                    for (int i = 0; i < 500 && !(reading.DataRange?.ValueOrDefault().Max ?? "").EndsWith("mW"); i++)
+                        await Task.Delay(10);
+                    Assert.Equal(0.25, reading.DataRange.Value.Value, 3);
                     await sensor.Close(model.Data.SessionData.SessionModel);
 
                     var reopened = storage.Sensor("A1");
