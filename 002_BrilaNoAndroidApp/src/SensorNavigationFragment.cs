@@ -113,6 +113,15 @@ namespace BrilaNo.AndroidApp
 			drawerAdapter = null;
 		}
 
+		/// <summary>
+		/// The fragment is retained, so this runs only when its screen is closed for good.
+		/// </summary>
+		public override void OnDestroy()
+		{
+			base.OnDestroy();
+			sensor.ScreenClosed();
+		}
+
 		public override void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)
 		{
 			base.OnCreateOptionsMenu(menu, inflater);

@@ -79,6 +79,8 @@ namespace BrilaNo.Desktop
 
 		public IPanelContentModel ViewPanel => this.viewPanel;
 
+		public void ScreenClosed() => data.ScreenClosed();
+
 		public Task MoveReadingDataTo(IReadingDataModel readingData, int newPosition) =>
 			this.data.MoveReadingDataTo(readingData, newPosition);
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using BrilaNo.UIModel;
+using Calrira.Sessions;
 using Calrira.Utilities;
 using Microsoft.Win32;
 using Nito.AsyncEx;
@@ -114,8 +115,19 @@ namespace BrilaNo.Desktop.Windows
 
 			foreach (var fileName in dialog.FileNames)
 			{
-				using (var stream = File.OpenRead(fileName))
-					await sessionList.ImportSession(stream);
+				try
+				{
+					using (var stream = File.OpenRead(fileName))
+						await sessionList.ImportSession(stream);
+				}
+				catch (SessionInUseException)
+				{
+					await ShowErrorMessage(SessionInUseImport);
+				}
+				catch (Exception)
+				{
+					await ShowErrorMessage(ErrorImportingSession);
+				}
 			}
 		}
 
@@ -127,6 +139,7 @@ namespace BrilaNo.Desktop.Windows
 		public void OpenSensorView(IDesktopSensorModel sensor)
 		{
 			new SensorView(sensor) { Owner = this }.ShowDialog();
+			sensor.ScreenClosed();
 		}
 
 		#endregion

@@ -1544,6 +1544,8 @@ namespace BrilaNo.UIModel
 
         #endregion SessionModel
 
+        public void ScreenClosed() => (sensor as DummySensor)?.Dispose();
+
         internal bool IsCurrentMode(SensorMode mode)
         {
             return mode == sensor.CurrentMode;

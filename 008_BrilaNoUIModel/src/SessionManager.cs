@@ -396,7 +396,11 @@ namespace BrilaNo.UIModel
             var modelFamily = new ModelFamily(session.ModelFamily);
             if (session.Serial != null)
             {
-                var sessionModel = this.FindSession(modelFamily, session.Model, session.Serial);
+                SessionModelBase sessionModel;
+                if (!this.sessions.TryGetValue(new SessionLookupSerial(modelFamily, session.Serial), out sessionModel))
+                {
+                    sessionModel = new SessionModelSerial(this, null, modelFamily, session.Model, session.Serial, new Session());
+                }
                 // A setup for a sensor that is currently in use is not overwritten.
                 if (sessionModel.SessionInUse())
                 {

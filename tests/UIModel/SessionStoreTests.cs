@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using BrilaNo.Tests.Desktop;
 using BrilaNo.UIModel;
 using Calrira.Sessions;
 using Xunit;
@@ -68,6 +69,10 @@ namespace BrilaNo.Tests.UIModel
                 });
         }
 
+        /// <summary>
+        /// A sensor's file gets that sensor's own entry even when the family has a default preset,
+        /// which stays as it was.
+        /// </summary>
         [Fact]
         public void ImportAddsASessionAndRefusesFilesWithoutFamilyOrForASessionInUse()
         {
@@ -75,20 +80,24 @@ namespace BrilaNo.Tests.UIModel
                 storage.Run(async () =>
                 {
                     var context = new TestContext(storage);
-                    Stream File(string serial) => new MemoryStream(Encoding.UTF8.GetBytes(
-                        "<session version=\"6\"><model>5015</model>" + (serial == null ? "" : "<model-family>5010</model-family><serial>" + serial + "</serial>") + "</session>"));
+                    const string family = "<model-family>5010</model-family>";
+                    Stream File(string fields) => new MemoryStream(Encoding.UTF8.GetBytes("<session version=\"6\"><model>5015</model>" + fields + "</session>"));
 
-                    await context.SessionList.ImportSession(File("B2"));
-                    Assert.Contains("B2", context.SessionEntries().Single().Name);
+                    await context.SessionList.ImportSession(File(family));
+                    await context.SessionList.ImportSession(File(family + "<serial>B2</serial>"));
+                    Assert.Contains("B2", context.SessionEntries()[1].Name);
+                    var files = Directory.GetFiles(storage.SessionFolder).Select(System.IO.File.ReadAllText).ToList();
+                    Assert.Equal(2, files.Count);
+                    Assert.Single(files, text => text.Contains("B2"));
 
-                    var error = await Assert.ThrowsAnyAsync<System.Exception>(() => context.SessionList.ImportSession(File(null)));
+                    var error = await Assert.ThrowsAnyAsync<System.Exception>(() => context.SessionList.ImportSession(File("")));
                     Assert.Equal("InvalidSensorFileException", error.GetType().Name);
 
                     var sensor = storage.Sensor("B2");
                     var session = (await context.CreateSensorModel(sensor)).Data.SessionData.SessionModel;
-                    await Assert.ThrowsAsync<SessionInUseException>(() => context.SessionList.ImportSession(File("B2")));
+                    await Assert.ThrowsAsync<SessionInUseException>(() => context.SessionList.ImportSession(File(family + "<serial>B2</serial>")));
                     await sensor.Close(session);
-                    Assert.Single(context.SessionEntries());
+                    Assert.Equal(2, context.SessionEntries().Count);
                 });
         }
 
@@ -117,7 +126,7 @@ namespace BrilaNo.Tests.UIModel
         }
 
         [Fact]
-        public void EditOpensTheSessionWithoutItsSensorAndASecondEditIsRefused()
+        public void EditOpensTheSessionWithoutItsSensorAndASecondEditIsRefusedUntilTheFirstIsClosed()
         {
             using (var storage = new TempSystemData())
                 storage.Run(async () =>
@@ -138,7 +147,16 @@ namespace BrilaNo.Tests.UIModel
                     await edit.Run(view);
                     Assert.Single(view.Errors);
                     Assert.Single(view.Opened);
-                    await ((DummySensor)opened.Data.SessionData.GetSensor()).Close(session);
+
+                    // Closing the edit's screen frees the session for another edit, then a delete.
+                    opened.ScreenClosed();
+                    await DesktopDeviceListTests.Until(() => !session.SessionInUse());
+                    await edit.Run(view);
+                    Assert.Equal(2, view.Opened.Count);
+                    view.Opened[1].ScreenClosed();
+                    await DesktopDeviceListTests.Until(() => !session.SessionInUse());
+                    await context.SessionEntries().Single().Action("DeleteSessionAction").Run(view);
+                    Assert.Empty(context.SessionEntries());
                 });
         }
     }

@@ -131,6 +131,7 @@ namespace BrilaNo.Tests.UIModel
         public SensorModelData Data { get; }
         public IReadOnlyList<IReadingDataModel> Readings => Data.ReadingsData;
         public IReadOnlyList<IConfigModel> Configurations => Data.Configurations;
+        public void ScreenClosed() => Data.ScreenClosed();
     }
 
     /// <summary>The front end's context model, with the HTTP connection types and no scanners.</summary>

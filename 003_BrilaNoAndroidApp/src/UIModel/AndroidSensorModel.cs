@@ -38,6 +38,7 @@ namespace BrilaNo.AndroidApp.UIModel {
 
 		public IReadOnlyList<IReadingDataModel> Readings => data.ReadingsData;
 		public IReadOnlyList<IConfigModel> Configurations => data.Configurations;
+		public void ScreenClosed() => data.ScreenClosed();
 		public string Title => data.Title;
 		public StatusModel Status => data.Status;
 		public bool IsLogging => data.IsLogging;

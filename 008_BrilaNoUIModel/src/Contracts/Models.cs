@@ -16,6 +16,13 @@ namespace BrilaNo.UIModel
         IReadOnlyList<IReadingDataModel> Readings { get; }
 
         IReadOnlyList<IConfigModel> Configurations { get; }
+
+        /// <summary>
+        /// Called when the screen closes for good: an offline edit's placeholder sensor is
+        /// disposed, which ends its readings and frees its session. A connected sensor is left as
+        /// it is.
+        /// </summary>
+        void ScreenClosed();
     }
 
     /// <summary>
