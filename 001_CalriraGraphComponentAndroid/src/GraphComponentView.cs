@@ -105,12 +105,12 @@ namespace Calrira.GraphComponent.Android
                         return true;
                     }
                 case MotionEventActions.Move:
-                    // Only the batched historical samples are forwarded; the event's current
-                    // position is not sent as a move.
+                    // The batched historical samples are forwarded first, then the current position.
                     for (var i = 0; i < e.HistorySize; i++)
                     {
                         graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.Move, new HistoricalPositionData(e, i)));
                     }
+                    graphComponent?.OnTouchEvent(new TouchEvent(TouchEventAction.Move, new MotionEventPositionData(e)));
                     return true;
                 default:
                     // Every action is reported as handled, so this view keeps receiving the rest

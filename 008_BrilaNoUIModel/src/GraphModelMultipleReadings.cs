@@ -61,7 +61,9 @@ namespace BrilaNo.UIModel
             // Keeps only the currently selected readings that are still in the new list, in their
             // current order. Readings not previously selected are never added here, so an empty
             // selection stays empty.
-            var untrimmed = this.readings.Where(reading => readings.Any(readingModel => reading == readingModel.Reading));
+            // The selection is copied first, since SetReadings clears this.readings before it
+            // reads its argument.
+            var untrimmed = this.readings.Where(reading => readings.Any(readingModel => reading == readingModel.Reading)).ToList();
             return SetReadings(readings: untrimmed);
         }
 
@@ -276,9 +278,9 @@ namespace BrilaNo.UIModel
         /// </summary>
         protected async Task SetReadings(IEnumerable<DoubleReading> readings)
         {
-            // The backing list is cleared before the new items are copied in. Passing a lazy query
-            // over this same list, as ReadingsListUpdated does, would read it after Clear. The
-            // saved list and the change notification always see the final list.
+            // The backing list is cleared before the new items are copied in, so a lazy query over
+            // this same list would read it after Clear; callers pass a copy. The saved list and the
+            // change notification always see the final list.
             this.readings.Clear();
             this.readings.AddRange(readings);
 

@@ -322,8 +322,8 @@ namespace BrilaNo.UIModel
         var lastSegment = this.segments.Last();
         lastSegment.AddTimeValuePair(new TimeDataSegment.TimeValuePair(result.Timestamp, result.Value));
 
-        // Any marker whose X lies between the two newest points gets the nearer point's Y; on a
-        // tie the newer point wins.
+        // Any marker whose X lies between the two newest points gets the nearer point's Y, in the
+        // reading's unit; on a tie the newer point wins.
         if (lastSegment.Count >= 2)
         {
           var p1 = lastSegment[lastSegment.Count - 2];
@@ -338,11 +338,11 @@ namespace BrilaNo.UIModel
                 {
                   if (Math.Abs(p1.X - marker.Value) > Math.Abs(p2.X - marker.Value))
                   {
-                    readingEntry.Value = p1.Y;
+                    readingEntry.Value = lastSegment.RawYValueAt(lastSegment.Count - 2);
                   }
                   else
                   {
-                    readingEntry.Value = p2.Y;
+                    readingEntry.Value = lastSegment.RawYValueAt(lastSegment.Count - 1);
                   }
 
                   break;
@@ -571,8 +571,8 @@ namespace BrilaNo.UIModel
         this.parent.timeData.Markers.AddRange(this.Markers);
       }
       /// <summary>
-      /// Returns the Y of the point closest in X to xValue in the first segment spanning it, or NaN
-      /// if the reading has no trace or no segment covers xValue.
+      /// Returns the Y, in the reading's unit, of the point closest in X to xValue in the first
+      /// segment spanning it, or NaN if the reading has no trace or no segment covers xValue.
       /// </summary>
       protected override double GetYValueForReadingXValue(Reading reading, double xValue)
       {
@@ -598,7 +598,7 @@ namespace BrilaNo.UIModel
 
                 var point = seg[mid];
                 if (point.X == xValue)
-                  return point.Y; // exact match
+                  return seg.RawYValueAt(mid); // exact match
 
                 if (point.X > xValue)
                   high = mid - 1;
@@ -612,7 +612,7 @@ namespace BrilaNo.UIModel
                 best = low - 1;
               if (low < seg.Count - 1 && Math.Abs(seg[low + 1].X - xValue) < Math.Abs(seg[best].X - xValue))
                 best = low + 1;
-              return seg[best].Y;
+              return seg.RawYValueAt(best);
             }
 
             return double.NaN;

@@ -11,10 +11,10 @@ namespace MeterStandIn
     internal sealed class NetworkDevice
     {
         // Channel settings: forward full scale in watts (reflected full scale is a tenth of it),
-        // and the envelope's sample count and interval in seconds.
+        // and the envelope's sample count and interval in microseconds.
         private const double FullScale = 100.0;
         private const int EnvelopeSamples = 32;
-        private const double EnvelopeInterval = 1e-6;
+        private const double EnvelopeInterval = 1.0;
 
         private readonly string serial;
         private readonly Func<double> clock;
@@ -72,7 +72,7 @@ namespace MeterStandIn
                             Property("Forward", "Measurement.ForwardAveragePower", "ValueWithStatus[Double]", new object[] { "channels", 0, "forward" }, "Unit.Watts", null, FullScale),
                             Property("Reflected", "Measurement.ReflectedAveragePower", "ValueWithStatus[Double]", new object[] { "channels", 0, "reflected" }, "Unit.Watts", null, FullScale / 10),
                             Property("Line", "Measurement.LineStatus", "String", new object[] { "channels", 0, "status" }),
-                            Property("Envelope", "Measurement.PowerTimeSeries", "UniformSequence", new object[] { "envelope" }, "Unit.Watts", "Unit.Seconds", FullScale),
+                            Property("Envelope", "Measurement.PowerTimeSeries", "UniformSequence", new object[] { "envelope" }, "Unit.Watts", "Unit.Microseconds", FullScale),
                         }
                     },
                 }

@@ -109,7 +109,7 @@ namespace BrilaNo.Tests.Network
                 Assert.Equal((string)channel["status"], ((ReadingResult.StringResult)results[2]).Value);
                 var trace = (ReadingResult.DoubleArrayResult)results[3];
                 Assert.Equal(envelope["DataSet"].Values<double>(), trace.Value);
-                Assert.Equal(new[] { 0, 1e-6, 100 }, new[] { trace.XAxisStart, trace.XAxisInterval, trace.MaxValue });
+                Assert.Equal(new[] { 0, 1.0, 100 }, new[] { trace.XAxisStart, trace.XAxisInterval, trace.MaxValue });
             }
         }
 

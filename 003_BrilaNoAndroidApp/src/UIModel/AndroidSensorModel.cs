@@ -12,9 +12,9 @@ using Calrira.SensorLibrary;
 namespace BrilaNo.AndroidApp.UIModel {
 	/// <summary>
 	/// The sensor screen of the Android app over the platform-neutral sensor data. The drawer lists
-	/// the readings, the configuration, the reading table, one entry per graph and a "new graph"
-	/// entry; a pressed entry is shown in the right panel when there is one, else in the left.
-	/// The reading list always goes to the left panel.
+	/// the readings, the configuration, the reading table, one entry per graph and, under a "new
+	/// graph" header, one entry per graph kind; a pressed entry is shown in the right panel when
+	/// there is one, else in the left. The reading list always goes to the left panel.
 	/// </summary>
 	internal sealed class AndroidSensorModel : IAndroidSensorModel {
 		private readonly SensorModelData data;
@@ -125,7 +125,10 @@ namespace BrilaNo.AndroidApp.UIModel {
 			foreach (var graph in data.Graphs) {
 				DrawerEntries.Add(new GraphEntry(this, graph));
 			}
-			DrawerEntries.Add(new NewGraphEntry(this));
+			DrawerEntries.Add(new HeaderEntry(Resources.NewGraph));
+			foreach (var kind in new[] { GraphKind.Bar, GraphKind.Time, GraphKind.DataSet }) {
+				DrawerEntries.Add(new NewGraphEntry(this, new NewGraphAction(data, kind)));
+			}
 		}
 
 		private void ShowPanel(IPanelContentModel panel) {
@@ -138,20 +141,15 @@ namespace BrilaNo.AndroidApp.UIModel {
 		}
 
 		/// <summary>
-		/// Asks for a name and a reading, then adds a time graph of that reading.
+		/// Runs a new-graph action and shows the graph it adds.
 		/// </summary>
-		private async Task CreateGraph(ISensorView view) {
+		private async Task CreateGraph(ISensorView view, NewGraphAction action) {
 			CloseDrawer?.Invoke(this, EventArgs.Empty);
-			var creator = new GraphCreatorModel(Resources.NewTimeGraph, data.Readings, data.Readings.Count > 0 ? 0 : -1);
-			if (!await view.ShowGraphCreatorDialog(creator)) {
-				return;
+			var count = data.Graphs.Count;
+			await action.Run(view);
+			if (data.Graphs.Count > count) {
+				ShowPanel(Panel(data.Graphs.Last()));
 			}
-			var reading = ((ReadingModel)creator.SelectedReading).Reading;
-			var settings = new TimeGraphSettings(data.SessionData, creator.GraphName, reading.Unit.UnitKind,
-				new[] { reading.ID }, new Scaling.Automatic(), new ReadingUnitSelectionAutomatic());
-			var graph = await TimeGraphModel.Create(data, settings, false);
-			await data.AddNewGraph(graph);
-			ShowPanel(Panel(graph));
 		}
 
 		private static IPanelContentModel Panel(IGraphModel graph) => new GraphPanel(graph);
@@ -200,15 +198,17 @@ namespace BrilaNo.AndroidApp.UIModel {
 
 		private sealed class NewGraphEntry : IDrawerEntry {
 			private readonly AndroidSensorModel parent;
+			private readonly NewGraphAction action;
 
-			public NewGraphEntry(AndroidSensorModel parent) {
+			public NewGraphEntry(AndroidSensorModel parent, NewGraphAction action) {
 				this.parent = parent;
+				this.action = action;
 			}
 
-			public string Name => Resources.NewGraph;
+			public string Name => action.Name;
 			public bool IsHeader => false;
 			public bool IsEnabled => true;
-			public Task OnPress(ISensorView view) => parent.CreateGraph(view);
+			public Task OnPress(ISensorView view) => parent.CreateGraph(view, action);
 		}
 
 		#endregion

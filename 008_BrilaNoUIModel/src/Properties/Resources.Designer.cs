@@ -416,7 +416,7 @@ namespace BrilaNo.UIModel.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Marker Label.
+        ///   Looks up a localized string similar to Marker {0}: {1}.
         /// </summary>
         internal static string MarkerEntryLabel {
             get {
@@ -434,7 +434,7 @@ namespace BrilaNo.UIModel.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Value on X Axis.
+        ///   Looks up a localized string similar to {0}: {1}.
         /// </summary>
         internal static string MarkerReadingEntryLabel {
             get {

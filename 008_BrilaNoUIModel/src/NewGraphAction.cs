@@ -1,12 +1,11 @@
 using System.Linq;
 using System.Threading.Tasks;
-using BrilaNo.UIModel;
 using Calrira.SensorLibrary;
 using static BrilaNo.CommonResources.Properties.Resources;
 
-namespace BrilaNo.Desktop
+namespace BrilaNo.UIModel
 {
-	internal enum GraphKind
+	public enum GraphKind
 	{
 		Bar,
 		Time,
@@ -18,7 +17,7 @@ namespace BrilaNo.Desktop
 	/// session; the graph starts at full scale with automatic units. Bar and time graphs take
 	/// single-value readings, data-set graphs array readings.
 	/// </summary>
-	internal sealed class NewGraphAction : IUIAction<ISensorView>
+	public sealed class NewGraphAction : IUIAction<ISensorView>
 	{
 		private readonly SensorModelData data;
 		private readonly GraphKind kind;
