@@ -12,27 +12,6 @@ namespace BrilaNo.Tests.Graphs
     /// </summary>
     public class GraphModelTests
     {
-        [Fact]
-        public void SavedBarGraphKeepsItsReadingsWhenTheSensorIsReopened()
-        {
-            using (var storage = new TempSystemData())
-                storage.Run(async () =>
-                {
-                    var sensor = storage.Sensor("A1");
-                    var model = (await new TestContext(storage).CreateSensorModel(sensor)).Data;
-                    var settings = new BarGraphSettings(model.SessionData, "Levels", UnitKind.Power, new[] { TestSensor.Power.ID }, new Scaling.FullScale(), new ReadingUnitSelectionAutomatic());
-                    await model.AddNewGraph(await BarGraphModel.Create(model, settings, false));
-                    await sensor.Close(model.SessionData.SessionModel);
-
-                    var reopened = storage.Sensor("A1");
-                    var again = (await new TestContext(storage).CreateSensorModel(reopened)).Data;
-                    var graph = Assert.IsAssignableFrom<IBarGraphModel>(Assert.Single(again.Graphs));
-                    Assert.Single(graph.BarData.Groups.SelectMany(group => group.Readings));
-                    await reopened.Close(again.SessionData.SessionModel);
-                    Assert.Equal(new[] { TestSensor.Power.ID }, ((BarGraphSettings)((GraphModelBase)graph).GraphSettings).Readings);
-                });
-        }
-
         /// <summary>
         /// The marker row names the marker and its time; the reading row under it the reading's
         /// value in the graph's unit (500 mW, as the automatic scale shows it).

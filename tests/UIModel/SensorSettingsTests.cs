@@ -111,6 +111,10 @@ namespace BrilaNo.Tests.UIModel
                     var again = (await new TestContext(storage).CreateSensorModel(reopened)).Data;
                     var graph = Assert.IsAssignableFrom<IBarGraphModel>(Assert.Single(again.Graphs));
                     Assert.Equal("Levels", graph.Name);
+                    // The rebuild on reopening keeps the graph's reading, shown and saved.
+                    Assert.Single(graph.BarData.Groups.SelectMany(group => group.Readings));
+                    await reopened.Close(again.SessionData.SessionModel);
+                    Assert.Equal(new[] { TestSensor.Power.ID }, ((BarGraphSettings)((GraphModelBase)graph).GraphSettings).Readings);
                     Assert.Empty(storage.Logged);
                 });
         }
