@@ -86,12 +86,14 @@ namespace BrilaNo.AndroidApp
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    // Only group-level handlers are attached here; items already inside an added
-                    // group get no property handler until the next OnStart.
+                    // Group-level handlers and handlers for items already inside an added group
+                    // are attached here.
                     foreach (ListGroup<TView> entry in e.NewItems.Cast<ListGroup<TView>>())
                     {
                         entry.Items.CollectionChanged += GroupEntries_CollectionChanged;
                         entry.PropertyChanged += Group_PropertyChanged;
+                        foreach (var item in entry.Items)
+                            ((INotifyPropertyChanged)item).PropertyChanged += Entry_PropertyChanged;
                     }
                     adapter?.UpdateList();
                     break;
@@ -116,6 +118,8 @@ namespace BrilaNo.AndroidApp
                     {
                         entry.Items.CollectionChanged += GroupEntries_CollectionChanged;
                         entry.PropertyChanged += Group_PropertyChanged;
+                        foreach (var item in entry.Items)
+                            ((INotifyPropertyChanged)item).PropertyChanged += Entry_PropertyChanged;
                     }
                     adapter?.UpdateList();
                     break;
@@ -187,7 +191,8 @@ namespace BrilaNo.AndroidApp
             finally
             {
                 // listView is null if the view was destroyed while awaiting.
-                listView.Clickable = true;
+                if (listView != null)
+                    listView.Clickable = true;
                 disableListViewClicks = false;
             }
         }
