@@ -252,7 +252,7 @@ namespace BrilaNo.AndroidApp
                     Helpers.ColorStringForStatus(reading?.ReadingStatus, reading?.ResultDisplay), TextView.BufferType.Spannable);
 
 				// Only row 0 with a data range has the min, max and bar views.
-				if (position == 0 && reading != null)
+				if (position == 0 && reading != null && !String.IsNullOrEmpty(reading.ResultDisplay))
 				{
 					//--Special for first item
 					if (reading.DataRange != null)
