@@ -711,8 +711,8 @@ namespace BrilaNo.GraphComponents
                     .Select(a => new { a, endY = GraphPointHelpers.PointYValue(a.a.a.line.end.Y, yAxisRange, height) })
                     .Select(a => new { a, lineLength = Distance(a.a.a.a.startX, a.a.a.startY, a.a.endX, a.endY) })
                     .Select(a => new { a, lineDistance = Math.Abs((a.a.endY - a.a.a.a.startY) * x - (a.a.a.endX - a.a.a.a.a.startX) * y + a.a.a.endX * a.a.a.a.startY - a.a.endY * a.a.a.a.a.startX) / a.lineLength })
-                    .Select(a => new { a, intersectX = x - a.lineDistance * Math.Sin(Math.PI / 2 + Math.Atan2(a.a.a.endY - a.a.a.a.a.startY, a.a.a.a.endX - a.a.a.a.a.a.startX)) })
-                    .Select(a => new { a, distance = a.intersectX >= a.a.a.a.a.a.a.startX && a.intersectX <= a.a.a.a.a.endX ? a.a.lineDistance : a.intersectX < a.a.a.a.a.a.a.startX ? Distance(a.a.a.a.a.a.a.startX, a.a.a.a.a.a.startY, x, y) : Distance(a.a.a.a.a.endX, a.a.a.a.endY, x, y) })
+                    .Select(a => new { a, projection = ((x - a.a.a.a.a.a.startX) * (a.a.a.a.endX - a.a.a.a.a.a.startX) + (y - a.a.a.a.a.startY) * (a.a.a.endY - a.a.a.a.a.startY)) / (a.a.lineLength * a.a.lineLength) })
+                    .Select(a => new { a, distance = a.projection >= 0 && a.projection <= 1 ? a.a.lineDistance : a.projection < 0 ? Distance(a.a.a.a.a.a.a.startX, a.a.a.a.a.a.startY, x, y) : Distance(a.a.a.a.a.endX, a.a.a.a.endY, x, y) })
                     .Select(a => a.distance)
                     .OrderBy(a => a)
                     .Select(a => a)
@@ -737,7 +737,9 @@ namespace BrilaNo.GraphComponents
 
             public Option<ITouchHandler> VisitMarker(Marker marker)
             {
-                return Option.Some((ITouchHandler)new MarkerMover(parent, marker, id));
+                return parent.CanMoveMarkers
+                    ? Option.Some((ITouchHandler)new MarkerMover(parent, marker, id))
+                    : Option.None<ITouchHandler>();
             }
 
             public Option<ITouchHandler> VisitDataSegment(DataSegment segment)
