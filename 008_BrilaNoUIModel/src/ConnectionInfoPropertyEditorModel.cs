@@ -38,6 +38,8 @@ namespace BrilaNo.UIModel
 				.Select(i => new PropertyModel(this, i))
 				.ToList()
 				.AsReadOnly();
+
+			UpdateIsValid();
 		}
 
 		public IReadOnlyDictionary<IConnectionInfoField, string> ToFieldValues()
@@ -72,8 +74,7 @@ namespace BrilaNo.UIModel
 
 		private void UpdateIsValid()
 		{
-			// Starts false and is recomputed only on a field edit, so a fresh editor reports
-			// invalid until a value is set.
+			// Computed once at construction and recomputed on every field edit.
 			IsValid = factory.Fields.All(field =>
 				field.IsValidValue(propertyValues[field]));
 		}

@@ -154,7 +154,8 @@ namespace BrilaNo.Tests.Desktop
                 await AddConnection(list, view, "http://127.0.0.1:9");
                 await AddConnection(list, view, "http://127.0.0.1:10");
 
-                view.Edit = model => { model.Properties.Single().Value = "http://127.0.0.1:11"; return true; };
+                // The editor opens on a valid connection as valid.
+                view.Edit = model => { Assert.True(model.IsValid); model.Properties.Single().Value = "http://127.0.0.1:11"; return true; };
                 await list.Entries[1].Items[0].Actions[0].Run(view);
                 Assert.Equal(new[] { "http://127.0.0.1:11", "http://127.0.0.1:10" }, RememberedOnDisk().Select(device => (string)device["Url"]));
 
