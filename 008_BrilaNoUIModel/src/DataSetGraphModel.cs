@@ -400,10 +400,10 @@ namespace BrilaNo.UIModel
                             ? this.parent.UnitKind.InferUnit(this.result.MaxValue, this.parent.reading.Unit, this.parent.currentUnit)
                             : this.parent.UnitKind.InferUnit(this.result.MaxValue, this.parent.reading.Unit);
 
-                    // The maximum is converted from the unit kind's default unit, while the
-                    // automatic-scaling path converts from the reading's unit. The full-scale
+                    // The maximum is converted from the reading's unit, as in the
+                    // automatic-scaling path. The full-scale
                     // range does not depend on the data samples at all.
-                    double maxValue = this.parent.UnitKind.DefaultUnit.ConvertTo(this.result.MaxValue, newUnit);
+                    double maxValue = this.parent.reading.Unit.ConvertTo(this.result.MaxValue, newUnit);
                     double minValue = newUnit.InferMinimumFromMaximum(maxValue);
                     
                     // In some cases (like dBm and dBm10) the maximum value is lower than the minimum value, so we swap them.
@@ -423,7 +423,7 @@ namespace BrilaNo.UIModel
                 public object VisitSelectedUnit(ReadingUnitSelectedUnit selection)
                 {
                     NumUnit unit = selection.Unit;
-                    double maxValue = this.parent.UnitKind.DefaultUnit.ConvertTo(this.result.MaxValue, unit);
+                    double maxValue = this.parent.reading.Unit.ConvertTo(this.result.MaxValue, unit);
                     double minValue = unit.InferMinimumFromMaximum(maxValue);
 
                     // In some cases (like dBm and dBm10) the maximum value is lower than the minimum value, so we swap them.
