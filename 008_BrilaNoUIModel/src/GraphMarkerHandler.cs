@@ -147,6 +147,7 @@ namespace BrilaNo.UIModel
                     if (this.value != value) {
                         this.value = value;
                         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Value)));
+                        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Name)));
                         parent.MarkerValuesUpdated?.Invoke(parent, new EventArgs());
                     }
                 }
