@@ -32,6 +32,7 @@ namespace BrilaNo.UIModel
 			// IndexOf gives -1 if data.Unit is not in the list, which UpdateIsValid treats as
 			// invalid.
 			SelectedUnitIndex = units.IndexOf( data.Unit );
+			UpdateIsValid();
 		}
 
 		public string Title { get; }
