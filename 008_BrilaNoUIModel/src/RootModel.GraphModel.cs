@@ -336,7 +336,7 @@ namespace BrilaNo.UIModel
               {
                 if (Equals(readingEntry.Reading, result.Reading))
                 {
-                  if (Math.Abs(p1.X - marker.Value) > Math.Abs(p2.X - marker.Value))
+                  if (Math.Abs(p1.X - marker.Value) < Math.Abs(p2.X - marker.Value))
                   {
                     readingEntry.Value = lastSegment.RawYValueAt(lastSegment.Count - 2);
                   }
