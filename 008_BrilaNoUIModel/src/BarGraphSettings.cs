@@ -105,8 +105,9 @@ namespace BrilaNo.UIModel
         {
             using (await this.sessionData.ModificationLock())
             {
+                var newReadings = readings.ToList();
                 this.readings.Clear();
-                this.readings.AddRange(readings);
+                this.readings.AddRange(newReadings);
             }
 
             await this.sessionData.UpdateSessionData();
