@@ -115,6 +115,7 @@ namespace Android.Bluetooth
         public bool WriteCharacteristic(BluetoothGattCharacteristic characteristic) => false;
         public bool ReadDescriptor(BluetoothGattDescriptor descriptor) => false;
         public void Disconnect() { }
+        public void Close() { }
     }
 
     public abstract class BluetoothGattCallback : Java.Lang.Object

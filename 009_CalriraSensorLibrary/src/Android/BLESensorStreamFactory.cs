@@ -61,7 +61,11 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
         {
             return null;
         }
-        var adapter = ((BluetoothManager)context.GetSystemService("bluetooth")).Adapter;
+        var adapter = ((BluetoothManager?)context.GetSystemService("bluetooth"))?.Adapter;
+        if (adapter == null)
+        {
+            return null;
+        }
 
         // Between API 18 and 20 there is no BluetoothLeScanner, so the legacy StartLeScan path is
         // used.
@@ -263,9 +267,9 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
 
         public bool IsSameDevice(IRemoteDeviceInfo other)
         {
-            // Devices are compared by reference equality of their BluetoothDevice wrappers. Info
-            // from another factory type never matches.
-            return (other as BluetoothDeviceInfo)?.Device == Device;
+            // Devices are compared by equality of their BluetoothDevice wrappers. Info from
+            // another factory type never matches.
+            return Equals((other as BluetoothDeviceInfo)?.Device, Device);
         }
     }
 
@@ -557,6 +561,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
         public override void Dispose()
         {
             gatt.Disconnect();
+            gatt.Close();
         }
 
         public void Disconnect()
@@ -564,6 +569,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
             factory.DeviceDisconnected?.Invoke(
                 factory, new BLEDeviceDisconnectedEventArgs(this));
             gatt.Disconnect();
+            gatt.Close();
         }
 
         public override bool IsSameDevice(SensorStream other)
