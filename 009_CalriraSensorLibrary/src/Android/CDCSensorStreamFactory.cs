@@ -96,9 +96,9 @@ namespace Calrira.SensorLibrary.Android
                     // The extra can be absent or of another type; the as cast then gives null,
                     // which is skipped.
                     UsbDevice device = intent.GetParcelableExtra(UsbManager.ExtraDevice) as UsbDevice;
-                    // The same vendor and CDC class filter is applied to detaches, so other USB
+                    // The same vendor filter is applied to detaches, so other USB
                     // devices raise no event.
-                    if (device != null && device.VendorId == UsbVendorId && USBDeviceIsCDC(device))
+                    if (device != null && device.VendorId == UsbVendorId)
                     {
                         parent.DeviceDisconnected?.Invoke(parent, new USBDeviceDisconnectedEventArgs(device));
                     }
@@ -136,6 +136,7 @@ namespace Calrira.SensorLibrary.Android
             {
                 // find the right interface
 
+                UsbDeviceConnection connection = null;
                 try
                 {
 
@@ -151,7 +152,7 @@ namespace Calrira.SensorLibrary.Android
                     if (mDataInterface == null)
                         return Option.None<AndroidCDCSensorStream>();
 
-                    UsbDeviceConnection connection = manager.OpenDevice(device);
+                    connection = manager.OpenDevice(device);
                     if (connection == null)
                         return Option.None<AndroidCDCSensorStream>();
 
@@ -213,12 +214,18 @@ namespace Calrira.SensorLibrary.Android
                         identification.AddRange(recData.Take(rec));
                     }
 
-                    return Option.Some(new AndroidCDCSensorStream(device, connection, outEndpoint, inEndpoint, identification.ToArray()));
+                    AndroidCDCSensorStream stream = new AndroidCDCSensorStream(device, connection, outEndpoint, inEndpoint, identification.ToArray());
+                    connection = null;
+                    return Option.Some(stream);
                 }
                 catch (System.Exception e)
                 {
                     logHandler.LogException(e);
                     return Option.None<AndroidCDCSensorStream>();
+                }
+                finally
+                {
+                    connection?.Close();
                 }
             }
 
