@@ -290,9 +290,9 @@ namespace Calrira.SensorLibrary.Android
 
             public override bool IsSameDevice(SensorStream other)
             {
-                // Compares device references with ==. A stream of another type yields null, which
+                // Compares the devices by equality. A stream of another type yields null, which
                 // never equals a non-null device.
-                return (other is AndroidCDCSensorStream ? ((AndroidCDCSensorStream) other).device : null) == this.device;
+                return Equals(other is AndroidCDCSensorStream ? ((AndroidCDCSensorStream) other).device : null, this.device);
             }
 
             public override string ConnectionDescription

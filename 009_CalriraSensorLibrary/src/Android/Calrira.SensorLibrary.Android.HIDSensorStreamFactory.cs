@@ -128,6 +128,7 @@ namespace Calrira.SensorLibrary.Android {
                 // Passing true forces the claim, detaching any kernel driver already bound to the
                 // interface.
                 if(!connection.ClaimInterface(iface, true)) {
+                    connection.Close();
                     return Option.None<AndroidHIDSensorStream>();
                 }
 
@@ -137,6 +138,7 @@ namespace Calrira.SensorLibrary.Android {
                 // is used.
                 foreach(var endp in USBCommon.Endpoints(iface)) {
                     if(endp.Type != UsbAddressing.XferInterrupt) {
+                        connection.Close();
                         return Option.None<AndroidHIDSensorStream>();
                     }
                     if(endp.Direction == UsbAddressing.Out) {
@@ -147,6 +149,7 @@ namespace Calrira.SensorLibrary.Android {
                 }
 
                 if(outEndpoint == null || inEndpoint == null) {
+                    connection.Close();
                     return Option.None<AndroidHIDSensorStream>();
                 }
 
@@ -248,8 +251,8 @@ namespace Calrira.SensorLibrary.Android {
             }
 
             public override bool IsSameDevice(SensorStream other) {
-                // Compares the device references only; streams of other types never match.
-                return (other as AndroidHIDSensorStream)?.device == device;
+                // Compares the devices by equality; streams of other types never match.
+                return Equals((other as AndroidHIDSensorStream)?.device, device);
             }
 
             /// <summary>

@@ -569,7 +569,7 @@ namespace Calrira.SensorLibrary.Android
 
             public override bool IsSameDevice(SensorStream other)
             {
-                return (other is AndroidTMCSensorStream androidOther) && androidOther.device == this.device;
+                return (other is AndroidTMCSensorStream androidOther) && androidOther.device.Equals(this.device);
             }
 
             public override void Dispose()
