@@ -267,7 +267,7 @@ namespace Calrira.SensorLibrary.Android
             public override int Timeout { get => timeout; set => timeout = value; }
 
             private byte outCounter = 0x01;
-            private byte setupCounter = 0x01;
+            private byte setupCounter = 0x02;
 
             public AndroidTMCSensorStream(UsbDevice device,
                                           UsbDeviceConnection connection,
@@ -297,7 +297,7 @@ namespace Calrira.SensorLibrary.Android
             {
                 var counter = setupCounter;
                 // This tag is used as wValue for READ_STATUS_BYTE, so it stays within 2..127. The
-                // first call returns 1, then the sequence runs 2, 3, …, 127, 2, …
+                // sequence runs 2, 3, …, 127, 2, …
                 setupCounter = setupCounter >= 0x7F ? (byte)2 : (byte)(setupCounter + 1);
                 return counter;
             }
