@@ -134,7 +134,15 @@ namespace Calrira.SensorLibrary.Network.Sockets
 
                     // Receive the sensor identification.
                     var clientId = new byte[40];
-                    await encryptedStream.ReadAsync(clientId, 0, clientId.Length).TimeoutAfter(2000);
+                    for (int clientIdReceived = 0; clientIdReceived < clientId.Length;)
+                    {
+                        var count = await encryptedStream.ReadAsync(clientId, clientIdReceived, clientId.Length - clientIdReceived).TimeoutAfter(2000);
+                        if (count == 0)
+                        {
+                            throw new IOException("Device closed the connection.");
+                        }
+                        clientIdReceived += count;
+                    }
 
                     return new BPMESocketStream(this, connectionInfo, socket, encryptedStream, clientId);
                 }
@@ -211,11 +219,15 @@ namespace Calrira.SensorLibrary.Network.Sockets
             public override async Task<Byte[]> Read(int bytesToRead)
             {
                 var bytes = new Byte[bytesToRead];
-                int numBytesRecv = await this.stream.ReadAsync(bytes, 0, bytes.Length).TimeoutAfter(this.Timeout);
-                if (numBytesRecv == 0)
+                for (int offset = 0; offset < bytes.Length;)
                 {
-                    this.factory.DisconnectStream(this);
-                    throw new SensorIOException("Device has stopped returning data.");
+                    int numBytesRecv = await this.stream.ReadAsync(bytes, offset, bytes.Length - offset).TimeoutAfter(this.Timeout);
+                    if (numBytesRecv == 0)
+                    {
+                        this.factory.DisconnectStream(this);
+                        throw new SensorIOException("Device has stopped returning data.");
+                    }
+                    offset += numBytesRecv;
                 }
                 return bytes;
             }
