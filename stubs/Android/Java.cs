@@ -76,6 +76,7 @@ namespace Java.Net
         public int SoTimeout { get; set; }
         public Task SendAsync(DatagramPacket p) => Task.CompletedTask;
         public Task ReceiveAsync(DatagramPacket p) => Task.CompletedTask;
+        public void Close() { }
     }
 }
 

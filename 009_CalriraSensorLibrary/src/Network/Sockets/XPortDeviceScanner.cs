@@ -32,10 +32,17 @@ namespace Calrira.SensorLibrary.Network.Sockets
             // Broadcast must be enabled before the send. The same socket must then be used for
             // receiving, because replies come back to its port.
             DatagramSocket socket = new DatagramSocket();
-            socket.Broadcast = true;
+            try
+            {
+                socket.Broadcast = true;
 
-            await SendBroadcast(socket);
-            await ReceiveResponses(socket);
+                await SendBroadcast(socket);
+                await ReceiveResponses(socket);
+            }
+            finally
+            {
+                socket.Close();
+            }
         }
 
         private async Task SendBroadcast(DatagramSocket socket)

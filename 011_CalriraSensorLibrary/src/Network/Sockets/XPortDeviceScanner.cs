@@ -23,7 +23,7 @@ namespace Calrira.SensorLibrary.Network.Sockets {
     public override async Task Scan() {
       //begin a udp broadcast session
 
-      UdpClient udp = new UdpClient();
+      using UdpClient udp = new UdpClient();
       // Port 0 lets the OS pick a free local port, and the replies arrive there.
       udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
 
