@@ -109,7 +109,8 @@ namespace Calrira.SensorLibrary {
                 byte[] bytes = await Read();
 
                 // data is the last `count` bytes
-                return Encoding.UTF8.GetString(bytes, 6, bytes.Length - 6);
+                int digit = Math.Max(bytes[1] - '0', 0); // read in byte is ASCII encoded, convert to number
+                return Encoding.UTF8.GetString(bytes, 2 + digit, bytes.Length - 2 - digit);
             }
 
             public async Task<string> QueryBlockString(string cmd) {
