@@ -152,6 +152,14 @@ namespace Calrira.SensorLibrary
                 }
                 else
                 {
+                    try
+                    {
+                        connectingStream.Stream.Dispose();
+                    }
+                    catch (Exception ex)
+                    {
+                        log.LogException(ex);
+                    }
                     throw new DeviceUnsupportedException();
                 }
             }
