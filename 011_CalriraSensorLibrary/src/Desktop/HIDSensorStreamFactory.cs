@@ -27,6 +27,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public IEnumerable<IConnectionInfoFactory> ConnectionInfoFactories { get; } = new IConnectionInfoFactory[0];
 
 		private readonly TaskCompletionSource<object> initialScanResult = new TaskCompletionSource<object>();
+		private readonly TaskCompletionSource<object> disposedSignal = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 
 		public HIDSensorStreamFactory(IMainThreadRunner mainThreadRunner)
@@ -60,6 +61,7 @@ namespace Calrira.SensorLibrary.Desktop
 		{
 			// Set before the pulse so a woken scan loop sees the flag and leaves its while loop.
 			isDisposed = true;
+			disposedSignal.TrySetResult(null);
 			notifier.Dispose();
 			using (monitor.Enter())
 			{
@@ -102,8 +104,8 @@ namespace Calrira.SensorLibrary.Desktop
 				if (removedStreams.Count > 0 || newSensorStreams.Count > 0)
 				{
 					// Disconnects are raised before connects within one batch, and the loop waits
-					// for the handlers before it records the new streams.
-					await mainThreadRunner.InvokeAsync(() =>
+					// for the handlers before it records the new streams, unless disposed meanwhile.
+					await Task.WhenAny(mainThreadRunner.InvokeAsync(() =>
 					{
 						foreach (DesktopHIDSensorStream streamArgs in removedStreams)
 						{
@@ -114,7 +116,7 @@ namespace Calrira.SensorLibrary.Desktop
 						{
 							DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(streamArgs, null));
 						}
-					});
+					}), disposedSignal.Task);
 				}
 
 				// New streams are added only after the events are raised, so the next scan

@@ -25,6 +25,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public IEnumerable<IConnectionInfoFactory> ConnectionInfoFactories { get; } = new IConnectionInfoFactory[0];
 
 		private readonly TaskCompletionSource<object> initialScanResult = new TaskCompletionSource<object>();
+		private readonly TaskCompletionSource<object> disposedSignal = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 		public SerialSensorStreamFactoryBase(IMainThreadRunner mainThreadRunner)
 		{
@@ -52,6 +53,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public void Dispose()
 		{
 			isDisposed = true;
+			disposedSignal.TrySetResult(null);
 			notifier.Dispose();
 			using (monitor.Enter())
 			{
@@ -89,7 +91,7 @@ namespace Calrira.SensorLibrary.Desktop
 
 				if (removedStreams.Count > 0 || newSensorStreams.Count > 0)
 				{
-					await mainThreadRunner.InvokeAsync(() =>
+					await Task.WhenAny(mainThreadRunner.InvokeAsync(() =>
 					{
 						foreach (var streamArgs in removedStreams)
 						{
@@ -100,7 +102,7 @@ namespace Calrira.SensorLibrary.Desktop
 						{
 							DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(streamArgs, null));
 						}
-					});
+					}), disposedSignal.Task);
 				}
 
 				
