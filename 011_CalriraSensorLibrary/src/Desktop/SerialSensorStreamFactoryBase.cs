@@ -137,10 +137,11 @@ namespace Calrira.SensorLibrary.Desktop
 				{
 					//There was nothing in notSeenHidStreams that was removed here, so it wasn't in keptStreams
 					// => this is a new stream
+					SerialPortStream portStream = null;
 					try
 					{
 						// Fixed at 9600 baud, 8 data bits, no parity, one stop bit.
-						var portStream = new SerialPortStream(port, 9600, 8, Parity.None, StopBits.One);
+						portStream = new SerialPortStream(port, 9600, 8, Parity.None, StopBits.One);
 						portStream.Open();
 						portStream.WriteTimeout = 2000;
 						portStream.ReadTimeout = 2000;
@@ -154,6 +155,7 @@ namespace Calrira.SensorLibrary.Desktop
 					catch (Exception)
 					{
 						//dev not found
+						portStream?.Dispose();
 					}
 				}
 			}
