@@ -26,6 +26,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public IEnumerable<IConnectionInfoFactory> ConnectionInfoFactories { get; } = new IConnectionInfoFactory[0];
 
 		private readonly TaskCompletionSource<int> initialScanResult = new TaskCompletionSource<int>();
+		private readonly TaskCompletionSource<object> disposedSignal = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 
 		public VisaSensorStreamFactory(IMainThreadRunner mainThreadRunner)
@@ -66,6 +67,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public void Dispose()
 		{
 			isDisposed = true;
+			disposedSignal.TrySetResult(null);
 			notifier.Dispose();
 			using (monitor.Enter())
 			{
@@ -104,7 +106,7 @@ namespace Calrira.SensorLibrary.Desktop
 
 				if (removedStreams.Count > 0 || newSensorStreams.Count > 0)
 				{
-					await mainThreadRunner.InvokeAsync(() =>
+					await Task.WhenAny(mainThreadRunner.InvokeAsync(() =>
 					{
 						foreach (VisaSensorStream streamArgs in removedStreams)
 						{
@@ -115,7 +117,7 @@ namespace Calrira.SensorLibrary.Desktop
 						{
 							DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(streamArgs, null));
 						}
-					});
+					}), disposedSignal.Task);
 				}
 
 				foreach (var newStream in newSensorStreams)
