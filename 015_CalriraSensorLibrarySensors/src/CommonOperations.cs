@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Calrira.SensorLibrary.Sensors.Properties;
 using Nito.AsyncEx;
 
@@ -33,7 +34,7 @@ namespace Calrira.SensorLibrary.Sensors
         /// </summary>
         public static double ParseDoubleOrNaN(string str)
         {
-            return double.TryParse(str, out double result) ? result : double.NaN;
+            return double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result) ? result : double.NaN;
         }
     }
 }
