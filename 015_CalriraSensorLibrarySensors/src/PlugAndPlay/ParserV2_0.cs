@@ -667,11 +667,10 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             MeasurementSource measurementSource = ParseMeasurementSource(elem);
 
             /// Scaling factor
-            decimal scalingFactor = (decimal?)elem.Element("ScalingFactor") ?? 1;
+            decimal scalingFactor = elem.Element("ScalingFactor").ParseNullableFloatLikeDecimal() ?? 1;
 
 
-            // ScalingFactor uses the plain decimal cast rather than the float-like parser used
-            // elsewhere, so accepted number formats may differ. When absent it defaults to 1.
+            // ScalingFactor uses the float-like parser used elsewhere. When absent it defaults to 1.
             ScalarMeasurement result = new ScalarMeasurement(
                 name: name,
                 label: label,
