@@ -233,8 +233,8 @@ namespace Calrira.SensorLibrary.Sensors
                 if(avgIndex >= SmoothingSettingValue){
                     if (SmoothingSettingValue > 0)
                     {
-                        forwardPowerValue = forwardPowerValue_/SmoothingSettingValue* (1.0);
-                        reflectedPowerValue = reflectedPowerValue_/SmoothingSettingValue* (1.0);
+                        forwardPowerValue = forwardPowerValue_/avgIndex* (1.0);
+                        reflectedPowerValue = reflectedPowerValue_/avgIndex* (1.0);
                     }
                     DataReady = true;   //record the smoothened Data
                     avgIndex = 0;

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using BrilaNo.Desktop;
 using Calrira.SensorLibrary;
+using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Desktop;
 using Microsoft.Win32.SafeHandles;
 using Nito.AsyncEx;
@@ -73,7 +74,9 @@ namespace BrilaNo.Tests.Transports
 
         /// <summary>
         /// A 4020 identification block, as the serial probe reads it, is made a sensor by the
-        /// desktop program's own sensor factory list; the serial comes from EEPROM page 4.
+        /// desktop program's own sensor factory list; the serial comes from EEPROM page 4. Its
+        /// power readings average over the smoothing window, also when smoothing is lowered
+        /// while a window is filling.
         /// </summary>
         [Fact]
         public void FourOhTwoZeroIdentificationBecomesASensorThroughTheProgramsFactories()
@@ -92,6 +95,14 @@ namespace BrilaNo.Tests.Transports
                 }
                 Assert.Equal(("4021", "4020", "S123"), (sensor.Model, sensor.ModelFamily.Name, sensor.Serial));
                 Assert.Equal(new byte[] { (byte)'Z', 4, 48 }, stream.Commands[0]);
+
+                var smoothing = (ChoiceConfig)sensor.GlobalConfigs[1];
+                await smoothing.SetValue(smoothing.Choices[2]);
+                for (int i = 0; i < 9; i++)
+                    await sensor.ReadValues();
+                await smoothing.SetValue(smoothing.Choices[1]);
+                var forward = (ReadingResult.DoubleResult)(await sensor.ReadValues())[0];
+                Assert.Equal((true, 1.0), (sensor.DataReady, forward.Value));
             });
         }
 
@@ -118,9 +129,14 @@ namespace BrilaNo.Tests.Transports
                 return Task.CompletedTask;
             }
 
-            /// <summary>EEPROM replies: the serial's byte at the last address asked for, then 0xFF.</summary>
+            /// <summary>
+            /// EEPROM replies: the serial's byte at the last address asked for, then 0xFF. Any
+            /// other command reads the value 1.0.
+            /// </summary>
             public override Task<byte[]> Read(int bytesToRead)
             {
+                if (Commands[Commands.Count - 1][0] != (byte)'Z')
+                    return Task.FromResult(new byte[] { 1, 0x40, 0, 0 });
                 int index = Commands[Commands.Count - 1][2] - 48;
                 return Task.FromResult(new[] { index < eeprom.Length ? (byte)eeprom[index] : (byte)0xFF, (byte)0 });
             }
