@@ -202,14 +202,32 @@ namespace Calrira.SensorLibrary.Sensors
                 using (await Lock.LockAsync())
                 {
                     await SendCommand(Command.SendOneData, emptyBuffer);
-                    // Copied into the static field before the response is parsed, because
-                    // FromResponse reads the window length from ModeSmoothingSettingValue, not
-                    // from the sensor.
-                    ModeSmoothingSettingValue = SmoothingSettingValue;
                     responseData = await ReceiveResponse();
 
-                    var sensorData = StreamData.FromResponse(responseData);
-                    DataReady = ModeDataReady;
+                    StreamData sensorData;
+                    lock (smoothingLock)
+                    {
+                        // Copied into the static field before the response is parsed, because
+                        // FromResponse reads the window length from ModeSmoothingSettingValue, not
+                        // from the sensor.
+                        ModeSmoothingSettingValue = SmoothingSettingValue;
+                        avgIndex = windowIndex;
+                        forwardPowerValue_ = windowForward;
+                        reflectedPowerValue_ = windowReflected;
+                        peakPowerValue_ = windowPeak;
+                        burstPowerValue_ = windowBurst;
+                        crestFactorValue_ = windowCrest;
+
+                        sensorData = StreamData.FromResponse(responseData);
+
+                        windowIndex = avgIndex;
+                        windowForward = forwardPowerValue_;
+                        windowReflected = reflectedPowerValue_;
+                        windowPeak = peakPowerValue_;
+                        windowBurst = burstPowerValue_;
+                        windowCrest = crestFactorValue_;
+                        DataReady = ModeDataReady;
+                    }
                     return currentMode.ReadingAccessors.Select(readingAcc => readingAcc.GetFunc(sensorData, readingAcc.Reading)).ToList().AsReadOnly();
                 }
             }
@@ -278,6 +296,10 @@ namespace Calrira.SensorLibrary.Sensors
             protected abstract double MaxPower(StreamData sd);
 
             protected readonly AsyncLock Lock = new AsyncLock();
+
+            private static readonly object smoothingLock = new object();
+            private int windowIndex;
+            private double windowForward, windowReflected, windowPeak, windowBurst, windowCrest;
 
             protected sealed class OffsetConfig : RangedConfig
             {
@@ -752,8 +774,8 @@ namespace Calrira.SensorLibrary.Sensors
                 // copies it into the sensor's DataReady right after parsing.
                 ModeDataReady = false;
 
-                // The running sums live in static fields shared by every sensor this factory
-                // creates, so they are cleared only at the start of a new averaging window, when
+                // The running sums live in static fields that hold the window of the sensor being
+                // read, so they are cleared only at the start of a new averaging window, when
                 // avgIndex is back at 0.
                 if (avgIndex == 0)
                 {
@@ -805,11 +827,11 @@ namespace Calrira.SensorLibrary.Sensors
                         // always taken from the current packet.
                         if (ModeSmoothingSettingValue > 0)
                         {
-                            forwardPower = (float)(forwardPowerValue_ / ModeSmoothingSettingValue);
-                            reflectedPower = (float)(reflectedPowerValue_ / ModeSmoothingSettingValue);
-                            peakPower = (float)(peakPowerValue_ / ModeSmoothingSettingValue);
-                            burstPower = (float)(burstPowerValue_ / ModeSmoothingSettingValue);
-                            crestFactor = (float)(crestFactorValue_ / ModeSmoothingSettingValue);
+                            forwardPower = (float)(forwardPowerValue_ / avgIndex);
+                            reflectedPower = (float)(reflectedPowerValue_ / avgIndex);
+                            peakPower = (float)(peakPowerValue_ / avgIndex);
+                            burstPower = (float)(burstPowerValue_ / avgIndex);
+                            crestFactor = (float)(crestFactorValue_ / avgIndex);
                         }
 
                         ModeDataReady = true;
@@ -929,8 +951,8 @@ namespace Calrira.SensorLibrary.Sensors
         }
 
         /// <summary>
-        /// These statics hold the smoothing window and are shared across all sensors in the
-        /// process.
+        /// These statics hold the smoothing window of the sensor whose packet is being parsed;
+        /// each sensor keeps its own copy between reads.
         /// </summary>
         public static int avgIndex = 0;
         public static int ModeSmoothingSettingValue { get; set; }

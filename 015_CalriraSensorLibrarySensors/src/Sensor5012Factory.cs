@@ -349,11 +349,11 @@ namespace Calrira.SensorLibrary.Sensors
 					// returned without division.
 					if (this.SmoothingSettingValue > 0)
 					{
-						forwardPower = forwardPowerValue_ / this.SmoothingSettingValue;
-						reflectedPower = reflectedPowerValue_ / this.SmoothingSettingValue;
-						peakPower = peakPowerValue_ / this.SmoothingSettingValue;
-						burstPower = burstPowerValue_ / this.SmoothingSettingValue;
-						crestFactor = crestFactorValue_ / this.SmoothingSettingValue;
+						forwardPower = forwardPowerValue_ / avgIndex;
+						reflectedPower = reflectedPowerValue_ / avgIndex;
+						peakPower = peakPowerValue_ / avgIndex;
+						burstPower = burstPowerValue_ / avgIndex;
+						crestFactor = crestFactorValue_ / avgIndex;
 					}
 
 					this.DataReady = true;
