@@ -448,7 +448,7 @@ namespace Calrira.SensorLibrary.Sensors
 						break;
 
 					case var _ when filterValueConfig.Value.ID == FilterValueConfig.ID_4_5kHz:
-						filterString = "4.50000e+03";
+						filterString = "4.50000e+00";
 						break;
 
 					default:
