@@ -452,7 +452,7 @@ namespace Calrira.SensorLibrary.Sensors
                     // A channel is non-directional only when its Directional element exists and
                     // reads 0 or is empty; channels beyond the Directional list, or with a nonzero
                     // flag, get the three directional readings (forward, reflected, VSWR).
-                    if (i < dataDirectionalInfo.Count && ((int?)dataDirectionalInfo[i]).GetValueOrDefault() == 0)
+                    if (i < dataDirectionalInfo.Count && (string.IsNullOrEmpty((string)dataDirectionalInfo[i]) || ((int?)dataDirectionalInfo[i]).GetValueOrDefault() == 0))
                     {
                         newReadingInfos.Add(new NonDirectionalPowerReading(this, i));
                     }
