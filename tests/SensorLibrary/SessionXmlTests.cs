@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -106,7 +107,11 @@ namespace BrilaNo.Tests.SensorLibrary
         public void OldFileIsUpgradedToTheCurrentFormat()
         {
             var old = (Calrira.Sessions.Xml.Old.Session)new XmlSerializer(typeof(Calrira.Sessions.Xml.Old.Session)).Deserialize(new StringReader(OldFile));
-            var session = old.Upgrade();
+            // Upgraded on a machine whose culture writes a decimal comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Calrira.Sessions.Xml.Session session;
+            try { session = old.Upgrade(); } finally { CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal(("5015", "A123", "Mode.AveragePower"), (session.Model, session.Serial, session.SelectedMode));
             // A config without a unit entry is dropped.

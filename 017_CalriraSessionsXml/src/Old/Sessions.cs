@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -171,7 +172,7 @@ namespace Calrira.Sessions.Xml.Old {
             try {
                 return new ScalingSettingCustom {
                     Unit = UnitID,
-                    Max = decimal.Parse(Value),
+                    Max = decimal.Parse(Value, CultureInfo.InvariantCulture),
                     Min = decimal.Zero,
                 };
             } catch {
