@@ -83,16 +83,23 @@ namespace Calrira.UsbTmc
 		
 		// viFindRsrc already filled resName with the first match, so viFindNext runs only from the
 		// second match onward. Errors surface while enumerating, not when this method is called.
-		for (uint i = 0; i < retCnt; i++)
+		try
 		{
-			if (i > 0)
+			for (uint i = 0; i < retCnt; i++)
 			{
-				error = NativeMethods.viFindNext(findList, resName);
-				if (error < 0)
-					throw new VisaException(error);
-			}
+				if (i > 0)
+				{
+					error = NativeMethods.viFindNext(findList, resName);
+					if (error < 0)
+						throw new VisaException(error);
+				}
 
-			yield return new Resource(this, resName.ToString());
+				yield return new Resource(this, resName.ToString());
+			}
+		}
+		finally
+		{
+			NativeMethods.viClose(findList);
 		}
 	}
 
@@ -102,6 +109,7 @@ namespace Calrira.UsbTmc
 	public void Dispose()
 	{
 		NativeMethods.viClose(rmSession);
+		GC.SuppressFinalize(this);
 	}
 }
 }
