@@ -349,11 +349,11 @@ namespace Calrira.SensorLibrary.Sensors
 					// returned without division.
 					if (this.SmoothingSettingValue > 0)
 					{
-						forwardPower = forwardPowerValue_ / this.SmoothingSettingValue;
-						reflectedPower = reflectedPowerValue_ / this.SmoothingSettingValue;
-						peakPower = peakPowerValue_ / this.SmoothingSettingValue;
-						burstPower = burstPowerValue_ / this.SmoothingSettingValue;
-						crestFactor = crestFactorValue_ / this.SmoothingSettingValue;
+						forwardPower = forwardPowerValue_ / avgIndex;
+						reflectedPower = reflectedPowerValue_ / avgIndex;
+						peakPower = peakPowerValue_ / avgIndex;
+						burstPower = burstPowerValue_ / avgIndex;
+						crestFactor = crestFactorValue_ / avgIndex;
 					}
 
 					this.DataReady = true;
@@ -448,7 +448,7 @@ namespace Calrira.SensorLibrary.Sensors
 						break;
 
 					case var _ when filterValueConfig.Value.ID == FilterValueConfig.ID_4_5kHz:
-						filterString = "4.50000e+03";
+						filterString = "4.50000e+00";
 						break;
 
 					default:

@@ -25,6 +25,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public IEnumerable<IConnectionInfoFactory> ConnectionInfoFactories { get; } = new IConnectionInfoFactory[0];
 
 		private readonly TaskCompletionSource<object> initialScanResult = new TaskCompletionSource<object>();
+		private readonly TaskCompletionSource<object> disposedSignal = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 		public SerialSensorStreamFactoryBase(IMainThreadRunner mainThreadRunner)
 		{
@@ -52,6 +53,7 @@ namespace Calrira.SensorLibrary.Desktop
 		public void Dispose()
 		{
 			isDisposed = true;
+			disposedSignal.TrySetResult(null);
 			notifier.Dispose();
 			using (monitor.Enter())
 			{
@@ -89,7 +91,7 @@ namespace Calrira.SensorLibrary.Desktop
 
 				if (removedStreams.Count > 0 || newSensorStreams.Count > 0)
 				{
-					await mainThreadRunner.InvokeAsync(() =>
+					await Task.WhenAny(mainThreadRunner.InvokeAsync(() =>
 					{
 						foreach (var streamArgs in removedStreams)
 						{
@@ -100,7 +102,7 @@ namespace Calrira.SensorLibrary.Desktop
 						{
 							DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(streamArgs, null));
 						}
-					});
+					}), disposedSignal.Task);
 				}
 
 				
@@ -135,10 +137,11 @@ namespace Calrira.SensorLibrary.Desktop
 				{
 					//There was nothing in notSeenHidStreams that was removed here, so it wasn't in keptStreams
 					// => this is a new stream
+					SerialPortStream portStream = null;
 					try
 					{
 						// Fixed at 9600 baud, 8 data bits, no parity, one stop bit.
-						var portStream = new SerialPortStream(port, 9600, 8, Parity.None, StopBits.One);
+						portStream = new SerialPortStream(port, 9600, 8, Parity.None, StopBits.One);
 						portStream.Open();
 						portStream.WriteTimeout = 2000;
 						portStream.ReadTimeout = 2000;
@@ -152,6 +155,7 @@ namespace Calrira.SensorLibrary.Desktop
 					catch (Exception)
 					{
 						//dev not found
+						portStream?.Dispose();
 					}
 				}
 			}
