@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Calrira.SensorLibrary.Basic;
 using Calrira.SensorLibrary;
 using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.Sensors.Properties;

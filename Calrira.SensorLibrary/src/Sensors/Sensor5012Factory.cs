@@ -1,7 +1,6 @@
 using Calrira.SensorLibrary.Config;
 using Calrira.SensorLibrary.PulseAnalysis;
 using Calrira.SensorLibrary.Sensors.Properties;
-using Calrira.SensorLibrary.Units;
 using Calrira.Utilities;
 using Newtonsoft.Json;
 using Nito.AsyncEx;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Text;
 using Calrira.SensorLibrary.Config;
-using Calrira.SensorLibrary.Core;
 using Calrira.SensorLibrary.Errors;
 using Nito.AsyncEx;
 using static Calrira.Utilities.ListExtensions;

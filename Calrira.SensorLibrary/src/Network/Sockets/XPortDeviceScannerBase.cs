@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Calrira.SensorLibrary.Core;
 
 namespace Calrira.SensorLibrary.Network.Sockets
 {

@@ -1,4 +1,3 @@
-using Calrira.SensorLibrary.Core;
 using Calrira.SensorLibrary.PulseAnalysis;
 using System;
 using System.Xml.Linq;
