@@ -248,7 +248,7 @@ namespace Calrira.SensorLibrary.Sensors
             /// A full-scale value of 0 in the packet counts as missing, so the caller's
             /// model-specific default is used instead.
             /// </summary>
-            protected Option<double> PacketMaxPower(StreamData sd) => Some((double)sd.fullScalePowerInWatts).Where(PacketMaxPower => PacketMaxPower != 0);
+            protected Option<double> PacketMaxPower(StreamData sd) => Some((double)sd.fullScalePowerInWatts).Where(power => power != 0);
 
             protected ReadingResult.DoubleResult GetSensorTemp(StreamData sd, Reading.DoubleReading reading)
             {
@@ -739,8 +739,8 @@ namespace Calrira.SensorLibrary.Sensors
 
         private struct StreamData
         {
-            private DateTime ff;
-            public DateTime Timestamp { get => ff; set => ff = value; }
+            private DateTime timestamp;
+            public DateTime Timestamp { get => timestamp; set => timestamp = value; }
             public byte measurementType;
             public byte powerUnits;
             public byte flags;

@@ -115,8 +115,8 @@ namespace Calrira.SensorLibrary.Sensors
 				// split across several reports is joined here before decoding.
 				if (BufferEndsWithNewLine(resultData))
 				{
-					byte[] d = resultData.ToArray();
-					return Encoding.UTF8.GetString(d, 0, d.Length);
+					byte[] bytes = resultData.ToArray();
+					return Encoding.UTF8.GetString(bytes, 0, bytes.Length);
 				}
 
 				await Task.Delay(50);

@@ -395,7 +395,7 @@ namespace Calrira.SensorLibrary.Sensors
                     // A true UserInputsNormallyOpen shows the NormallyClosed text. The mapping is
                     // inverted relative to the names, so keep it consistent with how the device
                     // sets this flag.
-                    var resourcePath = parent.cpmSettings.UserInputsNormallyOpen[index] ? Properties.Resources.CPM_UserInput_NormallyClosed :
+                    var normalStateText = parent.cpmSettings.UserInputsNormallyOpen[index] ? Properties.Resources.CPM_UserInput_NormallyClosed :
                                                                                            Properties.Resources.CPM_UserInput_NormallyOpen;
                     string status;
                     ReadingStatus readingStatus;
@@ -412,7 +412,7 @@ namespace Calrira.SensorLibrary.Sensors
                         readingStatus = ReadingStatus.Normal;
                     }
 
-                    return new ReadingResult.StringResult(reading, status + " (" + resourcePath + ")", timestamp, readingStatus);
+                    return new ReadingResult.StringResult(reading, status + " (" + normalStateText + ")", timestamp, readingStatus);
                 }
             }
 

@@ -278,8 +278,8 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
         static IReadOnlyList<Measurement> ParseMeasurements(XElement elem)
         {
             return (
-                from subElem in elem.Elements().Select(ParseMeasurement)
-                select subElem
+                from measurement in elem.Elements().Select(ParseMeasurement)
+                select measurement
             ).ToList().AsReadOnly();
         }
 
