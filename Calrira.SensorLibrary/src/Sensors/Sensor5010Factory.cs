@@ -887,8 +887,7 @@ namespace Calrira.SensorLibrary.Sensors
             if (!(stream is HIDSensorStream newStream))
                 return None<Sensor>();
 
-            var result = newStream.ProductID;
-            switch (result)
+            switch (newStream.ProductID)
             {
                 case 0x5014:
                     {

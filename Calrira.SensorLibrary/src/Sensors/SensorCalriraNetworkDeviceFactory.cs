@@ -23,11 +23,9 @@ namespace Calrira.SensorLibrary.Sensors
       var json = await httpStream.GET("CalriraNetworkDevice.json");
       var schema = JsonConvert.DeserializeObject<CalriraNetworkDeviceSchemaTypes.NetworkDataSchema>(json);
 
-      json = await ReadStringById(httpStream, schema, "DeviceInfo.ModelNumber");
-      var model = json;
+      var model = await ReadStringById(httpStream, schema, "DeviceInfo.ModelNumber");
 
-      json = await ReadStringById(httpStream, schema, "DeviceInfo.ModelFamily");
-      var modelFamily = json;
+      var modelFamily = await ReadStringById(httpStream, schema, "DeviceInfo.ModelFamily");
 
       var serialNumber = await ReadStringById(httpStream, schema, "DeviceInfo.SerialNumber");
       // Serial and firmware fall back to placeholder text, but model and family are required

@@ -756,8 +756,7 @@ namespace Calrira.SensorLibrary.Sensors
                 public async Task UpdateValueFromSensor()
                 {
                     // Only a reply of exactly "1" after trimming means enabled.
-                    var boolValue = (await sensor.stream.Query(config.Query)).TrimEnd() == "1";
-                    BoolValue = boolValue;
+                    BoolValue = (await sensor.stream.Query(config.Query)).TrimEnd() == "1";
                 }
             }
 
@@ -1344,9 +1343,7 @@ namespace Calrira.SensorLibrary.Sensors
                     // again.
                     if (sequenceId != lastSequenceId || lastResult == null)
                     {
-                        var freshResult = await ExtractDoubleResultUncached(sensor, timestamp, sequenceId);
-
-                        lastResult = freshResult;
+                        lastResult = await ExtractDoubleResultUncached(sensor, timestamp, sequenceId);
                         lastSequenceId = sequenceId;
                     }
 
@@ -1470,9 +1467,7 @@ namespace Calrira.SensorLibrary.Sensors
                 {
                     if (sequenceId != lastSequenceId || lastResult == null)
                     {
-                        var freshResult = await ExtractDoubleArrayResultUncached(sensor, timestamp, sequenceId);
-
-                        lastResult = freshResult;
+                        lastResult = await ExtractDoubleArrayResultUncached(sensor, timestamp, sequenceId);
                         lastSequenceId = sequenceId;
                     }
 

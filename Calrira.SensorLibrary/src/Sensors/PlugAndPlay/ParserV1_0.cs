@@ -20,8 +20,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             // Inserts a space only at a lowercase-to-uppercase boundary. Example:
             // "Sensor.SampleRate" becomes "Sample Rate". Runs of capitals such as "ADCGain" stay
             // together.
-            var converted = Regex.Replace(lastPart, "([a-z])([A-Z])", "$1 $2");
-            return converted;
+            return Regex.Replace(lastPart, "([a-z])([A-Z])", "$1 $2");
         }
 
         /// <summary>

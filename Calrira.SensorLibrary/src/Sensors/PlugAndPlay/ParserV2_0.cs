@@ -451,15 +451,13 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
 
             // Fields are parsed before construction, so a missing Fields element fails the whole
             // dataset.
-            BinaryDataset result = new BinaryDataset(
+            return new BinaryDataset(
                 name: name,
                 query: query,
                 length: length,
                 measurementAvailableMask: measurementAvailableMask,
                 timestampField: timestampField,
                 fields: fields);
-
-            return result;
         }
 
         /// <summary>
@@ -553,15 +551,13 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             /// Fields: 
             IReadOnlyList<TextDatasetField> fields = ParseTextDatasetFields(elem.Element("Fields"));
 
-            TextDataset result = new TextDataset(
+            return new TextDataset(
                 name: name,
                 query: query,
                 length: length,
                 measurementAvailableMask: measurementAvailableMask,
                 timestampField: timestampField,
                 fields: fields);
-
-            return result;
         }
 
         /// <summary>
@@ -671,7 +667,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
 
 
             // ScalingFactor uses the float-like parser used elsewhere. When absent it defaults to 1.
-            ScalarMeasurement result = new ScalarMeasurement(
+            return new ScalarMeasurement(
                 name: name,
                 label: label,
                 unit: unit,
@@ -680,8 +676,6 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 executionTime: executionTime,
                 measurementSource: measurementSource,
                 scalingFactor: scalingFactor);
-
-            return result;
         }
 
         /// <summary>
@@ -739,7 +733,7 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             if (xIntervalField == null) throw new Exception("Invalid UniformSequenceMeasurement");
 
             // ScalingFactor defaults to 1 when absent.
-            UniformSequenceMeasurement result = new UniformSequenceMeasurement(
+            return new UniformSequenceMeasurement(
                 name: name,
                 label: label,
                 unit: unit,
@@ -752,8 +746,6 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
                 xMinimumField: xMinimumField,
                 xMaximumField: xMaximumField,
                 xIntervalField: xIntervalField);
-
-            return result;
         }
 
         // -----------------------------------------------
