@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
 {
-    /// Static methods to parse official PlugAndPlay xlm schemas
+    /// Static methods to parse official PlugAndPlay XML schemas
     public static class PnPParser
     {
         /// <summary>
