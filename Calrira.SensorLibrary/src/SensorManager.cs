@@ -230,10 +230,10 @@ namespace Calrira.SensorLibrary
         /// attached before the scan so that no event is missed.
         /// </summary>
         public async void Initialize(){
-            foreach (var stremFactory in streamFactories)
+            foreach (var streamFactory in streamFactories)
             {
-                stremFactory.DeviceConnected += StreamFactory_DeviceConnected;
-                stremFactory.DeviceDisconnected += StreamFactory_DeviceDisconnected;
+                streamFactory.DeviceConnected += StreamFactory_DeviceConnected;
+                streamFactory.DeviceDisconnected += StreamFactory_DeviceDisconnected;
             }
             await Task.WhenAll(streamFactories.Select(factory => factory.InitialScan));
             hasCompletedInitialScan = true;
