@@ -30,11 +30,11 @@ namespace Calrira.Sessions.Xml.Old
                 return null;
             }
 
-            UnitApplication ad;
+            UnitApplication appliedTo;
             // With no reading ID, the setting applies to the whole unit kind.
             if (AppliedToReadingID != null)
             {
-                ad = new UnitApplicationReading
+                appliedTo = new UnitApplicationReading
                 {
                     ReadingID = AppliedToReadingID,
                     UnitKind = UnitKindID,
@@ -42,21 +42,21 @@ namespace Calrira.Sessions.Xml.Old
             }
             else
             {
-                ad = new UnitApplicationUnitKind
+                appliedTo = new UnitApplicationUnitKind
                 {
                     UnitKind = UnitKindID,
                 };
             }
 
-            UnitSelection ae = Selection.Upgrade();
+            UnitSelection unitSelection = Selection.Upgrade();
 
             // A selection that cannot be converted drops the whole entry.
-            if (ae == null) return null;
+            if (unitSelection == null) return null;
 
             return new UnitSetting
             {
-                AppliedTo = ad,
-                Selection = ae,
+                AppliedTo = appliedTo,
+                Selection = unitSelection,
             };
         }
     }
