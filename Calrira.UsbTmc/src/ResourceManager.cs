@@ -10,7 +10,7 @@ namespace Calrira.UsbTmc
     /// </summary>
     public class ResourceManager : IResourceManager
 {
-	private static IResourceManager rmSession_;
+	private static IResourceManager instance;
 	
 	internal readonly uint rmSession;
 
@@ -49,10 +49,10 @@ namespace Calrira.UsbTmc
 	public static IResourceManager Get()
 	{
 		// The first call opens the default manager; later calls return that same instance.
-		if (rmSession_ == null)
-			rmSession_ = Create();
+		if (instance == null)
+			instance = Create();
 		
-		return rmSession_;
+		return instance;
 	}
 
 	private ResourceManager(uint rmSession)

@@ -68,7 +68,7 @@ namespace Calrira.UsbTmc
 	public IEnumerable<byte> Read()
 	{
 		var buffer = new byte[16384];
-		var elements = ReadTimeoutWorkaround(() =>
+		var bytesRead = ReadTimeoutWorkaround(() =>
 		{
 			uint returnCount;
 
@@ -77,7 +77,7 @@ namespace Calrira.UsbTmc
 		});
 
 		// Only the first returnCount bytes are valid; one call reads at most 16384 bytes.
-		return buffer.Take((int)elements);
+		return buffer.Take((int)bytesRead);
 	}
 
 	public void Write(byte[] buffer)
