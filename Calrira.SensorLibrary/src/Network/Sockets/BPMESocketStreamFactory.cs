@@ -243,7 +243,7 @@ namespace Calrira.SensorLibrary.Network.Sockets
 
             public override bool IsSameDevice(SensorStream other)
             {
-                return ((IRemoteDeviceInfo)(other as IConnectionSensorStream)?.ConnectionInfo)?.IsSameDevice(this.connectionInfo) == true;
+                return (other as IConnectionSensorStream)?.ConnectionInfo?.IsSameDevice(this.connectionInfo) == true;
             }
 
             public override void Dispose()
