@@ -93,8 +93,7 @@ namespace Calrira.SensorLibrary {
                 //sometimes, we recieve more bytes than advertised, sometimes we recieve less
 
                 // create new array that has header removed from respons and also removes excess bytes that we didn't request
-                byte[] outBytes = bytes.Skip(2 + digit).Take(lengthOfMessage).ToArray();
-                return outBytes;
+                return bytes.Skip(2 + digit).Take(lengthOfMessage).ToArray();
             }
 
             public async Task<byte[]> QueryBlockData(string cmd) {

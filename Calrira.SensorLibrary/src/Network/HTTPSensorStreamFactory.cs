@@ -53,9 +53,7 @@ namespace Calrira.SensorLibrary.Network
             var sensorTCS = new TaskCompletionSource<Sensor>();
 
             DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(stream, sensorTCS));
-            var sensor = await sensorTCS.Task;
-
-            return sensor;
+            return await sensorTCS.Task;
         }
 
         public IConnectionInfo CreateCPMConnection(string name, string hostname)
@@ -117,22 +115,15 @@ namespace Calrira.SensorLibrary.Network
                 // The body is returned whatever the status code; an error response yields its body
                 // text rather than an exception.
                 var response = await httpClient.GetAsync(BaseUrl.AppendPath(path));
-                HttpContent content = response.Content;
-
-                var contentString = await content.ReadAsStringAsync();
-                return contentString;
+                return await response.Content.ReadAsStringAsync();
             }
 
             public override async Task<string> POST(string path, string body)
             {
                 // StringContent is used without an explicit encoding or media type, so the body
                 // goes out with its default headers.
-                HttpContent requestContent = new StringContent(body);
-                var response = await httpClient.PostAsync(BaseUrl.AppendPath(path), requestContent);
-                HttpContent content = response.Content;
-
-                var contentString = await content.ReadAsStringAsync();
-                return contentString;
+                var response = await httpClient.PostAsync(BaseUrl.AppendPath(path), new StringContent(body));
+                return await response.Content.ReadAsStringAsync();
             }
 
             public override void Dispose()

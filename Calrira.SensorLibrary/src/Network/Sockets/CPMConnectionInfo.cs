@@ -29,9 +29,7 @@ namespace Calrira.SensorLibrary.Network.Sockets
         /// </summary>
         public async Task<Sensor> Connect()
         {
-            Uri baseUri = new UriBuilder("http", Hostname).Uri;
-
-            return await factory.StreamFactory.ConnectSensorStream(this, baseUri, SensorStream.HTTPSensorStream.HTTPProtocol.CPM);
+            return await factory.StreamFactory.ConnectSensorStream(this, new UriBuilder("http", Hostname).Uri, SensorStream.HTTPSensorStream.HTTPProtocol.CPM);
         }
 
         public IConnectionInfoFactory Factory
