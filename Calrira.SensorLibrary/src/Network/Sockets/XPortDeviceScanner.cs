@@ -12,7 +12,7 @@ namespace Calrira.SensorLibrary.Network.Sockets {
   // this class handles detecting XPort modules on the local subnet using UDP broadcasting
   public sealed class XPortDeviceScanner : XPortDeviceScannerBase {
     // where the discovery datagram goes; runs and tests on one machine point it at 127.0.0.1
-    public static IPEndPoint Target { get; set; } = new IPEndPoint(IPAddress.Broadcast, 0x77fe);
+    public static IPEndPoint Target { get; set; } = new IPEndPoint(IPAddress.Broadcast, xportPortNumber);
 
     public XPortDeviceScanner(ILogHandler logHandler, HTTPSensorStreamFactory httpFactory, BPMESocketStreamFactory bpmeFactory) : base(logHandler, httpFactory, bpmeFactory) {
     }
@@ -29,7 +29,7 @@ namespace Calrira.SensorLibrary.Network.Sockets {
 
       await Task.Run(() => udp.Send(new byte[] { 0x00, 0x00, 0x00, 0xE5}, 4, Target));
       // On timeout Receive throws, and the empty catch then ends the loop normally.
-      udp.Client.ReceiveTimeout = 3000;
+      udp.Client.ReceiveTimeout = responseTimeout;
       try {
         while(true) {
           IPEndPoint endpoint = null;
