@@ -63,8 +63,8 @@ namespace BrilaNo.UIModel
             // selection stays empty.
             // The selection is copied first, since SetReadings clears this.readings before it
             // reads its argument.
-            var untrimmed = this.readings.Where(reading => readings.Any(readingModel => reading == readingModel.Reading)).ToList();
-            return SetReadings(readings: untrimmed);
+            var trimmed = this.readings.Where(reading => readings.Any(readingModel => reading == readingModel.Reading)).ToList();
+            return SetReadings(readings: trimmed);
         }
 
         /// <summary>

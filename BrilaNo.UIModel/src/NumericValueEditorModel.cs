@@ -18,10 +18,10 @@ namespace BrilaNo.UIModel
 		{
 			this.config = config;
 			Title = string.Format( Properties.Resources.EditConfig, config.Name );
-			var unitString = ReadingFormatter.Format( " ", config.Metadata.Unit, config.Metadata.Max );
+			var maxString = ReadingFormatter.Format( " ", config.Metadata.Unit, config.Metadata.Max );
 			var minString = ReadingFormatter.Format( " ", config.Metadata.Unit, config.Metadata.Min );
 
-			Description = config.Description + " " + string.Format( Properties.Resources.EditConfigRangeMessage, unitString, minString );
+			Description = config.Description + " " + string.Format( Properties.Resources.EditConfigRangeMessage, maxString, minString );
 			units = config.Unit.UnitKind.Units;
 			UnitNames = units.Select( unit => unit.LongName ).ToList().AsReadOnly();
 

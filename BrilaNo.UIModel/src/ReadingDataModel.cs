@@ -19,7 +19,7 @@ namespace BrilaNo.UIModel
         public ReadingModel Reading
         {
             get { return reading; }
-            set { if (reading != value) { reading = value; helper?.Invoke(this, new PropertyChangedEventArgs(nameof(Reading))); } }
+            set { if (reading != value) { reading = value; propertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Reading))); } }
         }
 
         IReadingModel IReadingDataModel.Reading => Reading;
@@ -27,13 +27,13 @@ namespace BrilaNo.UIModel
         public string ResultDisplay
         {
             get { return resultDisplay; }
-            set { if (resultDisplay != value) { resultDisplay = value; helper?.Invoke(this, new PropertyChangedEventArgs(nameof(ResultDisplay))); } }
+            set { if (resultDisplay != value) { resultDisplay = value; propertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ResultDisplay))); } }
         }
 
         public StatusModel ReadingStatus
         {
             get { return readingStatus; }
-            set { if (readingStatus != value) { readingStatus = value; helper?.Invoke(this, new PropertyChangedEventArgs(nameof(ReadingStatus))); } }
+            set { if (readingStatus != value) { readingStatus = value; propertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ReadingStatus))); } }
         }
         
         public Option<ReadingDataRange> DataRange
@@ -41,14 +41,14 @@ namespace BrilaNo.UIModel
             get { return dataRange; }
             // Option comparison here uses whatever != the Option type defines, which decides
             // whether an equal range re-raises the notice.
-            set { if (dataRange != value) { dataRange = value; helper?.Invoke(this, new PropertyChangedEventArgs(nameof(DataRange))); } }
+            set { if (dataRange != value) { dataRange = value; propertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DataRange))); } }
         }
         
         /// <summary>
         /// The public event forwards to this private delegate so that the setters can raise it
         /// through a null-conditional call; with no subscribers nothing is raised.
         /// </summary>
-        private event PropertyChangedEventHandler helper;
-        public event PropertyChangedEventHandler PropertyChanged { add { helper += value; } remove { helper -= value; } }
+        private event PropertyChangedEventHandler propertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged { add { propertyChanged += value; } remove { propertyChanged -= value; } }
     }
 }

@@ -495,7 +495,7 @@ namespace BrilaNo.UIModel
         {
           // Largest point of all traces in the default unit, used to pick a readable unit; NaN
           // when there are no points.
-          var maxValue = this.parent.timeData.Traces.SelectMany(trace => trace.Segments, (trace, seg) => new { trace, seg }).SelectMany(a => Enumerable.Range(0, a.seg.Count), (a, pointIndex) => a.trace.Reading.Unit.ConvertTo(a.seg.RawYValueAt(pointIndex), this.parent.UnitKind.DefaultUnit)).DefaultIfEmpty(double.NaN).Max();
+          var maxValue = this.parent.timeData.Traces.SelectMany(trace => trace.Segments, (trace, seg) => new { trace, seg }).SelectMany(traceSegment => Enumerable.Range(0, traceSegment.seg.Count), (traceSegment, pointIndex) => traceSegment.trace.Reading.Unit.ConvertTo(traceSegment.seg.RawYValueAt(pointIndex), this.parent.UnitKind.DefaultUnit)).DefaultIfEmpty(double.NaN).Max();
           var unit = this.parent.CurrentUnit == null
             ? this.parent.UnitKind.InferUnit(maxValue, this.parent.UnitKind.DefaultUnit)
             : this.parent.UnitKind.InferUnit(maxValue, this.parent.UnitKind.DefaultUnit, this.parent.CurrentUnit);
@@ -506,7 +506,7 @@ namespace BrilaNo.UIModel
           var unit = selection.Unit;
 
           // Range of all stored points in the chosen unit; a single point gives max == min.
-          var maxMin = this.parent.timeData.Traces.SelectMany(trace => trace.Segments, (trace, seg) => new { trace, seg }).SelectMany(a => Enumerable.Range(0, a.seg.Count), (a, pointIndex) => a.trace.Reading.Unit.ConvertTo(a.seg.RawYValueAt(pointIndex), unit)).DefaultIfEmpty(double.NaN).MaxMin();
+          var maxMin = this.parent.timeData.Traces.SelectMany(trace => trace.Segments, (trace, seg) => new { trace, seg }).SelectMany(traceSegment => Enumerable.Range(0, traceSegment.seg.Count), (traceSegment, pointIndex) => traceSegment.trace.Reading.Unit.ConvertTo(traceSegment.seg.RawYValueAt(pointIndex), unit)).DefaultIfEmpty(double.NaN).MaxMin();
           var max = maxMin.Item1;
           var min = maxMin.Item2;
 

@@ -1756,9 +1756,9 @@ namespace BrilaNo.UIModel
             // A DummySensor edits the session it was built from.
             SessionModelBase sessionModel = (sensor as DummySensor)?.SessionModel ?? (await context.SessionManagerTask).FindSession(sensor);
             var sessionData = new SessionData(sensor, sessionModel);
-            var swit = new SensorModelData(sensor, sessionData, context);
+            var sensorModelData = new SensorModelData(sensor, sessionData, context);
 
-            await swit.ReloadSession(false);
+            await sensorModelData.ReloadSession(false);
 
             // If the session is new, i.e. not previously opened, then new metadata needs to be compiled.
             if (sessionModel.IsNewSession || !sessionModel.HasFullMetadata())
@@ -1766,11 +1766,11 @@ namespace BrilaNo.UIModel
                 await sessionData.UpdateSessionData();
             }
 
-            await swit.InvalidateDevice();
+            await sensorModelData.InvalidateDevice();
 
-            swit.updateHandler.Launch();
+            sensorModelData.updateHandler.Launch();
 
-            return swit;
+            return sensorModelData;
         }
 
         private SensorModelData(SensorBase sensor, SessionData sessionData, IContextModelImpl contextModel)

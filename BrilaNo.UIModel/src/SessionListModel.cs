@@ -72,7 +72,7 @@ namespace BrilaNo.UIModel
                 // group whose name compares equal to or lower than the new one, so a new group
                 // goes after its equals and before the first greater name. With groups "A" and
                 // "C", a new "B" lands at index 1.
-                int groupIndex = Entries.TakeWhile(entryGroup1 => entryGroup1.Name.CompareTo(modelFamily.Name) <= 0)
+                int groupIndex = Entries.TakeWhile(existingGroup => existingGroup.Name.CompareTo(modelFamily.Name) <= 0)
                                         .Count();
 
                 Entries.Insert(groupIndex, entryGroup);
