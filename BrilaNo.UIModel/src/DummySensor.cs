@@ -90,7 +90,7 @@ namespace BrilaNo.UIModel
         public override async Task<IReadOnlyList<ReadingResult>> ReadValues()
         {
             await Task.Delay(1000);
-            return (IReadOnlyList<ReadingResult>) currentMode.Readings.Select(CreateReadingResult).ToList();
+            return currentMode.Readings.Select(CreateReadingResult).ToList();
         }
 
         /// <summary>

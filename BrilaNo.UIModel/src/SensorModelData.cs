@@ -1151,7 +1151,7 @@ namespace BrilaNo.UIModel
                         var interval = loggingOptions.Interval.Value;
 
                         loggingIntervalSelected = true;
-                        loggingIntervalValueDecimal = (decimal)interval.Time;
+                        loggingIntervalValueDecimal = interval.Time;
                         loggingIntervalValue = interval.Time.ToString();
                         // IndexOf returns -1 when the unit is not found, which leaves the dialog
                         // invalid until the user picks a unit.
@@ -1208,7 +1208,7 @@ namespace BrilaNo.UIModel
                             parent.LoggingConditionValueUnitSelectedIndex = parent.loggingConditionValueUnitObjects.IndexOf(condition.ValueUnit);
                         }
 
-                        parent.loggingConditionValueDecimal = (decimal)condition.Value;
+                        parent.loggingConditionValueDecimal = condition.Value;
                         parent.loggingConditionValue = condition.Value.ToString();
                         return null;
                     }
