@@ -126,7 +126,7 @@ namespace BrilaNo.UIModel
 
         internal override async Task<Option<TSensorModel>> ConnectSensor(IDeviceListView<TSensorModel> view)
         {
-            var device = await view.ShowTaskMessage(async () =>
+            return await view.ShowTaskMessage(async () =>
             {
                 var deviceList = DeviceList;
                 var sensor = await DeviceInfo.Connect();
@@ -136,8 +136,6 @@ namespace BrilaNo.UIModel
                 // in the same sensor entry.
                 return await foundEntry.ConnectSensor(view);
             }, Resources.ConnectingToSensor);
-
-            return device;
         }
 
         public override IReadOnlyList<IListEntryActionModel<IDeviceListView<TSensorModel>>> Actions { get; }
@@ -220,7 +218,7 @@ namespace BrilaNo.UIModel
             // connecting fails or is cancelled.
             DeviceList.RemoveFoundDeviceInfoEntry(DeviceInfo);
 
-            var device = await view.ShowTaskMessage(async () =>
+            return await view.ShowTaskMessage(async () =>
             {
                 var deviceList = DeviceList;
                 var sensor = await DeviceInfo.Connect();
@@ -229,8 +227,6 @@ namespace BrilaNo.UIModel
                 // the connection.
                 return await foundEntry.ConnectSensor(view);
             }, Resources.ConnectingToSensor);
-
-            return device;
         }
 
         public override IReadOnlyList<IListEntryActionModel<IDeviceListView<TSensorModel>>> Actions { get; }

@@ -32,8 +32,7 @@ namespace BrilaNo.UIModel
         {
             using (await sessionData.ModificationLock())
             {
-                var currentModeID = await updaterFunc();
-                this.currentMode = currentModeID;
+                this.currentMode = await updaterFunc();
                 this.sessionData.SessionSetting().SelectedMode = ToSession(sessionData.GetSensor());
                 await this.sessionData.UpdateSessionData();
             }

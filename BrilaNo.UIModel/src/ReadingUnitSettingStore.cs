@@ -368,8 +368,7 @@ namespace BrilaNo.UIModel
             {
                 // The selection is deserialized against the unit kind, so the same stored
                 // selection can give different results for different kinds.
-                var result = selection.Visit(new UnitSelectionDeserializer(unitKind));
-                return result;
+                return selection.Visit(new UnitSelectionDeserializer(unitKind));
             }
         }
         /// <summary>
