@@ -333,7 +333,7 @@ namespace BrilaNo.UIModel
 
 						// Index 1 is the custom mode, matching the index passed in VisitCustom;
 						// any other index means full scale.
-						if ( scaleModel.SelectedScaleModeIndex == 1 )
+						if ( scaleModel.SelectedScaleModeIndex == ScaleEditorModelNoAutoScale.CustomModeIndex )
 						{
 							newScaling = new Scaling.Custom( scaleModel.CustomValueMaxDecimal.Value, scaleModel.CustomValueMinDecimal.Value, scaleModel.SelectedCustomValueUnit );
 						}
@@ -364,12 +364,12 @@ namespace BrilaNo.UIModel
 			public ScaleEditorModelNoAutoScale VisitCustom( Scaling.Custom scaling )
 			{
 				// IndexOf gives -1 if the saved unit is not in the current unit kind.
-				return new ScaleEditorModelNoAutoScale( 1, scaling.Max.ToString(), scaling.Min.ToString(), parent.UnitKind.Units, parent.UnitKind.Units.IndexOf( scaling.Unit ) );
+				return new ScaleEditorModelNoAutoScale( ScaleEditorModelNoAutoScale.CustomModeIndex, scaling.Max.ToString(), scaling.Min.ToString(), parent.UnitKind.Units, parent.UnitKind.Units.IndexOf( scaling.Unit ) );
 			}
 
 			private ScaleEditorModelNoAutoScale CreateFullScaleModel()
 			{
-				return new ScaleEditorModelNoAutoScale( 0, string.Empty, string.Empty, parent.UnitKind.Units, 0 );
+				return new ScaleEditorModelNoAutoScale( ScaleEditorModelNoAutoScale.FullScaleModeIndex, string.Empty, string.Empty, parent.UnitKind.Units, 0 );
 			}
 		}
 	}

@@ -580,13 +580,13 @@ namespace BrilaNo.UIModel
                 // custom. An unknown index makes no change.
                 switch (editorModel.SelectedScaleModeIndex)
                 {
-                    case 0:
+                    case ScaleEditorModelWithAutoScale.AutomaticScaleModeIndex:
                         scaling = new Scaling.Automatic();
                         break;
-                    case 1:
+                    case ScaleEditorModelWithAutoScale.FullScaleModeIndex:
                         scaling = new Scaling.FullScale();
                         break;
-                    case 2:
+                    case ScaleEditorModelWithAutoScale.CustomModeIndex:
                         scaling = new Scaling.Custom(
                             editorModel.CustomValueMaxDecimal.Value,
                             editorModel.CustomValueMinDecimal.Value,
@@ -601,18 +601,18 @@ namespace BrilaNo.UIModel
 
             public ScaleEditorModelWithAutoScale VisitAutomatic(Scaling.Automatic scaling)
             {
-                return new ScaleEditorModelWithAutoScale(0, string.Empty, string.Empty, this.parent.UnitKind.Units, 0);
+                return new ScaleEditorModelWithAutoScale(ScaleEditorModelWithAutoScale.AutomaticScaleModeIndex, string.Empty, string.Empty, this.parent.UnitKind.Units, 0);
             }
 
             public ScaleEditorModelWithAutoScale VisitFullScale(Scaling.FullScale scaling)
             {
-                return new ScaleEditorModelWithAutoScale(1, string.Empty, string.Empty, this.parent.UnitKind.Units, 0);
+                return new ScaleEditorModelWithAutoScale(ScaleEditorModelWithAutoScale.FullScaleModeIndex, string.Empty, string.Empty, this.parent.UnitKind.Units, 0);
             }
 
             public ScaleEditorModelWithAutoScale VisitCustom(Scaling.Custom scaling)
             {
                 return new ScaleEditorModelWithAutoScale(
-                    2,
+                    ScaleEditorModelWithAutoScale.CustomModeIndex,
                     scaling.Max.ToString(),
                     scaling.Min.ToString(),
                     this.parent.UnitKind.Units,

@@ -171,13 +171,13 @@ namespace BrilaNo.UIModel
           Scaling newScaling;
           switch (editorModel.SelectedScaleModeIndex)
           {
-            case 0:
+            case ScaleEditorModelWithAutoScale.AutomaticScaleModeIndex:
               newScaling = new Scaling.Automatic();
               break;
-            case 1:
+            case ScaleEditorModelWithAutoScale.FullScaleModeIndex:
               newScaling = new Scaling.FullScale();
               break;
-            case 2:
+            case ScaleEditorModelWithAutoScale.CustomModeIndex:
               // Reached only when the editor reports IsValid, which is relied on to make both
               // custom values non-null.
               newScaling = new Scaling.Custom(editorModel.CustomValueMaxDecimal.Value, editorModel.CustomValueMinDecimal.Value, editorModel.SelectedCustomValueUnit);
@@ -192,17 +192,17 @@ namespace BrilaNo.UIModel
 
       public ScaleEditorModelWithAutoScale VisitAutomatic(Scaling.Automatic scaling)
       {
-        return new ScaleEditorModelWithAutoScale(0, "", "", this.parent.UnitKind.Units, 0);
+        return new ScaleEditorModelWithAutoScale(ScaleEditorModelWithAutoScale.AutomaticScaleModeIndex, "", "", this.parent.UnitKind.Units, 0);
       }
       public ScaleEditorModelWithAutoScale VisitFullScale(Scaling.FullScale scaling)
       {
-        return new ScaleEditorModelWithAutoScale(1, "", "", this.parent.UnitKind.Units, 0);
+        return new ScaleEditorModelWithAutoScale(ScaleEditorModelWithAutoScale.FullScaleModeIndex, "", "", this.parent.UnitKind.Units, 0);
       }
       public ScaleEditorModelWithAutoScale VisitCustom(Scaling.Custom scaling)
       {
         // Custom limits are shown in the saved unit; IndexOf gives -1 if that unit is not in the
         // current unit kind.
-        return new ScaleEditorModelWithAutoScale(2, scaling.Max.ToString(), scaling.Min.ToString(), this.parent.UnitKind.Units, this.parent.UnitKind.Units.IndexOf(scaling.Unit));
+        return new ScaleEditorModelWithAutoScale(ScaleEditorModelWithAutoScale.CustomModeIndex, scaling.Max.ToString(), scaling.Min.ToString(), this.parent.UnitKind.Units, this.parent.UnitKind.Units.IndexOf(scaling.Unit));
       }
     }
     #endregion
