@@ -188,9 +188,9 @@ namespace Calrira.SensorLibrary.Android
 
                     // The one-byte probe must go out before the identification line can be read. A
                     // negative count ends in the catch below.
-                    var d = await connection.BulkTransferAsync(outEndpoint, new byte[] {73}, 1, 2000);
+                    var written = await connection.BulkTransferAsync(outEndpoint, new byte[] {73}, 1, 2000);
 
-                    if (d < 0)
+                    if (written < 0)
                     {
                         logHandler.LogDebug("CDC Write had error");
                         throw new SensorIOException();
@@ -305,11 +305,11 @@ namespace Calrira.SensorLibrary.Android
                 byte[] data = new byte[bytesToRead];
                 int dataRead = 0;
 
-                byte[] r = new byte[inEndpoint.MaxPacketSize];
+                byte[] packet = new byte[inEndpoint.MaxPacketSize];
                 while (dataRead < bytesToRead)
                 {
                     // Reads a whole packet each time, using a fixed 2000 ms instead of Timeout.
-                    int read = await connection.BulkTransferAsync(inEndpoint, r, r.Length, 2000);
+                    int read = await connection.BulkTransferAsync(inEndpoint, packet, packet.Length, 2000);
 
                     if (read < 0)
                     {
@@ -319,7 +319,7 @@ namespace Calrira.SensorLibrary.Android
                     // The copy is clamped to the space left in data. For example, with bytesToRead
                     // 100 and 64-byte packets, the first read copies 64 bytes and the second
                     // copies only 36. Any extra bytes in that packet are dropped.
-                    System.Array.Copy(r, 0, data, dataRead, System.Math.Min(bytesToRead - dataRead, read));
+                    System.Array.Copy(packet, 0, data, dataRead, System.Math.Min(bytesToRead - dataRead, read));
 
                     dataRead += read;
                 }
@@ -331,18 +331,18 @@ namespace Calrira.SensorLibrary.Android
             {
                 // The first transfer sends at most one packet. For example, 150 bytes with a
                 // 64-byte packet sends 64 bytes here, then 64 and 22 in the loops below.
-                int tmp = System.Math.Min(data.Length, outEndpoint.MaxPacketSize);
+                int chunkLength = System.Math.Min(data.Length, outEndpoint.MaxPacketSize);
 
-                int trans = await connection.BulkTransferAsync(outEndpoint, data, tmp, Timeout);
+                int trans = await connection.BulkTransferAsync(outEndpoint, data, chunkLength, Timeout);
 
                 if (trans < 0)
                 {
                     throw new SensorIOException();
                 }
 
-                if (tmp < data.Length)
+                if (chunkLength < data.Length)
                 {
-                    int numberOfBytesWritten = tmp;
+                    int numberOfBytesWritten = chunkLength;
 
                     // Before API 18 BulkTransfer has no offset overload, so each later packet is
                     // copied into its own array. From API 18 on, the offset overload sends
@@ -351,8 +351,8 @@ namespace Calrira.SensorLibrary.Android
                     {
                         while (numberOfBytesWritten < data.Length)
                         {
-                            tmp = System.Math.Min(data.Length - numberOfBytesWritten, outEndpoint.MaxPacketSize);
-                            byte[] chunk = data.Skip(numberOfBytesWritten).Take(tmp).ToArray();
+                            chunkLength = System.Math.Min(data.Length - numberOfBytesWritten, outEndpoint.MaxPacketSize);
+                            byte[] chunk = data.Skip(numberOfBytesWritten).Take(chunkLength).ToArray();
 
 
                             int trans2 = await connection.BulkTransferAsync(outEndpoint, chunk, chunk.Length, Timeout);
@@ -361,22 +361,22 @@ namespace Calrira.SensorLibrary.Android
                                 throw new SensorIOException();
                             }
 
-                            numberOfBytesWritten += tmp;
+                            numberOfBytesWritten += chunkLength;
                         }
                     }
                     else
                     {
                         while (numberOfBytesWritten < data.Length)
                         {
-                            tmp = System.Math.Min(data.Length - numberOfBytesWritten, outEndpoint.MaxPacketSize);
-                            int trans2 = await connection.BulkTransferAsync(outEndpoint, data, numberOfBytesWritten, tmp, Timeout);
+                            chunkLength = System.Math.Min(data.Length - numberOfBytesWritten, outEndpoint.MaxPacketSize);
+                            int trans2 = await connection.BulkTransferAsync(outEndpoint, data, numberOfBytesWritten, chunkLength, Timeout);
 
                             if (trans2 < 0)
                             {
                                 throw new SensorIOException();
                             }
 
-                            numberOfBytesWritten += tmp;
+                            numberOfBytesWritten += chunkLength;
                         }
                     }
 
