@@ -57,7 +57,7 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
     public static BLESensorStreamFactory? Create(Context context)
     {
         // BLE scanning needs API 18, so null here means BLE is not available on this device.
-        if ((int)Build.VERSION.SdkInt < 18)
+        if (Build.VERSION.SdkInt < BuildVersionCodes.JellyBeanMr2)
         {
             return null;
         }

@@ -69,7 +69,7 @@ namespace Calrira.SensorLibrary.Android
             }
         }
 
-        private const int UsbVendorId = 5154;
+        private const int UsbVendorId = USBCommon.VendorID;
         private const int CDCDeviceClass = 0x02;
         private const int CDCControlInterfaceClass = 2;
         private const int CDCDataInterfaceClass = 10;

@@ -11,7 +11,7 @@ namespace Calrira.SensorLibrary.Android {
     using Calrira.Utilities;
 
     public class HIDSensorStreamFactory : IAndroidSensorStreamFactory {
-        private const int VendorID = 5154;
+        private const int VendorID = USBCommon.VendorID;
 
         private readonly Context context;
         private readonly ILogHandler logHandler;

@@ -34,7 +34,7 @@ namespace Calrira.SensorLibrary.Android
             disconnectedReceiver = new BroadcastReceiverDeviceDisconnected(this);
         }
 
-        private const int TMCVendorId = 5154;
+        private const int TMCVendorId = USBCommon.VendorID;
 
         /// <summary>
         /// Class 254 with subclass 3 identifies a USBTMC interface with the USB488 subclass. The
@@ -555,7 +555,7 @@ namespace Calrira.SensorLibrary.Android
                 response = await connection.ControlTransferAsync(
                     requestType: (UsbAddressing)BMRequestClearFeature,
                     request: BRequestClearFeature,
-                    value: 0,
+                    value: StandardFeatureSELEndpointHalt,
                     index: outEndpoint.EndpointNumber,
                     buffer: buff,
                     length: buff.Length,
