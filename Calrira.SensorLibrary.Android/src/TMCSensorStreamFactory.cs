@@ -504,9 +504,7 @@ namespace Calrira.SensorLibrary.Android
                     throw new SensorIOException("Could not read status byte.");
                 }
 
-                var leftByte = buff[1];
-
-                return leftByte;
+                return buff[1];
             }
 
             /// <summary>
