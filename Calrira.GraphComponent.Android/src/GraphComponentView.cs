@@ -69,11 +69,11 @@ namespace Calrira.GraphComponent.Android
                     bitmap.LockPixels(), 
                     canvas.Width * 4))
                 {
-                    var c = surface.Canvas;
+                    var skiaCanvas = surface.Canvas;
                     // Width/Height are the view size and canvas.Width/Height the canvas size; the
                     // scale maps between the two, and is 1 when they match.
-                    c.Scale((float)canvas.Width / Width, (float)canvas.Height / Height);
-                    graphComponent?.Draw(c, canvas.Width, canvas.Height);
+                    skiaCanvas.Scale((float)canvas.Width / Width, (float)canvas.Height / Height);
+                    graphComponent?.Draw(skiaCanvas, canvas.Width, canvas.Height);
                 }
             }
             finally
@@ -205,17 +205,17 @@ namespace Calrira.GraphComponent.Android
 
         class HistoricalPositionData : MotionEventPositionDataBase
         {
-            readonly int i;
-            public HistoricalPositionData(MotionEvent evt, int i) : base(evt)
+            readonly int historyIndex;
+            public HistoricalPositionData(MotionEvent evt, int historyIndex) : base(evt)
             {
-                this.i = i;
+                this.historyIndex = historyIndex;
             }
 
             public override InputPosition GetValueAt(int index)
             {
                 // GetHistoricalX/Y take the pointer index first and the history position second,
-                // so every pointer is read at the same sample i.
-                return new InputPosition(evt.GetHistoricalX(index, i), evt.GetHistoricalY(index, i));
+                // so every pointer is read at the same sample historyIndex.
+                return new InputPosition(evt.GetHistoricalX(index, historyIndex), evt.GetHistoricalY(index, historyIndex));
             }
         }
 
