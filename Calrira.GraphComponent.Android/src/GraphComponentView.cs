@@ -89,8 +89,7 @@ namespace Calrira.GraphComponent.Android
         {
             // ActionMasked strips the pointer index bits, so PointerDown/PointerUp for a second
             // finger match the cases below; the index is read later through ActionIndex.
-            var action = e.ActionMasked;
-            switch (action)
+            switch (e.ActionMasked)
             {
                 case MotionEventActions.Down:
                 case MotionEventActions.PointerDown:
