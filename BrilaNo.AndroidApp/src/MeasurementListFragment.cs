@@ -64,9 +64,9 @@ namespace BrilaNo.AndroidApp
 			//--We only need to watch as long as the list is visible
 
 			this.readingList.ReadingsData.CollectionChanged += this.Readings_CollectionChanged;
-			foreach(var r in this.readingList.ReadingsData)
+			foreach(var reading in this.readingList.ReadingsData)
 			{
-				r.PropertyChanged += this.Reading_PropertyChanged;
+				reading.PropertyChanged += this.Reading_PropertyChanged;
 			}
 			// Refresh because readings may have changed while the handlers were detached.
 			this.adapter?.NotifyDataSetChanged();
@@ -79,9 +79,9 @@ namespace BrilaNo.AndroidApp
 			// Every handler added in OnStart must be removed here, or the readings keep this
 			// fragment alive.
 			this.readingList.ReadingsData.CollectionChanged -= this.Readings_CollectionChanged;
-			foreach(var r in this.readingList.ReadingsData)
+			foreach(var reading in this.readingList.ReadingsData)
 			{
-				r.PropertyChanged -= this.Reading_PropertyChanged;
+				reading.PropertyChanged -= this.Reading_PropertyChanged;
 			}
 		}
 

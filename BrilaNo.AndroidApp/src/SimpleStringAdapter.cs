@@ -43,9 +43,9 @@ namespace BrilaNo.AndroidApp
                 convertView = this.activity.LayoutInflater.Inflate(Android.Resource.Layout.SimpleListItem1, parent, false);
             }
 
-            var s = this.GetItemText(position);
+            var text = this.GetItemText(position);
             convertView.FindViewById<TextView>(Android.Resource.Id.Text1)
-                       .Text = s;
+                       .Text = text;
 
             return convertView;
         }

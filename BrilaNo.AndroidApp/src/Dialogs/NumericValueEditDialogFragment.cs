@@ -32,12 +32,12 @@ namespace BrilaNo.AndroidApp.Dialogs
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
             var builder = new AlertDialog.Builder(Activity);
-            var onCreateView = Activity.LayoutInflater.Inflate(Resource.Layout.FragmentNumericValueEditor, null);
+            var dialogView = Activity.LayoutInflater.Inflate(Resource.Layout.FragmentNumericValueEditor, null);
             builder.SetTitle(this.model.Title);
             builder.SetMessage(this.model.Description);
 
-            this.valueEditText = onCreateView.FindViewById<EditText>(Resource.Id.fragment_numericvalueeditor_valueEdit);
-            this.unitSpinner = onCreateView.FindViewById<Spinner>(Resource.Id.fragment_numericvalueeditor_unitSpinner);
+            this.valueEditText = dialogView.FindViewById<EditText>(Resource.Id.fragment_numericvalueeditor_valueEdit);
+            this.unitSpinner = dialogView.FindViewById<Spinner>(Resource.Id.fragment_numericvalueeditor_unitSpinner);
             // Gone rather than Invisible, so a hidden spinner takes no layout space. It is still
             // bound, so SelectedUnitIndex keeps updating even when hidden.
             this.unitSpinner.Visibility = this.model.UnitsVisible ? ViewStates.Visible : ViewStates.Gone;
@@ -61,7 +61,7 @@ namespace BrilaNo.AndroidApp.Dialogs
                 this.model.SelectedUnitIndex = -1;
             };
 
-            builder.SetView(onCreateView);
+            builder.SetView(dialogView);
 
             builder.SetPositiveButton(global::Android.Resource.String.Ok,
                 (e, o) => CompleteDialog(true));

@@ -44,14 +44,14 @@ namespace BrilaNo.AndroidApp.Dialogs
             var builder = new AlertDialog.Builder(Activity);
             builder.SetTitle(this.model.Title);
 
-            var onCreateView = Activity.LayoutInflater.Inflate(Resource.Layout.FragmentScaleEditor, null);
-            builder.SetView(onCreateView);
+            var dialogView = Activity.LayoutInflater.Inflate(Resource.Layout.FragmentScaleEditor, null);
+            builder.SetView(dialogView);
 
-            this.scaleMode = onCreateView.FindViewById<Spinner>(Resource.Id.fragment_scale_editor_scale_type_spinner);
-            this.scaleMax = onCreateView.FindViewById<EditText>(Resource.Id.fragment_scale_editor_max);
-            this.scaleMin = onCreateView.FindViewById<EditText>(Resource.Id.fragment_scale_editor_min);
+            this.scaleMode = dialogView.FindViewById<Spinner>(Resource.Id.fragment_scale_editor_scale_type_spinner);
+            this.scaleMax = dialogView.FindViewById<EditText>(Resource.Id.fragment_scale_editor_max);
+            this.scaleMin = dialogView.FindViewById<EditText>(Resource.Id.fragment_scale_editor_min);
 
-            this.scaleUnit = onCreateView.FindViewById<Spinner>(Resource.Id.fragment_messurement_editor_unit_spinner);
+            this.scaleUnit = dialogView.FindViewById<Spinner>(Resource.Id.fragment_messurement_editor_unit_spinner);
 
             this.scaleMax.Hint = X.Resources.Max;
             this.scaleMin.Hint = X.Resources.Min;

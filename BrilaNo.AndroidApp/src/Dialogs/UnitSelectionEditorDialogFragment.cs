@@ -34,16 +34,16 @@ namespace BrilaNo.AndroidApp.Dialogs
             var builder = new AlertDialog.Builder(Activity);
             // The view is inflated with a null parent because AlertDialog supplies the container
             // via SetView.
-            var onCreateView = Activity.LayoutInflater.Inflate(Resource.Layout.FragmentUnitSelectionEditor, null);
+            var dialogView = Activity.LayoutInflater.Inflate(Resource.Layout.FragmentUnitSelectionEditor, null);
             builder.SetTitle(this.model.Title);
 
-            isDefaultCheckBox = onCreateView.FindViewById<CheckBox>(Resource.Id.fragment_unit_sel_checkbox);
+            isDefaultCheckBox = dialogView.FindViewById<CheckBox>(Resource.Id.fragment_unit_sel_checkbox);
             isDefaultCheckBox.Text = X.Resources.DefaultUnit;
 
-            unitSelSpinner = onCreateView.FindViewById<Spinner>(Resource.Id.fragment_unit_sel_spinner);
+            unitSelSpinner = dialogView.FindViewById<Spinner>(Resource.Id.fragment_unit_sel_spinner);
             unitSelSpinner.Adapter = new UnitSelectionAdapter(Activity, this.model);
 
-            builder.SetView(onCreateView);
+            builder.SetView(dialogView);
 
             isDefaultCheckBox.CheckedChange += (e, o) =>
             {
