@@ -291,11 +291,8 @@ namespace BrilaNo.AndroidApp
                 return;
             }
 
-            string title = null;
-            var actionsArray = reading.Actions;
-
             // Title is null, so the dialog shows no title.
-            var chosenAction = await this.sensorView.ShowChoiceDialog(title, actionsArray, new ReadingActionNameSelector());
+            var chosenAction = await this.sensorView.ShowChoiceDialog(null, reading.Actions, new ReadingActionNameSelector());
             if (chosenAction.HasValue)
             {
                 await chosenAction.Value.Run(this.sensorView);
