@@ -128,14 +128,14 @@ namespace Calrira.SensorLibrary.Desktop
 		/// <param name="newSensorStreams">New streams that are available.</param>
 		private async Task FindSensorStreams(List<DesktopSerialSensorStream> removedStreams, Dictionary<string, DesktopSerialSensorStream> keptStreams, List<DesktopSerialSensorStream> newSensorStreams)
 		{
-			List<DesktopSerialSensorStream> notSeenHidStreams = keptStreams.Values.ToList();
+			List<DesktopSerialSensorStream> notSeenSerialStreams = keptStreams.Values.ToList();
 			foreach (var port in FilterPortNames(SerialPortStream.GetPortNames()))
 			{
 				// A kept stream on this port name means it is already known; only unknown names
 				// are opened and probed.
-				if (notSeenHidStreams.RemoveAll(sensorStream => sensorStream.PortName == port) <= 0)
+				if (notSeenSerialStreams.RemoveAll(sensorStream => sensorStream.PortName == port) <= 0)
 				{
-					//There was nothing in notSeenHidStreams that was removed here, so it wasn't in keptStreams
+					//There was nothing in notSeenSerialStreams that was removed here, so it wasn't in keptStreams
 					// => this is a new stream
 					SerialPortStream portStream = null;
 					try
@@ -159,7 +159,7 @@ namespace Calrira.SensorLibrary.Desktop
 					}
 				}
 			}
-			foreach (var stream in notSeenHidStreams)
+			foreach (var stream in notSeenSerialStreams)
 			{
 				keptStreams.Remove(stream.PortName);
 				removedStreams.Add(stream);
