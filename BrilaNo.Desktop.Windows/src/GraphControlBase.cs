@@ -17,7 +17,7 @@ namespace BrilaNo.Desktop.Windows
 
 		public GraphControlBase()
 		{
-			DataContextChanged += BarGraphControl_DataContextChanged;
+			DataContextChanged += GraphControl_DataContextChanged;
 		}
 
 		protected abstract IGraphUpdater CreateUpdater(TGraphModel model);
@@ -26,7 +26,7 @@ namespace BrilaNo.Desktop.Windows
 		/// The old updater's events are detached before it is replaced or dropped, so a previous
 		/// model can no longer invalidate this canvas.
 		/// </summary>
-		private void BarGraphControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		private void GraphControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
 			if (DataContext == null)
 			{

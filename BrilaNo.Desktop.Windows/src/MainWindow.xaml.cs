@@ -99,7 +99,7 @@ namespace BrilaNo.Desktop.Windows
 			{
 				// Find returns a default entry with a null window when nothing matches, which ends
 				// the loop below.
-				SensorViewList viewList = SensorViews.Find(title => title.SensorTitle == sensor.Title);
+				SensorViewList viewList = SensorViews.Find(entry => entry.SensorTitle == sensor.Title);
 
 				if (!CloseSelectedSensorView(viewList))
 					break;
