@@ -72,11 +72,11 @@ namespace BrilaNo.GraphComponents
 
             // The X axis labels fill the band between the graph bottom and this line, which sits
             // XAxisHeight below the graph.
-            double markerTopY = legendBottom - LegendGroupPadding;
+            double labelsBottom = legendBottom - LegendGroupPadding;
 
             var graphRect = new SKRect(
                 (float)(YAxisWidth + Padding.Left), (float)(titleCenter + TitlePadding),
-                width - (float)Padding.Right, (float)(markerTopY - XAxisHeight));
+                width - (float)Padding.Right, (float)(labelsBottom - XAxisHeight));
 
             // The rect is stored before the size check below, so touch hit-tests always use the
             // latest layout, even a degenerate one. Before the first Draw it is the default empty
@@ -92,7 +92,7 @@ namespace BrilaNo.GraphComponents
             // ---- Render axes ----
 
             DrawCommon.DrawYAxis(canvas, this, Padding.Left, graphRect.Left, graphRect.Top, graphRect.Bottom);
-            DrawCommon.DrawXAxis(canvas, this, graphRect.Left, graphRect.Right, graphRect.Bottom, markerTopY);
+            DrawCommon.DrawXAxis(canvas, this, graphRect.Left, graphRect.Right, graphRect.Bottom, labelsBottom);
 
             // Axes are drawn before the clip so their labels can lie outside the graph rect.
             // Everything after this is confined to it.
@@ -142,21 +142,21 @@ namespace BrilaNo.GraphComponents
                     // This is the height of an equilateral triangle with side
                     // MarkerIndicatorWidth. For example, a width of 10 gives about 8.66 px. The
                     // triangle points down from the graph top.
-                    double halfHeight = MarkerIndicatorWidth * Math.Sqrt(3) / 2;
+                    double indicatorHeight = MarkerIndicatorWidth * Math.Sqrt(3) / 2;
                     var path = new SKPath();
                     path.MoveTo((float)(markerX - (MarkerIndicatorWidth / 2)), graphRect.Top);
                     path.LineTo((float)(markerX + (MarkerIndicatorWidth / 2)), graphRect.Top);
-                    path.LineTo(markerX, (float)(graphRect.Top + halfHeight));
+                    path.LineTo(markerX, (float)(graphRect.Top + indicatorHeight));
                     canvas.DrawPath(path, paint);
                     canvas.DrawLine(markerX, graphRect.Top, markerX, graphRect.Bottom, paint);
 
                     paint.Color = marker.LabelColor;
                     paint.TextSize = (float)MarkerLabelSize;
-                    var textSize = new SKRect();
-                    paint.MeasureText(marker.Label, ref textSize);
+                    var textBounds = new SKRect();
+                    paint.MeasureText(marker.Label, ref textBounds);
                     // The label is centred horizontally on the marker and vertically around 90% of
                     // the triangle height, so it sits inside the indicator.
-                    canvas.DrawText(marker.Label, (float)(markerX - (textSize.Right - textSize.Left) / 2), (float)(graphRect.Top + halfHeight * 0.9 - (textSize.Bottom - textSize.Top) / 2), paint);
+                    canvas.DrawText(marker.Label, (float)(markerX - (textBounds.Right - textBounds.Left) / 2), (float)(graphRect.Top + indicatorHeight * 0.9 - (textBounds.Bottom - textBounds.Top) / 2), paint);
                 }
             }
         }
