@@ -30,7 +30,7 @@ namespace BrilaNo.Desktop.Windows
           x => x);
 
     private void ItemDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) =>
-      ((IListEntry<ISensorView>)((ListBoxItem)sender).Content).DefaultAction((ISensorView)(object)FindWindow(this));
+      ((IListEntry<ISensorView>)((ListBoxItem)sender).Content).DefaultAction((ISensorView)FindWindow(this));
 
     private Window FindWindow(DependencyObject obj)
     {
