@@ -183,9 +183,7 @@ namespace BrilaNo.Desktop.Windows
 				Owner = owner
 			};
 
-			var dialogResult = dialog.ShowDialog();
-
-			return Task.FromResult(dialogResult == true);
+			return Task.FromResult(dialog.ShowDialog() == true);
 		}
 
 		public static Task<bool> ShowGraphCreatorDialog(Window owner, IGraphCreatorModel model)
@@ -196,9 +194,7 @@ namespace BrilaNo.Desktop.Windows
 				Owner = owner
 			};
 
-			var dialogResult = dialog.ShowDialog();
-
-			return Task.FromResult(dialogResult == true);
+			return Task.FromResult(dialog.ShowDialog() == true);
 		}
 
 		public static Task<bool> ShowLoggingOptionsEditorDialog(Window owner, ILoggingOptionsEditorModel model)
@@ -209,9 +205,7 @@ namespace BrilaNo.Desktop.Windows
 				Owner = owner
 			};
 
-			var dialogResult = dialog.ShowDialog();
-
-			return Task.FromResult(dialogResult == true);
+			return Task.FromResult(dialog.ShowDialog() == true);
 		}
 	}
 }
