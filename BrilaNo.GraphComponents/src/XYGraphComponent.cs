@@ -686,8 +686,7 @@ namespace BrilaNo.GraphComponents
                 var points = segment.Points;
                 for (int i = 1; i < points.Count; ++i)
                 {
-                    var line = new LineSegment(points[i - 1], points[i], segment);
-                    yield return line;
+                    yield return new LineSegment(points[i - 1], points[i], segment);
                 }
             }
 
