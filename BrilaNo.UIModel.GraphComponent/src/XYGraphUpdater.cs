@@ -194,8 +194,7 @@ namespace BrilaNo.UIModel.GraphComponent
                 {
                     break;
                 }
-                var source = model.XYData.Markers[i];
-                graph.Markers[i].Value = source.Value;
+                graph.Markers[i].Value = model.XYData.Markers[i].Value;
             }
             graph.Invalidate();
         }
