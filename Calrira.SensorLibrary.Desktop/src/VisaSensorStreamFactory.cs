@@ -151,8 +151,7 @@ namespace Calrira.SensorLibrary.Desktop
 					{
 						try
 						{
-							ISession stream = res.Open();
-							newSensorStreams.Add(new VisaSensorStream(res, stream));
+							newSensorStreams.Add(new VisaSensorStream(res, res.Open()));
 						}
 						catch (Exception)
 						{
