@@ -396,7 +396,7 @@ namespace Calrira.SensorLibrary.Sensors
                     // inverted relative to the names, so keep it consistent with how the device
                     // sets this flag.
                     var normalStateText = parent.cpmSettings.UserInputsNormallyOpen[index] ? Properties.Resources.CPM_UserInput_NormallyClosed :
-                                                                                           Properties.Resources.CPM_UserInput_NormallyOpen;
+                                                                                              Properties.Resources.CPM_UserInput_NormallyOpen;
                     string status;
                     ReadingStatus readingStatus;
                     // A missing or zero User_Input element counts as OK. Any nonzero value raises
