@@ -187,7 +187,7 @@ namespace Calrira.SensorLibrary.Sensors
                 }
 
                 await SendCommand(Command.Configuration, data);
-                var response = await ReceiveResponse();
+                await ReceiveResponse();
             }
 
             protected async Task SettingUpdated()
