@@ -34,7 +34,8 @@ namespace BrilaNo.UIModel
 
 		private static IEnumerable<IReadingTableData> GenerateTables( IEnumerable<ReadingModel> readings, IEnumerable<ReadingDataModel> readingsData )
 		{
-			return ReadingGrouping.FindGroups( readings.Select( reading => reading.Reading ) ).Select( groupList => CreateTableData( groupList, readingsData ) );
+			// A reading left out of the last batch has no row, so it is left out of the tables too.
+			return ReadingGrouping.FindGroups( readings.Select( reading => reading.Reading ).Where( reading => readingsData.Any( data => data.Reading.Reading.Equals( reading ) ) ) ).Select( groupList => CreateTableData( groupList, readingsData ) );
 		}
 
 		private static IReadingTableData CreateTableData( ReadingGrouping.GroupList groupList, IEnumerable<ReadingDataModel> readings )

@@ -161,8 +161,9 @@ namespace BrilaNo.UIModel
                     var status = result.Status;
 
                     // A row that now shows a different reading means the order or membership
-                    // changed, even though the row object is reused.
-                    if (data.Reading.Reading.ID != result.Reading.ID)
+                    // changed, even though the row object is reused. A row just appended has no
+                    // reading yet.
+                    if (data.Reading?.Reading.ID != result.Reading.ID)
                     {
                         updatedReadings = true;
                     }

@@ -55,6 +55,34 @@ namespace BrilaNo.Tests.SensorScreen
         }
 
         /// <summary>
+        /// A batch without one of the mode's readings drops its row; the row is shown again with
+        /// its value when a later batch holds the reading once more.
+        /// </summary>
+        [Fact]
+        public void ReadingMissingFromABatchLeavesTheListAndComesBack()
+        {
+            using (var storage = new TempSystemData())
+                storage.Run(async () =>
+                {
+                    var sensor = new TestSensor("A1", new SensorMode(new ModeID("Mode.Pulse"), "Pulse", new Reading[] { TestSensor.Power, Peak }));
+                    storage.Sensors.Add(sensor);
+                    var model = (await new TestContext(storage).CreateSensorModel(sensor)).Data;
+                    await model.Modes[1].SwitchTo(new TestView());
+                    sensor.ResultCount = 1;
+                    for (int i = 0; i < 500 && model.ReadingsData.Count > 1; i++)
+                        await Task.Delay(10);
+                    Assert.Single(model.ReadingsData);
+
+                    sensor.ResultCount = int.MaxValue;
+                    for (int i = 0; i < 500 && (model.ReadingsData.Count < 2 || model.ReadingsData[1].ResultDisplay == string.Empty); i++)
+                        await Task.Delay(10);
+                    Assert.Equal(2, model.ReadingsData.Count);
+                    Assert.Contains("500 mW", model.ReadingsData[1].ResultDisplay);
+                    await sensor.Close(model.SessionData.SessionModel);
+                });
+        }
+
+        /// <summary>
         /// Zero calibration runs only once the user confirms; other device functions run at once.
         /// </summary>
         [Fact]

@@ -99,12 +99,13 @@ namespace BrilaNo.Tests.UIModel
         public override Task SetCurrentMode(SensorMode mode) { currentMode = mode; return Task.CompletedTask; }
 
         public Exception ReadFailure;
+        public int ResultCount = int.MaxValue;
 
         public override async Task<IReadOnlyList<ReadingResult>> ReadValues()
         {
             await Task.Delay(10);
             if (ReadFailure != null) throw ReadFailure;
-            return CurrentMode.Readings.OfType<Reading.DoubleReading>().Select(reading => new ReadingResult.DoubleResult(reading, 0.5, 2, DateTime.Now)).ToList();
+            return CurrentMode.Readings.OfType<Reading.DoubleReading>().Select(reading => new ReadingResult.DoubleResult(reading, 0.5, 2, DateTime.Now)).Take(ResultCount).ToList();
         }
     }
 
