@@ -46,10 +46,13 @@ namespace BrilaNo.UIModel
                     continue;
                 }
 
-                var session = await this.LoadSessionStream(stream);
-                // Closed at once, so the file can be replaced or removed later (Windows refuses to
-                // delete an open file).
-                stream.Dispose();
+                // Closed at once, also when the file does not parse, so the file can be replaced or
+                // removed later (Windows refuses to delete an open file).
+                Session session;
+                using (stream)
+                {
+                    session = await this.LoadSessionStream(stream);
+                }
                 var modelFamily = new ModelFamily(session.ModelFamily);
                 SessionModelBase model;
                 // A serial number takes precedence over a name. A setup with neither becomes the

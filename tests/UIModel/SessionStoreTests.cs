@@ -35,6 +35,12 @@ namespace BrilaNo.Tests.UIModel
                     Assert.IsType<SessionManager.SessionLookupSerial>(again.CreateLookup());
                     Assert.Single(Directory.GetFiles(storage.SessionFolder));
                     Assert.Empty(storage.Logged);
+
+                    // A stored file that does not parse fails the start, and is let go of all the same.
+                    var broken = Path.Combine(storage.SessionFolder, "broken.xml");
+                    File.WriteAllText(broken, "<Session");
+                    await Assert.ThrowsAnyAsync<System.Xml.XmlException>(() => SessionManager.Create(storage));
+                    File.Open(broken, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
                 });
         }
 
