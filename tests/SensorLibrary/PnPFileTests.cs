@@ -78,11 +78,9 @@ namespace BrilaNo.Tests.SensorLibrary
   </Modes>
 </BInstrument>";
 
+        // Leaves out the calibration status, which revision 2 makes optional.
         private const string V2File = @"<BInstrument>
   <PnPXMLRevision>2.1</PnPXMLRevision>
-  <CalibrationStatusQuery>CAL:STAT?</CalibrationStatusQuery>
-  <CalibrationStatusMask>1</CalibrationStatusMask>
-  <CalibrationStatusOkValue>1</CalibrationStatusOkValue>
   <Timestamp Resolution='0.001' IsRelative='false'/>
   <ConfigurationParameters>
     <DiscreteConfiguration Name='Sensor.Filter'>

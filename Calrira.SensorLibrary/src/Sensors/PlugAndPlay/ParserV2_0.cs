@@ -63,9 +63,8 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
         }
 
         /// <summary>
-        /// Reads the calibration query, mask and OK value straight from the root element. The
-        /// explicit uint casts throw if the mask or OK value element is absent, so these are
-        /// required in practice even though they are marked optional.
+        /// Reads the calibration query, mask and OK value straight from the root element. All three
+        /// are optional; a missing mask or OK value reads as 0, so any status passes the check.
         /// </summary>
         private static CalibrationStatus ParseCalibrationStatus(XElement elem)
         {
@@ -73,13 +72,12 @@ namespace Calrira.SensorLibrary.Sensors.PlugAndPlay
             string query = (string)elem.Element("CalibrationStatusQuery");
 
             /// calibrationStatusMask  Bit mask for the status bits		           (option)
-            uint mask = (uint)elem.Element("CalibrationStatusMask");
+            uint mask = (uint?)elem.Element("CalibrationStatusMask") ?? 0;
 
             /// calibrationStatusOkValue Value when [CalibrationStatus && mask]		(option)
-            uint expectedValue = (uint)elem.Element("CalibrationStatusOkValue");
+            uint expectedValue = (uint?)elem.Element("CalibrationStatusOkValue") ?? 0;
 
-            // A null query is passed through as is when CalibrationStatusQuery is missing. The
-            // mask and expected value are never defaulted.
+            // A null query is passed through as is when CalibrationStatusQuery is missing.
             return new CalibrationStatus(query, mask, expectedValue);
         }
 
