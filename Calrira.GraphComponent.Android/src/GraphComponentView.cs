@@ -234,11 +234,19 @@ namespace Calrira.GraphComponent.Android
         /// On Up/PointerUp the event still lists the lifting pointer, so this view hides the entry
         /// at ActionIndex; with two fingers down and one lifted, Count is 2 - 1 = 1.
         /// </summary>
-        class MotionEventPositionDataTouchUp : MotionEventPositionData
+        class MotionEventPositionDataTouchUp : MotionEventPositionData, IInputPositionDictionary
         {
             public MotionEventPositionDataTouchUp(MotionEvent evt) : base(evt)
             {
             }
+
+            /// <summary>
+            /// Reads by position skip the lifting pointer like Keys and Values do; the class's own
+            /// GetValueAt still takes a pointer index, for the lookups by id.
+            /// </summary>
+            int IInputPositionDictionary.GetKeyAt(int index) => GetKeyAt(index < evt.ActionIndex ? index : index + 1);
+
+            InputPosition IInputPositionDictionary.GetValueAt(int index) => GetValueAt(index < evt.ActionIndex ? index : index + 1);
 
             /// <summary>
             /// Assumes the lifting pointer is present in the event, which holds for Up and
