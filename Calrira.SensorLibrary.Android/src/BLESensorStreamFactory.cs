@@ -414,11 +414,10 @@ public sealed class BLESensorStreamFactory : ISensorStreamFactory {
                         ConnectedTask.SetResult();
                     }
                     break;
-                // On any disconnect, including one after a successful autoconnect, the stream
-                // calls gatt.Disconnect through Dispose. DeviceDisconnected is raised only by
-                // Disconnect(), not here.
+                // A lost link is left to the autoconnect asked for in the constructor, which
+                // restores it; the connection is closed only by Dispose or Disconnect(), and
+                // DeviceDisconnected is raised only by Disconnect().
                 case ProfileState.Disconnected:
-                    parent.Dispose();
                     break;
                 }
             }
