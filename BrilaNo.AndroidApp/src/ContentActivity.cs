@@ -27,9 +27,15 @@ namespace BrilaNo.AndroidApp
 
             if (savedInstanceState != null)
             {
-                // After recreation the fragment manager has already restored the fragment, so it
-                // must not be created and added again.
-                contentFragment = FragmentManager.FindFragmentByTag(ContentFragmentTag);
+                // After recreation the fragment manager has already restored the fragment, but
+                // through its parameterless constructor, without its model when the process was
+                // killed; it is removed, and the service connection adds a new one.
+                var restoredFragment = FragmentManager.FindFragmentByTag(ContentFragmentTag);
+                if (restoredFragment != null)
+                {
+                    FragmentManager.BeginTransaction().Remove(restoredFragment).Commit();
+                    FragmentManager.ExecutePendingTransactions();
+                }
             }
         }
 

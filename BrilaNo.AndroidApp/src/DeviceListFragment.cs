@@ -28,6 +28,13 @@ namespace BrilaNo.AndroidApp
 			this.model = model;
 		}
 
+		/// <summary>
+		/// For the fragment manager's restore; ContentActivity replaces such a fragment.
+		/// </summary>
+		public DeviceListFragment()
+		{
+		}
+
 		public override void OnCreate(Bundle savedInstanceState)
 		{
 			base.OnCreate(savedInstanceState);

@@ -17,6 +17,13 @@ namespace BrilaNo.AndroidApp
             this.model = model;
         }
 
+        /// <summary>
+        /// For the fragment manager's restore; ContentActivity replaces such a fragment.
+        /// </summary>
+        public SessionListFragment()
+        {
+        }
+
         public override void OnCreate(Android.OS.Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);

@@ -120,6 +120,7 @@ namespace Android.App
     {
         public Fragment FindFragmentByTag(string tag) => null;
         public FragmentTransaction BeginTransaction() => new FragmentTransaction();
+        public bool ExecutePendingTransactions() => false;
     }
 
     public class FragmentTransaction : Java.Lang.Object
